@@ -11,15 +11,6 @@ public enum Risk
     Destructive,
 }
 
-/// <summary>Implemented by response DTOs carrying <c>itemCount</c>.</summary>
-public interface IBulkPayload
-{
-    /// <summary>
-    /// Lets a caller read the count without knowing the concrete DTO type.
-    /// </summary>
-    int ItemCount { get; }
-}
-
 /// <summary>Implemented by write-success DTOs carrying <c>undoLabel</c>.</summary>
 public interface IUndoLabeled
 {

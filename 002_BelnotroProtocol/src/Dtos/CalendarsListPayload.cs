@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Belnotro.Formulas.Calendars;
 
 namespace Belnotro.Protocol.Dtos
 {

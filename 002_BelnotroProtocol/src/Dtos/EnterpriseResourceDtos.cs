@@ -5,22 +5,6 @@ using System.Text.Json.Serialization;
 namespace Belnotro.Protocol.Dtos;
 
 /// <summary>
-/// One baseline's budget, progress and remaining-cost figures. As a record, two instances with
-/// equal values compare equal.
-/// </summary>
-public sealed record BaselineDto
-{
-    public int Number { get; init; }                       // 0 = current state
-    public double BudgetCost { get; init; }
-    public int BudgetWorkMinutes { get; init; }
-    public double Computed { get; init; }
-    public double PercentComplete { get; init; }   // 0..1
-    public double CpPercent { get; init; }         // 0..1
-    public int CpMinutes { get; init; }
-    public double RemainingCost { get; set; }
-}
-
-/// <summary>
 /// One resource's assignment to one task, keyed by AssignmentUid. Nullable members are left out of
 /// the JSON when null, so a missing key means not computed or not requested, while 0 or false is
 /// still written.

@@ -53,7 +53,7 @@ public static class MspRecurrence
     /// Writes the neutral rule to the MSPDI repeating-task payload shape
     /// (occurrences 0 = the end-date/unlimited termination).
     /// </summary>
-    public static Fields Write(RecurrenceDto r, bool monthFromZero)
+    public static Fields Write(RecurrenceDto r, bool monthFromZero = false)
     {
         // months are 1-based; with monthFromZero they are written as 0 = January
         int Mo(int? m) => m is >= 1 and <= 12 ? monthFromZero ? m.Value - 1 : m.Value : 0;

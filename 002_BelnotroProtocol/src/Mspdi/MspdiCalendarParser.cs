@@ -88,7 +88,7 @@ public static class MspdiCalendarParser
                     Occurrences: I("Occurrences"),
                     EnteredByOccurrences: (int?)ex.Element(ns + "EnteredByOccurrences") == 1
                         || string.Equals((string?)ex.Element(ns + "EnteredByOccurrences"), "true", StringComparison.OrdinalIgnoreCase)),
-                    withRange: true);
+                    monthFromZero: true);
 
                 (exceptions ??= []).Add(new CalendarExceptionDto
                 {

@@ -13,7 +13,7 @@ public sealed record MspdiDocument
     /// Defaults to an empty summary so code such as ImportedFields.WithData can read Project.Fields
     /// without a null check.
     /// </summary>
-    public ProjectSummaryResult Project { get; init; } = new();
+    public ProjectSummaryResult Project { get; init; } = new() { Name = "", FullPath = null, FileId = null, TaskCount = 0, ResourceCount = 0, ProjectStart = null, ProjectFinish = null, StatusDate = null, CalendarName = null, CurrentView = null, Dirty = false };
 
     /// <summary>
     /// Lists default to empty rather than null, so a document built with no data can be walked

@@ -119,7 +119,7 @@ public static class MspdiReader
             {
                 // Only 1 selects physical; a missing or unparseable value keeps percentage.
                 st.DefaultEarning = ParseInt(reader.ReadElementContentAsString()) == 1
-                    ? EarningMethod.Physical : EarningMethod.Percentage;
+                    ? EarningMethod.Physical : EarningMethod.Percent;
                 continue;
             }
 
@@ -346,7 +346,7 @@ public static class MspdiReader
                 PercentComplete = Int(el.Element(Ns + "PercentComplete")) ?? 0,
                 // kept when positive, or when the task earns on physical percent complete.
                 PhysicalPercentComplete = Int(el.Element(Ns + "PhysicalPercentComplete")) is { } pp && (pp > 0 || Int(el.Element(Ns + "EarnedValueMethod")) == 1) ? pp : null,
-                EarningMethod = EarningMethods.Word(Int(el.Element(Ns + "EarnedValueMethod")) == 1 ? EarningMethod.Physical : EarningMethod.Percentage),
+                EarningMethod = EarningMethods.Word(Int(el.Element(Ns + "EarnedValueMethod")) == 1 ? EarningMethod.Physical : EarningMethod.Percent),
                 DurationMinutes = ParseDuration((string?)el.Element(Ns + "Duration")),
                 WorkMinutes     = ParseDuration((string?)el.Element(Ns + "Work")),
                 TotalSlackMinutes = TenthsToMinutes(Lng(el.Element(Ns + "TotalSlack"))),
@@ -862,9 +862,10 @@ public static class MspdiReader
                     CriticalFloatMinutes = (st.CriticalSlackLimitDays is > 0 and var days)
                         ? days * Formulas.Units.DayMinutes(st.MinutesPerDay) : null,
                     CpmRulesVersion = 4,
-                    EarningMethod = st.DefaultEarning == EarningMethod.Percentage
+                    EarningMethod = st.DefaultEarning == EarningMethod.Percent
                         ? null : EarningMethods.Word(st.DefaultEarning),
                 },
+                CurrentView = null,
                 Dirty = false,
                 NamedCustomFields = namedCustomFields.Count > 0 ? namedCustomFields : null,
             },
@@ -1081,7 +1082,7 @@ public static class MspdiReader
         public DateTime? StatusDate, CurrentDate;
         public int? ProjectCalendarUid;
         public int? MinutesPerDay, MinutesPerWeek, DaysPerMonth, CriticalSlackLimitDays;
-        public EarningMethod DefaultEarning = EarningMethod.Percentage;
+        public EarningMethod DefaultEarning = EarningMethod.Percent;
         /// <summary>
         /// Every predecessor link read so far, counted for the import limit.
         /// </summary>

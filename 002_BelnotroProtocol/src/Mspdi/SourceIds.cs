@@ -79,13 +79,13 @@ public static class SourceIds
             TaskFields = doc.TaskFields.Where(f => f.Title != FieldName).ToList(),
         };
         // Project is rebuilt from doc.Project, so the incoming project is not altered.
-        remapped.Project = doc.Project with
+        remapped = remapped with { Project = doc.Project with
         {
             NamedCustomFields = doc.Project.NamedCustomFields?.Where(f => f.Title != FieldName).ToList() is { } named
                 ? NullIfEmpty(named)
                 : null,
-        };
-        remapped.Warnings = warnings;
+        } };
+        remapped = remapped with { Warnings = warnings };
         return remapped;
     }
 

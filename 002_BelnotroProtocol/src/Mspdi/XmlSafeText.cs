@@ -27,12 +27,14 @@ internal sealed class XmlSafeText : StreamReader
         return n;
     }
 
+#if !NETFRAMEWORK // net48's StreamReader has no span Read to override; its XmlReader reads through the char[] one
     public override int Read(Span<char> buffer)
     {
         var n = base.Read(buffer);
         Clean(buffer[..n]);
         return n;
     }
+#endif
 
     public override int Read()
     {

@@ -12,7 +12,7 @@ public static partial class P6ModelBuilder
     public static MspdiDocument Build(P6Rows rows, DateTime today, string projIdKey = null)
     {
         var expense = default(ExpenseScope);
-        var state = new BuildState();
+        var state = new BuildScope();
         state.projIdKey = projIdKey;
         state.rows = rows;
         state.today = today;
@@ -40,7 +40,7 @@ public static partial class P6ModelBuilder
         // The day length falls back to 8 hours when the project calendar is missing or has no
         // day_hr_cnt.
         state.defaultDayHours = !state.calById.TryGetValue(state.defaultCalId, out var defCal) ? 8 : Num(defCal, "day_hr_cnt") ?? 8;
-        var wbs = state.rows.Table("PROJWBS").Where(state.InProject).ToList();
+        var wbs = state.rows.Table("PROJWBS").Where(state.IsInProject).ToList();
         // The dictionary is thrown away. It is built only because ToDictionary throws when two WBS
         // rows share a wbs_id (null ids count as ""), so duplicate ids stop the import here.
         _ = wbs.ToDictionary(r => S(r, "wbs_id") ?? "");
@@ -56,9 +56,9 @@ public static partial class P6ModelBuilder
         foreach (var r in state.childrenOf.GetValueOrDefault(state.projectNodeId ?? "") ?? [])
             state.AddWbsValue(r, null);
         state.defs = [new() { Id = WbsFieldId, Name = "WBS", Entity = FieldEntity.Task, Type = FieldType.Text, Categorical = true, Values = state.wbsValues, Sequence = 0, Source = new() { Kind = WbsFieldId } }];
-        var actvCodeTypes = state.rows.Table("ACTVTYPE").Where(Live).Where(state.InScope).OrderBy(r => Num(r, "seq_num") ?? 0).ThenBy(r => Num(r, "actv_code_type_id") ?? 0).Select(r => (S(r, "actv_code_type_id") ?? "", S(r, "actv_code_type") ?? "Code", Num(r, "seq_num") is { } q ? (int)q : (int?)null, ScopeName(S(r, "actv_code_type_scope")))).ToList();
+        var actvCodeTypes = state.rows.Table("ACTVTYPE").Where(Live).Where(state.MatchesProject).OrderBy(r => Num(r, "seq_num") ?? 0).ThenBy(r => Num(r, "actv_code_type_id") ?? 0).Select(r => (S(r, "actv_code_type_id") ?? "", S(r, "actv_code_type") ?? "Code", Num(r, "seq_num") is { } q ? (int)q : (int?)null, Scope(S(r, "actv_code_type_scope")))).ToList();
         (var codeValues, state.codeById) = state.CodeTree("ACTVCODE", "actv_code_id", "actv_code_type_id", "short_name", "actv_code_name", "parent_actv_code_id");
-        state.taskCodes = state.rows.Table("TASKACTV").Where(state.InProject).GroupBy(r => S(r, "task_id") ?? "").ToDictionary(g => g.Key, state.TaskCodeMap);
+        state.taskCodes = state.rows.Table("TASKACTV").Where(state.IsInProject).GroupBy(r => S(r, "task_id") ?? "").ToDictionary(g => g.Key, state.CodesByType);
         // Text1 always carries the activity code under the title "Activity ID".
         List<CustomFieldInfo> udfUses = [new() { Field = "Text1", Title = "Activity ID" }];
         foreach (var (id, ctypeName, seq, ascope) in actvCodeTypes)
@@ -72,7 +72,7 @@ public static partial class P6ModelBuilder
         }
         if (state.rows.Table("RSRC").Any(r => { var t = S(r, "rsrc_type"); return t != null && t.Length > 0; }))
             state.defs.Add(new() { Id = ResourceTypeFieldId, Name = "Resource Type", Entity = FieldEntity.Resource, Type = FieldType.Text, Categorical = true, Values = [new CodeValue { Code = "Labor", Sequence = 1 }, new CodeValue { Code = "Nonlabor", Sequence = 2 }, new CodeValue { Code = "Material", Sequence = 3 }], Source = new() { Kind = ResourceTypeFieldId } });
-        var resourceCodes = state.rows.Table("RSRCRCAT").Where(Live).GroupBy(r => S(r, "rsrc_id") ?? "").ToDictionary(g => g.Key, state.ResourceCodeValues);
+        var resourceCodes = state.rows.Table("RSRCRCAT").Where(Live).GroupBy(r => S(r, "rsrc_id") ?? "").ToDictionary(g => g.Key, state.ResourceCodeFields);
         (var pcatValues, state.pcatById) = state.CodeTree("PCATVAL", "proj_catg_id", "proj_catg_type_id", "proj_catg_short_name", "proj_catg_name", "parent_proj_catg_id");
         var pcatTypes = state.rows.Table("PCATTYPE").Where(Live).OrderBy(r => Num(r, "seq_num") ?? 0).ToList();
         foreach (var r in pcatTypes)
@@ -80,8 +80,10 @@ public static partial class P6ModelBuilder
             var t = S(r, "proj_catg_type_id") ?? "";
             state.defs.Add(new() { Id = ProjectCodeFieldId(t), Name = S(r, "proj_catg_type") ?? "Project code", Entity = FieldEntity.Project, Type = FieldType.Text, Categorical = true, Values = pcatValues.GetValueOrDefault(t, new()), Sequence = Num(r, "seq_num") is { } q ? (int)q : null, Source = new() { Kind = "p6-pcat", Key = t } });
         }
-        var projectCodeValues = state.rows.Table("PROJPCAT").Where(Live).Where(state.IsProjectCode).Select(state.ProjectCodeValue).Where(v => (v.Text?.Length ?? 0) > 0).ToList();
+        var projectCodeValues = state.rows.Table("PROJPCAT").Where(Live).Where(state.IsInProject).Select(state.ProjectCodeField).Where(v => (v.Text?.Length ?? 0) > 0).ToList();
         var udfDefs = new Dictionary<string, FieldDef>();
+        // WBS and activity UDFs share the Task entity but not their ids: a WBS row's values are keyed "wbs:" + wbs_id.
+        var wbsUdfs = new HashSet<string>();
         foreach (var t in state.rows.Table("UDFTYPE").Where(Live))
         {
             if (UdfEntity(S(t, "table_name")) is not { } entity)
@@ -89,24 +91,25 @@ public static partial class P6ModelBuilder
             var id = S(t, "udf_type_id") ?? "";
             var def = new FieldDef { Id = UdfFieldId(id), Name = S(t, "udf_type_label") ?? "UDF", Entity = entity, Type = UdfType(S(t, "logical_data_type")), Source = new() { Kind = "p6-udf", Key = id } };
             udfDefs[id] = def;
+            if ((S(t, "table_name") ?? "").ToUpperInvariant() == "PROJWBS") wbsUdfs.Add(id);
             state.defs.Add(def);
         }
         state.udfValues = [];
-        foreach (var r in state.rows.Table("UDFVALUE").Where(Live).Where(state.InScope))
+        foreach (var r in state.rows.Table("UDFVALUE").Where(Live).Where(state.MatchesProject))
             if (udfDefs.TryGetValue(S(r, "udf_type_id") ?? "", out var def) && UdfValue(def, r) is { } fv)
             {
-                var key = (def.Entity, S(r, "fk_id") ?? "");
+                var key = (def.Entity, (wbsUdfs.Contains(S(r, "udf_type_id") ?? "") ? "wbs:" : "") + (S(r, "fk_id") ?? ""));
                 if (!state.udfValues.TryGetValue(key, out var list))
                     state.udfValues[key] = list = [];
                 list.Add(fv);
             }
-        var projectCosts = state.rows.Table("PROJCOST").Where(state.InProject).ToList();
-        var taskResources = state.rows.Table("TASKRSRC").Where(state.InProject).ToList();
+        var projectCosts = state.rows.Table("PROJCOST").Where(state.IsInProject).ToList();
+        var taskResources = state.rows.Table("TASKRSRC").Where(state.IsInProject).ToList();
         (var costTypeValues, state.costTypeById) = state.CodeTree("COSTTYPE", "cost_type_id", "cost_type_id", "cost_type", "cost_type", "");
         var expenseCategories = costTypeValues.Values.SelectMany(v => v).OrderBy(v => v.Sequence ?? 0).ToList();
         // The category field is added only when some expense names a cost type and cost types
         // exist.
-        if (AnyValue(projectCosts, "cost_type_id") && state.costTypeById.Count > 0)
+        if (AnyFiled(projectCosts, "cost_type_id") && state.costTypeById.Count > 0)
             state.defs.Add(new() { Id = ExpenseCategoryFieldId, Name = "Expense category", Entity = FieldEntity.Assignment, Type = FieldType.Text, Categorical = true, Values = expenseCategories, Source = new() { Kind = ExpenseCategoryFieldId } });
         state.acctPath = [];
         state.acctValues = [];
@@ -120,17 +123,17 @@ public static partial class P6ModelBuilder
                 accounts.Add(r, null);
             // The cost account field is added only when an account tree exists and some expense or
             // assignment names an account.
-            if ((AnyValue(projectCosts, "acct_id") || AnyValue(taskResources, "acct_id")) && state.acctValues.Count > 0)
+            if ((AnyFiled(projectCosts, "acct_id") || AnyFiled(taskResources, "acct_id")) && state.acctValues.Count > 0)
                 state.defs.Add(new() { Id = CostAccountFieldId, Name = "Cost account", Entity = FieldEntity.Assignment, Type = FieldType.Text, Categorical = true, Values = state.acctValues, Source = new() { Kind = CostAccountFieldId } });
             foreach (var (c, nm) in new (string, string)[] { ("po_number", "PO number"), ("vendor_name", "Vendor"), ("cost_descr", "Expense description") })
-                if (AnyValue(projectCosts, c))
+                if (AnyFiled(projectCosts, c))
                     state.defs.Add(new() { Id = ExpenseFieldId(c), Name = nm, Entity = FieldEntity.Assignment, Type = FieldType.Text, Source = new() { Kind = "p6-expense", Key = c } });
             {
                 state.basisId = S(state.proj, "sum_base_proj_id");
                 // OrderByDescending puts rows where IsBasis is true first, and the sort is stable,
                 // so a matching basis row wins; otherwise the first baseline row in table order is
                 // used. Without this sort, the choice would follow table order alone.
-                var @base = state.rows.Table("PROJECT").Where(Live).Where(state.IsBaseline).OrderByDescending(state.IsBasis).FirstOrDefault();
+                var @base = state.rows.Table("PROJECT").Where(Live).Where(state.IsCopyOfProject).OrderByDescending(state.IsBasisProject).FirstOrDefault();
                 state.baselineByCode = [];
                 if (@base != null)
                 {
@@ -142,7 +145,7 @@ public static partial class P6ModelBuilder
                             state.baselineByCode[code] = (D(r, "act_start_date") ?? D(r, "early_start_date") ?? D(r, "target_start_date"), D(r, "act_end_date") ?? D(r, "early_end_date") ?? D(r, "target_end_date"), Minutes(Num(r, "target_drtn_hr_cnt")));
                     }
                 }
-                var tasks = state.rows.Table("TASK").Where(state.InProject).ToList();
+                var tasks = state.rows.Table("TASK").Where(state.IsInProject).ToList();
                 state.tasksByWbs = tasks.GroupBy(r => S(r, "wbs_id") ?? "").ToDictionary(g => g.Key, g => g.OrderBy(r => S(r, "task_code")).ToList());
                 state.tasks = [];
                 // Task ids are handed out from 1 in the order the walks add tasks.
@@ -154,18 +157,18 @@ public static partial class P6ModelBuilder
                 state.folded = [];
                 state.foldedDone = [];
                 // A task counts as assigned when it has a resource assignment or an expense.
-                state.assigned = state.rows.Table("TASKRSRC").Where(state.InProject).Where(r => S(r, "rsrc_id") != null).Select(r => S(r, "task_id") ?? "").Concat(state.rows.Table("PROJCOST").Where(r => { var t = S(r, "task_id"); return t != null && t.Length > 0; }).Select(r => S(r, "task_id") ?? "")).ToHashSet();
+                state.assigned = state.rows.Table("TASKRSRC").Where(state.IsInProject).Where(r => S(r, "rsrc_id") != null).Select(r => S(r, "task_id") ?? "").Concat(state.rows.Table("PROJCOST").Where(r => { var t = S(r, "task_id"); return t != null && t.Length > 0; }).Select(r => S(r, "task_id") ?? "")).ToHashSet();
                 // Activities hung directly on the project node are added only when a project node
                 // exists.
                 if (proj != null)
                     foreach (var r in state.tasksByWbs.GetValueOrDefault(state.projectNodeId ?? "") ?? new List<Dictionary<string, string>>())
                         state.AddTask(r, 1, null);
                 foreach (var r in state.childrenOf.GetValueOrDefault(state.projectNodeId ?? "") ?? new List<Dictionary<string, string>>())
-                    state.AddWbsTask(r, 1, null);
+                    state.AddWbs(r, 1, null);
                 // This set is built after both walks, so it holds every leaf and folded activity
                 // they placed before the sweep below.
                 state.seen = state.tasks.Where(x => !x.Summary).Select(x => x.Uid).Concat(state.folded.Keys).ToHashSet();
-                foreach (var r in tasks.Where(state.IsUnseen))
+                foreach (var r in tasks.Where(state.IsUnseenTask))
                     state.AddTask(r, 1, null);
                 if (state.loeCount > 0)
                     state.warnings.Add($"{state.loeCount} level-of-effort activities imported as plain tasks with their own durations: P6 stretches a level-of-effort over the activities it links to, belnotro does not, so their dates and float will differ from P6's");
@@ -196,7 +199,7 @@ public static partial class P6ModelBuilder
                 var fromProject = 0;
                 var intoComplete = 0;
                 var intoFolded = 0;
-                foreach (var r in state.rows.Table("TASKPRED").Where(state.InProject))
+                foreach (var r in state.rows.Table("TASKPRED").Where(state.IsInProject))
                 {
                     var pp = S(r, "pred_proj_id");
                     if (pp != null && pp.Length > 0 && pp != state.pid)
@@ -254,7 +257,7 @@ public static partial class P6ModelBuilder
                         // A missing start_date counts as DateTime.MinValue, both when choosing the
                         // single rate and when ordering periods.
                         var d = D(r, "start_date") ?? DateTime.MinValue;
-                        if (!cost.TryGetValue(id, out var cur) || state.IsEarlier(d, cur.V))
+                        if (!cost.TryGetValue(id, out var cur) || state.IsPreferredDate(d, cur.V))
                             cost[id] = (d, v);
                         (rates.TryGetValue(id, out var l) ? l : rates[id] = []).Add(r);
                     }
@@ -367,7 +370,7 @@ public static partial class P6ModelBuilder
                         BudgetCost = Num(r, "target_cost"),
                         BudgetEntered = Num(r, "target_cost") is { } ? true : null,
                         ActualCost = Num(r, "act_reg_cost") is { } ac2 ? ac2 + (Num(r, "act_ot_cost") ?? 0) : Num(r, "act_ot_cost"),
-                        Fields = state.FieldsFor(FieldEntity.Assignment, S(r, "taskrsrc_id") ?? "", [state.AssignmentFieldValues(r)]),
+                        Fields = state.FieldsFor(FieldEntity.Assignment, S(r, "taskrsrc_id") ?? "", [state.AccountFields(r)]),
                         DoneParts = AssignmentDone(r, taskActuals[task])
                     });
                     nextAssignment++;
@@ -399,14 +402,14 @@ public static partial class P6ModelBuilder
                             ResourceName = resRef.Name,
                             UnitsPercent = 0,
                             WorkMinutes = 0,
-                            Cost = AtCompletion(state.ExpenseActual(r, ref expense), Num(r, "remain_cost"), Num(r, "target_cost")),
+                            Cost = AtCompletion(state.ExpenseActualCost(r, expense.tu), Num(r, "remain_cost"), Num(r, "target_cost")),
                             BudgetCost = Num(r, "target_cost"),
                             BudgetEntered = Num(r, "target_cost") is { } ? true : null,
-                            ActualCost = state.ExpenseActual(r, ref expense),
+                            ActualCost = state.ExpenseActualCost(r, expense.tu),
                             CostPerUnit = Num(r, "cost_per_qty"),
                             CostsFromUnits = false,
                             AccrueAt = S(r, "cost_load_type") switch { "CL_Start" => "start", "CL_End" => "end", _ => null },
-                            Fields = state.FieldsFor(FieldEntity.Assignment, S(r, "cost_item_id") ?? "", [state.ExpenseFieldValues(r)])
+                            Fields = state.FieldsFor(FieldEntity.Assignment, S(r, "cost_item_id") ?? "", [state.ExpenseFields(r)])
                         });
                     }
                 // The count in the warning is every expense row of the project, including skipped
@@ -467,6 +470,7 @@ public static partial class P6ModelBuilder
                     {
                         Name = projInfo.Name,
                         Title = projInfo.Name != projInfo.ShortName ? projInfo.Name : null,
+                        FullPath = null,
                         FileId = projInfo.Guid,
                         TaskCount = state.tasks.Count,
                         ResourceCount = resources.Count,
@@ -474,8 +478,10 @@ public static partial class P6ModelBuilder
                         ProjectFinish = projInfo.ScheduledEnd,
                         MustFinishBy = D(state.proj, "plan_end_date"),
                         StatusDate = projInfo.DataDate,
-                        Options = ScheduleOptions(state.rows, state.proj, state.pid) with { DataDateScheduling = true, HoursPerDay = state.defaultDayHours, CpmRulesVersion = 4, EarningMethod = earning == EarningMethod.None ? null : EarningMethods.Word(earning) },
+                        Options = ScheduleOptions(state.rows, state.proj, state.pid) with { DataDateScheduling = true, HoursPerDay = state.defaultDayHours, CpmRulesVersion = 4, EarningMethod = earning == EarningMethod.Percent ? null : EarningMethods.Word(earning) },
                         CalendarName = state.calNames.GetValueOrDefault(state.defaultCalId),
+                        CurrentView = null,
+                        Dirty = false,
                         MinutesPerDay = (int)Math.Round(state.defaultDayHours * 60, MidpointRounding.AwayFromZero),
                         NamedCustomFields = udfUses,
                         Fields = state.FieldsFor(FieldEntity.Project, state.pid ?? "", [projectCodeValues])

@@ -107,7 +107,7 @@ public static partial class P6ModelBuilder
                 OutlineLevel = level,
                 ParentUid = parentUid,
                 Guid = S(wbs, "guid"),
-                Fields = FieldsFor(FieldEntity.Task, wbsId,
+                Fields = FieldsFor(FieldEntity.Task, "wbs:" + wbsId,
                     wbsPath.TryGetValue(wbsId, out var path) ? [new FieldValue { Field = WbsFieldId, Text = path }] : []),
             });
 
@@ -122,7 +122,7 @@ public static partial class P6ModelBuilder
                 // && binds tighter than ||. A TT_WBS row always folds. A TT_Task row folds only
                 // when the WBS holds something besides it and its normalized name equals the WBS
                 // name. Either way the row must not be in assigned and must have a numeric id.
-                if ((type == "TT_WBS" || type == "TT_Task" && hasChildren && Normalize(S(t, "task_name")) == Normalize(S(wbs, "wbs_name")))
+                if ((type == "TT_WBS" || type == "TT_Task" && hasChildren && WbsKey(S(t, "task_name")) == WbsKey(S(wbs, "wbs_name")))
                     && !assigned.Contains(taskId) && int.TryParse(taskId, out var taskUid))
                 {
                     // The folded task gets no row of its own. Its uid maps to the summary uid

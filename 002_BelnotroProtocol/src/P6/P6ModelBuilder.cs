@@ -1,4 +1,3 @@
-using Belnotro.Protocol.Project;
 
 namespace Belnotro.Protocol.P6;
 
@@ -48,13 +47,13 @@ public static partial class P6ModelBuilder {
                 var rootName = nodeNames.TryGetValue(id, out var n) && !string.IsNullOrEmpty(n) ? n : shortName;
                 // TaskCount is 0 when the project has no live tasks.
                 return new P6ProjectInfo(
-                    Id: id,
-                    Name: shortName,
-                    RootName: rootName,
-                    BaselineGuid: S(p, "guid"),
+                    ProjIdKey: id,
+                    ShortName: shortName,
+                    Name: rootName,
+                    Guid: S(p, "guid"),
                     DataDate: D(p, "last_recalc_date"),
-                    ScheduledStart: D(p, "plan_start_date"),
-                    ScheduledFinish: D(p, "scd_end_date"),
+                    PlanStart: D(p, "plan_start_date"),
+                    ScheduledEnd: D(p, "scd_end_date"),
                     TaskCount: taskCounts.GetValueOrDefault(id));
             })
             .OrderByDescending(p => p.DataDate ?? DateTime.MinValue)

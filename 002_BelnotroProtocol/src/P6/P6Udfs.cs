@@ -14,7 +14,7 @@ public static class P6Udfs
     public static void Write(P6Rows rows, string projId, IEnumerable<P6UdfColumn> columns, P6UdfKeys keys, List<string> notes, int minutesPerDay)
     {
         // Other entity kinds are ignored. With none left, nothing is written and no note is added.
-        List<P6UdfColumn> mine = columns.Where(c => c.Entity is FieldEntity.Activity or FieldEntity.Resource).ToList();
+        List<P6UdfColumn> mine = columns.Where(c => c.Entity is FieldEntity.Task or FieldEntity.Resource).ToList();
         if (mine.Count == 0) return;
 
         string[] typeCols = { "udf_type_id", "table_name", "udf_type_name", "udf_type_label", "logical_data_type", "super_flag",
@@ -66,12 +66,12 @@ public static class P6Udfs
             // An existing type keeps its own data type, so values are written in that type's
             // format, not the plan's.
             string logical = have.GetValueOrDefault("logical_data_type") ?? Logical(c);
-            (Func<int, string?> Row, IReadOnlySet<string> Owned, bool OnProject) target =
+            (Func<int, string?> Row, HashSet<string> Owned, bool OnProject) target =
                 (have.GetValueOrDefault("table_name") ?? table).ToUpperInvariant() switch
                 {
-                    "PROJWBS" => (keys.Wbs, keys.Bands, true),
-                    "RSRC" => (keys.Resource, keys.Resources, false),
-                    _ => (keys.Task, keys.Tasks, true),
+                    "PROJWBS" => (keys.UidWbsId, keys.KnownWbsIds, true),
+                    "RSRC" => (keys.UidRsrcId, keys.KnownRsrcIds, false),
+                    _ => (keys.UidTaskId, keys.KnownTaskIds, true),
                 };
 
             // Activity and WBS values belong to a project: only this project's

@@ -106,7 +106,7 @@ public static class PmxmlPatch
                 Set(el, N, "ObjectId", key);
                 Set(el, N, "GUID", null);                              // P6 assigns one
                 Set(el, N, "Id", "V" + (actIdSeq += 10).ToString(CultureInfo.InvariantCulture)); // V-prefixed Id flags the new ones
-                Set(el, N, "Type", t.Milestone ? "Start Milestone" : "Task Dependent");
+                Set(el, N, "Type", t.Milestone ? (t.StartMilestone == false ? "Finish Milestone" : "Start Milestone") : "Task Dependent");
                 Set(el, N, "Status", "Not Started");
                 foreach (var c in new[] { "ActualStartDate", "ActualFinishDate", "ActualDuration" })
                     Set(el, N, c, null);                               // the clone carries no actuals

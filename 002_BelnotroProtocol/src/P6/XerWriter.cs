@@ -12,7 +12,7 @@ public static class XerWriter
         // the language of the site that wrote it, so we never synthesise one when
         // a header is at hand.
         sb.Append(headerLine is { Length: > 0 } ? headerLine
-                  : "ERMHDR\t23.12\t" + today.ToString("yyyy-MM-dd") + "\tProject\tbelnotro\tbelnotro\tdbxDatabaseNoName\tProject Management\tUSD")
+                  : "ERMHDR\t23.12\t" + today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) + "\tProject\tbelnotro\tbelnotro\tdbxDatabaseNoName\tProject Management\tUSD")
           .Append("\r\n");
 
         foreach (var table in rows.Tables)
