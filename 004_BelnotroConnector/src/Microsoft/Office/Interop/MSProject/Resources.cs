@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Wrapper for Resources
 /// </summary>
-[TypeIdentifier]
 [ComImport]
 [Guid("000C0C42-0000-0000-C000-000000000046")]
 public interface Resources : IEnumerable

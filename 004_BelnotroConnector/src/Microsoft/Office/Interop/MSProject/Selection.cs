@@ -8,7 +8,6 @@ using Microsoft.Office.Interop.MSProject;
 /// <summary>
 /// Wrapper for Selection
 /// </summary>
-[TypeIdentifier]
 [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
 [ComImport]
 [Guid("00020B18-0000-0000-C000-000000000046")]

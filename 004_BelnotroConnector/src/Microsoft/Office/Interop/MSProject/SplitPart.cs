@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Wrapper for SplitPart
 /// </summary>
-[TypeIdentifier]
 [ComImport]
 [Guid("000C0C48-0000-0000-C000-000000000046")]
 [DefaultMember("Index")]

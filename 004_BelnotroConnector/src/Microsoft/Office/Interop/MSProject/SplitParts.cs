@@ -10,7 +10,6 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Wrapper for SplitParts
 /// </summary>
-[TypeIdentifier]
 [ComImport]
 [Guid("000C0C47-0000-0000-C000-000000000046")]
 [DefaultMember("Item")]

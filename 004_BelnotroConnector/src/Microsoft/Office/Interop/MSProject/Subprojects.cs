@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Wrapper for Subprojects
 /// </summary>
-[TypeIdentifier]
 [ComImport]
 [Guid("00020B1B-0000-0000-C000-000000000046")]
 [DefaultMember("Item")]

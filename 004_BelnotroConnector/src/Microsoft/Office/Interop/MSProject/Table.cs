@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Wrapper for Table
 /// </summary>
-[TypeIdentifier]
 [ComImport]
 [Guid("54EFF41A-4603-4771-80EE-F313BF9FAEC2")]
 [DefaultMember("Name")]

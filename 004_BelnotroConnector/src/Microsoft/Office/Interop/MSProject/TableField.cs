@@ -8,7 +8,6 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Wrapper for TableField
 /// </summary>
-[TypeIdentifier]
 [ComImport]
 [Guid("747D4BA8-FB3B-4C2C-B615-02CB6EBF0AE7")]
 [DefaultMember("Title")]

@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// Wrapper for TableFields
 /// </summary>
-[TypeIdentifier]
 [ComImport]
 [Guid("BF6D2103-92D3-4162-9816-A3D811BCF8CA")]
 [DefaultMember("Item")]

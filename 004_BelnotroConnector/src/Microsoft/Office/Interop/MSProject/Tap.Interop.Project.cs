@@ -5,11 +5,9 @@ using System.Runtime.InteropServices;
 namespace Microsoft.Office.Interop.MSProject
 {
 	/// <summary>
-	/// TypeIdentifier with this GUID makes the runtime treat this interface as equivalent to any
-	/// other declaration carrying the same GUID, so application objects cast to it. Members are
+	/// The GUID names the COM interface, so application objects cast to it. Members are
 	/// bound by vtable slot, so their order must match the COM layout exactly.
 	/// </summary>
-	[TypeIdentifier]
 	[CompilerGenerated]
 	[Guid("000C0C40-0000-0000-C000-000000000046")]
 	[ComImport]
@@ -74,7 +72,6 @@ namespace Microsoft.Office.Interop.MSProject
 		System.Collections.IEnumerator GetEnumerator();
 	}
 
-	[TypeIdentifier]
 	[CompilerGenerated]
 	[Guid("A7C6ACB1-58C6-11D2-AE5A-00C04FB6F701")]
 	[DefaultMember("Item")]
@@ -103,7 +100,6 @@ namespace Microsoft.Office.Interop.MSProject
 		TaskDependency Add([In][MarshalAs(UnmanagedType.Interface)] Task From, [In][Optional][DefaultParameterValue(PjTaskLinkType.pjFinishToStart)] PjTaskLinkType Type, [In][Optional][MarshalAs(UnmanagedType.Struct)] object Lag);
 	}
 
-	[TypeIdentifier]
 	[CompilerGenerated]
 	[Guid("A7C6ACB0-58C6-11D2-AE5A-00C04FB6F701")]
 	[ComImport]
@@ -179,7 +175,6 @@ namespace Microsoft.Office.Interop.MSProject
 	/// Name has DispId 0 and is the default member, so late-bound access to the view itself yields
 	/// its name.
 	/// </summary>
-	[TypeIdentifier]
 	[CompilerGenerated]
 	[Guid("103EF3DC-9FCE-4611-8C8B-F306C8881CA5")]
 	[DefaultMember("Name")]
@@ -209,7 +204,6 @@ namespace Microsoft.Office.Interop.MSProject
 	/// interface declares no gaps.
 	/// </summary>
 	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-	[TypeIdentifier]
 	[CompilerGenerated]
 	[Guid("00020B02-0000-0000-C000-000000000046")]
 	[DefaultMember("Caption")]
@@ -226,16 +220,18 @@ namespace Microsoft.Office.Interop.MSProject
 			[DispId(0)]
 			set;
 		}
+
+		/// <summary>
+		/// The upper pane; ProjectSummaryHandler reads its view's name and caption late-bound.
+		/// </summary>
+		Pane TopPane { get; }
 	}
 
 	/// <summary>
-	/// Handler delegates are matched to the type library by the scope GUID and full name in
-	/// TypeIdentifier. Their parameter lists must equal the sink method's.
+	/// Handler delegates: their parameter lists must equal the sink method's.
 	/// </summary>
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectAssignmentNewEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_ProjectAssignmentNewEventHandler([MarshalAs(UnmanagedType.Interface)] Project pj, int ID);
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectBeforeAssignmentChangeEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_ProjectBeforeAssignmentChangeEventHandler([MarshalAs(UnmanagedType.Interface)] Assignment asg, PjAssignmentField Field, [MarshalAs(UnmanagedType.Struct)] object NewVal, ref bool Cancel);
 
@@ -244,7 +240,6 @@ namespace Microsoft.Office.Interop.MSProject
 	/// event to reach a handler.
 	/// </summary>
 	[InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-	[TypeIdentifier]
 	[CompilerGenerated]
 	[Guid("5066D7C4-1ED7-48C4-ACE7-299E109D368C")]
 	[ComImport]
@@ -336,7 +331,6 @@ namespace Microsoft.Office.Interop.MSProject
 	/// subscription.
 	/// </summary>
 	[ComEventInterface(typeof(_EProjectApp2), typeof(_EProjectApp2))]
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_Event")]
 	[CompilerGenerated]
 	[Guid("000C025D-0000-0000-C000-000000000046")]
 	[ComImport]
@@ -390,7 +384,6 @@ namespace Microsoft.Office.Interop.MSProject
 		event _EProjectApp2_OnUndoOrRedoEventHandler OnUndoOrRedo;
 	}
 
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_WindowActivateEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_WindowActivateEventHandler([MarshalAs(UnmanagedType.Interface)][In] Window activatedWindow);
 
@@ -399,26 +392,21 @@ namespace Microsoft.Office.Interop.MSProject
 	/// application.
 	/// </summary>
 	[CompilerGenerated]
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectBeforeTaskChangeEventHandler")]
 	public delegate void _EProjectApp2_ProjectBeforeTaskChangeEventHandler([MarshalAs(UnmanagedType.Interface)][In] Task tsk, PjField Field, [MarshalAs(UnmanagedType.Struct)][In] object NewVal, [In][Out] ref bool Cancel);
 
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectResourceNewEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_ProjectResourceNewEventHandler([MarshalAs(UnmanagedType.Interface)][In] Project pj, [In] int ID);
 
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_OnUndoOrRedoEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_OnUndoOrRedoEventHandler([MarshalAs(UnmanagedType.BStr)] string bstrLabel, [MarshalAs(UnmanagedType.BStr)] string bstrGUID, bool fUndo);
 
 	[CompilerGenerated]
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_WindowSelectionChangeEventHandler")]
 	public delegate void _EProjectApp2_WindowSelectionChangeEventHandler([MarshalAs(UnmanagedType.Interface)][In] Window Window, [MarshalAs(UnmanagedType.Interface)][In] Selection sel, [MarshalAs(UnmanagedType.Struct)][In] object selType);
 
 	/// <summary>
 	/// COM interfaces declared in .NET do not inherit the base interface's slots. Name and the
 	/// leading gap are therefore redeclared with new, and the full slot layout must appear here.
 	/// </summary>
-	[TypeIdentifier]
 	[CompilerGenerated]
 	[Guid("0880E27C-C621-4349-96AD-56520C827E14")]
 	[DefaultMember("Name")]
@@ -487,7 +475,6 @@ namespace Microsoft.Office.Interop.MSProject
 	/// Like ViewCombination, this redeclares Name and the gap because inherited members take no
 	/// slots here.
 	/// </summary>
-	[TypeIdentifier]
 	[CompilerGenerated]
 	[Guid("F15FDE9E-FDC1-44D2-A0D0-249AD48F58FE")]
 	[DefaultMember("Name")]
@@ -591,7 +578,6 @@ namespace Microsoft.Office.Interop.MSProject
 	/// It takes a VARIANT index through DispId 0.
 	/// </summary>
 	[Guid("CE4F7D83-369B-43CF-96A8-29C2DE2B8658")]
-	[TypeIdentifier]
 	[CompilerGenerated]
 	[ComImport]
 	public interface ViewsCombination : Views
@@ -609,7 +595,6 @@ namespace Microsoft.Office.Interop.MSProject
 		}
 	}
 
-	[TypeIdentifier]
 	[CompilerGenerated]
 	[Guid("B4097887-EC12-4683-9622-9974EF26353C")]
 	[ComImport]
@@ -628,30 +613,23 @@ namespace Microsoft.Office.Interop.MSProject
 		}
 	}
 
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectBeforeAssignmentDeleteEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_ProjectBeforeAssignmentDeleteEventHandler([MarshalAs(UnmanagedType.Interface)][In] Assignment asg, [In][Out] ref bool Cancel);
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectTaskNewEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_ProjectTaskNewEventHandler([MarshalAs(UnmanagedType.Interface)][In] Project pj, [In] int ID);
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectBeforeSaveBaselineEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_ProjectBeforeSaveBaselineEventHandler([MarshalAs(UnmanagedType.Interface)][In] Project pj, [In] bool Interim, PjBaselines bl, PjSaveBaselineFrom InterimCopy, PjSaveBaselineTo InterimInto, [In] bool AllTasks, [In] bool RollupToSummaryTasks, [In] bool RollupFromSubtasks, [MarshalAs(UnmanagedType.Interface)][In] EventInfo Info);
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectBeforeClearBaselineEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_ProjectBeforeClearBaselineEventHandler([MarshalAs(UnmanagedType.Interface)][In] Project pj, [In] bool Interim, PjBaselines bl, PjSaveBaselineTo InterimFrom, [In] bool AllTasks, [MarshalAs(UnmanagedType.Interface)][In] EventInfo Info);
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectBeforeResourceChangeEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_ProjectBeforeResourceChangeEventHandler([MarshalAs(UnmanagedType.Interface)][In] Resource res, PjField Field, [MarshalAs(UnmanagedType.Struct)][In] object NewVal, [In][Out] ref bool Cancel);
 
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectBeforeResourceDeleteEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_ProjectBeforeResourceDeleteEventHandler([MarshalAs(UnmanagedType.Interface)][In] Resource res, [In][Out] ref bool Cancel);
 	/// <summary>
 	/// Task, resource and assignment delete handlers share one shape: the item plus Cancel by
 	/// reference.
 	/// </summary>
-	[TypeIdentifier("a7107640-94df-1068-855e-00dd01075445", "Microsoft.Office.Interop.MSProject._EProjectApp2_ProjectBeforeTaskDeleteEventHandler")]
 	[CompilerGenerated]
 	public delegate void _EProjectApp2_ProjectBeforeTaskDeleteEventHandler([MarshalAs(UnmanagedType.Interface)][In] Task tsk, [In][Out] ref bool Cancel);
 }
