@@ -117,11 +117,11 @@ internal sealed class VerbDispatcher
             return VerbAck.Fail("unknown-verb", $"Unknown verb '{type}'.");
 
         // 6.b: pre-checks for Risk≥1 verb handlers.
-        if (descriptor.Risk != Risk.Observe && _readOnlyMode())
+        if (descriptor.Risk != Risk.Read && _readOnlyMode())
             return VerbAck.Fail("read-only", $"Read-only is on ({_readOnlySwitch}) — switch it off and ask again.");
         // Checked after read-only, so read-only wins when both apply. Observe verbs skip both
         // checks.
-        if (descriptor.Risk != Risk.Observe && session.IsModalDialogOpen())
+        if (descriptor.Risk != Risk.Read && session.IsModalDialogOpen())
             return VerbAck.Fail("busy", "MS Project has a dialog open — close it and ask again.");
 
         // 15.5: file addressing — resolve the targeted file first (a busy/absent app takes its normal
@@ -135,7 +135,7 @@ internal sealed class VerbDispatcher
             // A null result from ResolveProject means no app is attached.
             if (addressed is null) return VerbAck.Fail("no-project", "MS Project is not running (connector not attached).");
             // Window verbs need the focused file even when they only observe.
-            if ((descriptor.Risk != Risk.Observe || descriptor.Window) && !session.IsActive(addressed))
+            if ((descriptor.Risk != Risk.Read || descriptor.Window) && !session.IsActive(addressed))
             {
                 // Reading Name can fail, so the fallback text keeps the message usable.
                 var name = ProjectDataReader.Safe(() => addressed.Name, "that file") ?? "that file";
@@ -159,7 +159,7 @@ internal sealed class VerbDispatcher
         }
 
         // 7.c: a file the session reports as write-blocked is observe-only — checked before the verb runs.
-        if (descriptor.Risk != Risk.Observe)
+        if (descriptor.Risk != Risk.Read)
         {
             string? writeBlock;
             // The addressed file is used when present, otherwise the current project. Item1 is the
@@ -177,7 +177,7 @@ internal sealed class VerbDispatcher
         var status = descriptor.Name == "connector:ping" ? null : session.TypedApp;
         // A status-bar failure is not fatal. Setting status to null skips the later progress
         // updates and the final clear.
-        try { if (status is not null) status.StatusBar = descriptor.Risk == Risk.Observe ? "belnotro is reading the schedule…" : "belnotro is applying a change…"; }
+        try { if (status is not null) status.StatusBar = descriptor.Risk == Risk.Read ? "belnotro is reading the schedule…" : "belnotro is applying a change…"; }
         catch { status = null; }
 
         // 16.3: per-operation progress refreshes the status bar and is forwarded to the caller.
@@ -197,7 +197,7 @@ internal sealed class VerbDispatcher
         {
             // Cached export data is dropped before any data-changing verb runs.
             if (descriptor.ChangesData) MspdiExport.InvalidateCache();
-            if (descriptor.Risk != Risk.Observe)
+            if (descriptor.Risk != Risk.Read)
             {
                 // 15.2: writes get a longer COM retry budget while MS Project is busy.
                 using var retry = ComMessageFilter.RetryScope(10_000);

@@ -17,19 +17,19 @@ internal sealed class VerbException(string code, string message) : Exception(mes
 /// <c>bad-payload</c> ack instead of crashing the pipe worker; a <see cref="VerbException"/> thrown
 /// from <c>Run</c> is mapped to its code by the dispatcher. Data-less verbs implement
 /// <see cref="IVerbHandler"/> directly.</summary>
-internal abstract class VerbHandler<TPayload, TResult> : IVerbHandler where TPayload : new()
+internal abstract class VerbHandler<TPayload, TResult> : IVerbHandler
 {
     public VerbAck Execute(MspSession session, JsonElement? payload)
     {
         TPayload typed;
         // An absent payload, JSON null, or a deserializer returning null all fall back to a
-        // default TPayload, which is why new() is required.
+        // default TPayload, made through reflection since payloads with required members cannot meet new().
         if (payload is { ValueKind: not JsonValueKind.Undefined and not JsonValueKind.Null })
         {
-            try { typed = VerbJson.Deserialize<TPayload>(payload.Value) ?? new TPayload(); }
+            try { typed = VerbJson.Deserialize<TPayload>(payload.Value) ?? Activator.CreateInstance<TPayload>(); }
             catch (JsonException ex) { return VerbAck.Fail("bad-payload", $"Payload failed to deserialize: {ex.Message}"); }
         }
-        else typed = new TPayload();
+        else typed = Activator.CreateInstance<TPayload>();
         return VerbAck.Success(VerbJson.ToElement(Run(session, typed)));
     }
 

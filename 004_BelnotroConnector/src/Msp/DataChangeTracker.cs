@@ -79,6 +79,58 @@ internal sealed class DataChangeTracker
         Changed?.Invoke();
     }
 
+    /// <summary>
+    /// Hooks every data-changing event of <paramref name="app"/> (the ones <see cref="Detach"/>
+    /// releases) and starts counting from the current version. A refusal is logged and leaves the
+    /// tracker detached, so Version stays null.
+    /// </summary>
+    public bool TryAttach(M.Application app, Action<string>? log)
+    {
+        Detach();
+        var source = (M._EProjectApp2_Event)app;
+        try
+        {
+            _taskChange = Hook<M._EProjectApp2_ProjectBeforeTaskChangeEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectBeforeTaskChange), OnTaskChange);
+            _taskDelete = Hook<M._EProjectApp2_ProjectBeforeTaskDeleteEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectBeforeTaskDelete), OnTaskDelete);
+            _taskNew = Hook<M._EProjectApp2_ProjectTaskNewEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectTaskNew), OnTaskNew);
+            _resourceChange = Hook<M._EProjectApp2_ProjectBeforeResourceChangeEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectBeforeResourceChange), OnResourceChange);
+            _resourceDelete = Hook<M._EProjectApp2_ProjectBeforeResourceDeleteEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectBeforeResourceDelete), OnResourceDelete);
+            _resourceNew = Hook<M._EProjectApp2_ProjectResourceNewEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectResourceNew), OnResourceNew);
+            _assignmentChange = Hook<M._EProjectApp2_ProjectBeforeAssignmentChangeEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectBeforeAssignmentChange), OnAssignmentChange);
+            _assignmentDelete = Hook<M._EProjectApp2_ProjectBeforeAssignmentDeleteEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectBeforeAssignmentDelete), OnAssignmentDelete);
+            _assignmentNew = Hook<M._EProjectApp2_ProjectAssignmentNewEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectAssignmentNew), OnAssignmentNew);
+            _undoRedo = Hook<M._EProjectApp2_OnUndoOrRedoEventHandler>(source, nameof(M._EProjectApp2_Event.OnUndoOrRedo), OnUndoOrRedo);
+            _baselineClear = Hook<M._EProjectApp2_ProjectBeforeClearBaselineEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectBeforeClearBaseline), OnBaselineClear);
+            _baselineSave = Hook<M._EProjectApp2_ProjectBeforeSaveBaselineEventHandler>(source, nameof(M._EProjectApp2_Event.ProjectBeforeSaveBaseline), OnBaselineSave);
+        }
+        catch (Exception ex)
+        {
+            // Whatever was hooked before the refusal is released again.
+            _source = source;
+            Detach();
+            log?.Invoke("Data-change tracking unavailable (" + ex.Message + "); acks carry no state version.");
+            return false;
+        }
+        _source = source;
+        _attached = true;
+        return true;
+    }
+
+    /// <summary>
+    /// Adds <paramref name="handler"/> to the application event <paramref name="name"/> and returns
+    /// it. Where the runtime has no COM-aware event binding (Mono), the interface's own event is
+    /// used, which is what that binding does for an object that is not a COM object.
+    /// </summary>
+    internal static T Hook<T>(M._EProjectApp2_Event source, string name, T handler) where T : Delegate
+    {
+        try { new ComAwareEventInfo(typeof(M._EProjectApp2_Event), name).AddEventHandler(source, handler); }
+        catch (NotImplementedException) when (!Marshal.IsComObject(source))
+        {
+            typeof(M._EProjectApp2_Event).GetEvent(name)!.AddEventHandler(source, handler);
+        }
+        return handler;
+    }
+
     public void Detach()
     {
         // The source is cleared and tracking marked off before unhooking. A repeated Detach then

@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using Microsoft.Office.Interop.MSProject;
+using Task = Microsoft.Office.Interop.MSProject.Task;
 
 namespace Belnotro.Connector.Msp;
 
@@ -141,6 +142,25 @@ internal static class TaskFields
             };
             // Only a boxed DateTime counts; any other value reads as null.
             return raw is DateTime d && d != DateTime.MinValue && d.Year >= 1900 ? d : null;
+        }
+        catch (System.Runtime.InteropServices.COMException fault) when (!ComErrors.IsServerGone(fault) && !ComErrors.IsBusy(fault)) { return null; }
+    }
+
+    /// <summary>One Number slot by NUMBER, or null when it can't be read.</summary>
+    public static double? GetNumber(Task task, int fieldNumber)
+    {
+        if (fieldNumber is < 1 or > 20) return null;
+        try
+        {
+            object? raw = fieldNumber switch
+            {
+                1 => task.Number1, 2 => task.Number2, 3 => task.Number3, 4 => task.Number4, 5 => task.Number5,
+                6 => task.Number6, 7 => task.Number7, 8 => task.Number8, 9 => task.Number9, 10 => task.Number10,
+                11 => task.Number11, 12 => task.Number12, 13 => task.Number13, 14 => task.Number14, 15 => task.Number15,
+                16 => task.Number16, 17 => task.Number17, 18 => task.Number18, 19 => task.Number19, 20 => task.Number20,
+                _ => null,
+            };
+            return raw is null ? null : Convert.ToDouble(raw, System.Globalization.CultureInfo.InvariantCulture);
         }
         catch (System.Runtime.InteropServices.COMException fault) when (!ComErrors.IsServerGone(fault) && !ComErrors.IsBusy(fault)) { return null; }
     }

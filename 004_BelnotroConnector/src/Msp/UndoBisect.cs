@@ -1,4 +1,5 @@
 using Microsoft.Office.Interop.MSProject;
+using Task = Microsoft.Office.Interop.MSProject.Task;
 
 namespace Belnotro.Connector.Msp;
 

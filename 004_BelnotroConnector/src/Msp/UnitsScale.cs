@@ -1,5 +1,5 @@
 using Microsoft.Office.Interop.MSProject;
-using ComMessageFilter = Belnotro.Connector.ComMessageFilter;
+using ComMessageFilter = Belnotro.Connector.Msp.ComMessageFilter;
 
 namespace Belnotro.Connector.Msp;
 

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using Microsoft.Office.Interop.MSProject;
-using ComMessageFilter = Belnotro.Connector.ComMessageFilter;
+using ComMessageFilter = Belnotro.Connector.Msp.ComMessageFilter;
+using Task = Microsoft.Office.Interop.MSProject.Task;
 using Belnotro.Connector.Dispatch;
 using Belnotro.Protocol.Dtos;
 
@@ -36,7 +37,7 @@ internal sealed class AssignmentsQueryHandler : VerbHandler<AssignmentsQueryPayl
                     session.LogMessage($"assignments: task uid {uid} not found - skipped.");
                     continue;
                 }
-                Collect(ProjectDataReader.Safe(() => task.Assignments), list);
+                Collect(ProjectDataReader.Safe(() => task.Assignments, null), list);
             }
         }
         else
@@ -49,7 +50,7 @@ internal sealed class AssignmentsQueryHandler : VerbHandler<AssignmentsQueryPayl
                     session.LogMessage($"assignments: resource uid {uid} not found - skipped.");
                     continue;
                 }
-                Collect(ProjectDataReader.Safe(() => resource.Assignments), list);
+                Collect(ProjectDataReader.Safe(() => resource.Assignments, null), list);
             }
         }
         return new AssignmentsQueryResult { Assignments = list };

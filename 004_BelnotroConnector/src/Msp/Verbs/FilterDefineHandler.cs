@@ -45,7 +45,7 @@ internal sealed class FilterDefineHandler : VerbHandler<FilterDefinePayload, Fil
                 }
                 what = ViewDefinitions.OrganizerRenameOrDelete(app, project,
                     Microsoft.Office.Interop.MSProject.PjOrganizer.pjFilters, own, newName: null, delete: true,
-                    kind: "filter");
+                    what: "filter");
             }
             else if (p.Criteria is { Count: > 0 } criteria)
             {

@@ -47,7 +47,7 @@ internal sealed class LinksAddHandler : VerbHandler<LinksAddPayload, LinksAddRes
             // Defaults: finish-to-start, zero lag, lag in working time.
             links.Add(new ResolvedLink(
                 spec.PredUid, spec.SuccUid, pred, succ,
-                spec.Type ?? LinkType.FinishStart, spec.LagMinutes ?? 0, spec.LagElapsed ?? false));
+                spec.Type ?? LinkType.FS, spec.LagMinutes ?? 0, spec.LagElapsed ?? false));
         }
 
         int succeeded;
@@ -111,8 +111,8 @@ internal sealed class LinksAddHandler : VerbHandler<LinksAddPayload, LinksAddRes
         {
             try
             {
-                if (lagMinutes != 0) succ.TaskDependencies.Add(pred, type, LagText(lagMinutes, succ, elapsed));
-                else succ.TaskDependencies.Add(pred, type);
+                if (lagMinutes != 0) succ.TaskDependencies.Add(pred, (PjTaskLinkType)(int)type, LagText(lagMinutes, succ, elapsed));
+                else succ.TaskDependencies.Add(pred, (PjTaskLinkType)(int)type);
                 addedCount++;
             }
             catch (COMException ex) when (ComErrors.IsServerGone(ex))

@@ -19,7 +19,7 @@ internal sealed class LinksChainHandler : VerbHandler<LinksChainPayload, LinksCh
         var rejected = new List<string>();
         var skippedSummaries = new List<int>();
         var lagMinutes = payload.LagMinutes ?? 0;
-        var type = payload.Type ?? LinkType.FinishStart;
+        var type = payload.Type ?? LinkType.FS;
         var skipSummaries = payload.SkipSummaries ?? false;
 
         // Resolve the ordered chain: records that do not resolve drop out (not-found), the rest

@@ -59,7 +59,7 @@ internal sealed class LinksQueryHandler : VerbHandler<LinksQueryPayload, LinksQu
                         {
                             PredUid = pred,
                             SuccUid = succ,
-                            Type = dep.Type,
+                            Type = (LinkType)(int)dep.Type,
                             LagMinutes = isPercent ? 0 : (int)Math.Round(lag),
                             LagElapsed = isElapsed ? true : null,
                             LagPercent = isPercent ? lag : null,
@@ -100,7 +100,7 @@ internal sealed class LinksQueryHandler : VerbHandler<LinksQueryPayload, LinksQu
                 Task? task;
                 // An unknown or unreadable uid is skipped, so the result has no entry for it and
                 // no error.
-                try { task = project.Tasks.UniqueID[uid]; } catch (System.Runtime.InteropServices.COMException ex) when (ComErrors.IsServerGone(ex)) { throw; } catch { continue; }
+                try { task = project.Tasks[uid]; } catch (System.Runtime.InteropServices.COMException ex) when (ComErrors.IsServerGone(ex)) { throw; } catch { continue; }
                 if (task != null)
                 {
                     yield return task;

@@ -218,7 +218,7 @@ internal sealed class AssignmentsAddHandler : VerbHandler<AssignmentsAddPayload,
 
 /// <summary>One pass over the tasks collects the targeted uids; a full scan per uid does not survive plan size.</summary>
 internal static class AssignmentIndex {
-    public static Dictionary<int, Assignment> Build(Project project, IReadOnlySet<int> uids) {
+    public static Dictionary<int, Assignment> Build(Project project, HashSet<int> uids) {
         var found = new Dictionary<int, Assignment>();
         // An empty request never touches the COM task collection.
         if (uids.Count == 0 || project.Tasks is null) {
@@ -285,7 +285,7 @@ internal sealed class AssignmentsUpdateHandler : VerbHandler<AssignmentsUpdatePa
                         var task = WriteSupport.TryTask(project, ProjectDataReader.Safe(() => assignment.TaskUniqueID, 0));
                         // With fixed work, a units change moves duration instead of work, so the
                         // caller is told.
-                        if (task is not null && ProjectDataReader.SafeStruct(() => task.Type) == TaskType.FixedWork) {
+                        if (task is not null && ProjectDataReader.SafeStruct(() => (TaskType)task.Type) == TaskType.FixedWork) {
                             warnings.Add($"units change on assignment uid {item.AssignmentUid}: its task is fixed-work, so duration recalculates");
                         }
                         assignment.Units = UnitsScale.ToCom(units);

@@ -49,7 +49,7 @@ internal sealed class TableDefineHandler : VerbHandler<TableDefinePayload, Table
                 }
                 what = ViewDefinitions.OrganizerRenameOrDelete(app, project,
                     Microsoft.Office.Interop.MSProject.PjOrganizer.pjTables, own, newName: null, delete: true,
-                    kind: "table");
+                    what: "table");
             }
             else if (p.Columns is { Count: > 0 } columns)
             {

@@ -79,7 +79,7 @@ namespace Belnotro.Connector.Msp.Verbs
                         {
                             PredUid = dep.From.UniqueID,
                             SuccUid = dep.To.UniqueID,
-                            Type = dep.Type,
+                            Type = (LinkType)(int)dep.Type,
                             LagMinutes = ProjectDataReader.Safe(() => Convert.ToInt32(Convert.ToDouble(dep.Lag)), 0),
                         };
                         // Which end the scoped task is on: if it is the To

@@ -1,10 +1,12 @@
 using System.Runtime.InteropServices;
-using Msp = Microsoft.Office.Interop.MSProject;
 using Belnotro.Connector.Dispatch;
 using Belnotro.Connector.Msp.Verbs;
 using Belnotro.Protocol.Dtos;
 
 namespace Belnotro.Connector.Msp.Verbs;
+
+// Inside the namespace, so the alias is found before the namespace Belnotro.Connector.Msp.
+using Msp = Microsoft.Office.Interop.MSProject;
 
 internal sealed class FilterSetHandler : VerbHandler<FilterSetPayload, FilterSetResult>
 {
