@@ -94,7 +94,9 @@ namespace System
         public static bool StartsWith(this string s, char c) => s.Length > 0 && s[0] == c;
         public static bool EndsWith(this string s, char c) => s.Length > 0 && s[s.Length - 1] == c;
         public static bool Contains(this string s, char c) => s.IndexOf(c) >= 0;
-        public static string ReplaceLineEndings(this string s) => s.Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", Environment.NewLine);
+        public static string ReplaceLineEndings(this string s) => s.ReplaceLineEndings(Environment.NewLine);
+        public static string ReplaceLineEndings(this string s, string replacementText)
+            => Regex.Replace(s, "\r\n|[\r\n\f\u0085\u2028\u2029]", replacementText);
 
         public static string[] Split(this string s, char separator, StringSplitOptions options = StringSplitOptions.None)
             => Split(s, separator.ToString(), int.MaxValue, options);
