@@ -110,8 +110,9 @@ public static class PmxmlPatch
                 Set(el, N, "Status", "Not Started");
                 foreach (var c in new[] { "ActualStartDate", "ActualFinishDate", "ActualDuration" })
                     Set(el, N, c, null);                               // the clone carries no actuals
-                // Keeps the clone from inheriting the template activity's code assignments.
+                // Keeps the clone from inheriting the template activity's code assignments and UDF values.
                 el.Elements(N("Code")).Remove();
+                el.Elements(N("UDF")).Remove();
                 acts[0].AddBeforeSelf(el);
                 byUid_[key] = el;
                 newActs++;
