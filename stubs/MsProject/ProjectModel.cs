@@ -206,6 +206,27 @@ public sealed class StandInProject : M.Project
 
 	public string CurrentGroup => Data.CurrentGroup;
 
+	/// <summary>The Timeline (read late-bound): the stand-in's Timeline has one bar (strip).</summary>
+	public TimelineItem Timeline => new();
+
+	/// <summary>The Timeline's rows of task unique ids: by start, each task in the first row whose last element ends by its start.</summary>
+	internal List<List<int>> TimelineRows()
+	{
+		var rows = new List<(DateTime End, List<int> Uids)>();
+		var shown = Data.Tasks.Where(t => Data.TimelineTasks.Contains(t.Uid)).Select(TaskOf).OrderBy(t => t.StartDate);
+		foreach (var task in shown)
+		{
+			int i = rows.FindIndex(r => r.End <= task.StartDate);
+			if (i < 0) rows.Add((task.FinishDate, new List<int> { task.UniqueID }));
+			else
+			{
+				rows[i].Uids.Add(task.UniqueID);
+				rows[i] = (task.FinishDate, rows[i].Uids);
+			}
+		}
+		return rows.Select(r => r.Uids).ToList();
+	}
+
 	public M.List ViewList => new NameList(Data.Views.Select(v => v.Name));
 
 	public M.List TaskTableList => new NameList(Data.Tables.Where(t => t.TaskTable).Select(t => t.Name));
@@ -328,6 +349,12 @@ public sealed class DocumentProperty
 		_project.Data.DocumentProperties.RemoveAt(_index);
 		_project.Dirty();
 	}
+}
+
+/// <summary>The Timeline object of a project: the number of its bars (strips).</summary>
+public sealed class TimelineItem
+{
+	public int BarCount => 1;
 }
 
 /// <summary>Inserted subprojects: the stand-in inserts none.</summary>

@@ -226,14 +226,12 @@ public sealed class StandInAssignment : M.Assignment
 
 	public string ResourceName => Res.Name;
 
-	/// <summary>A fraction (1 = 100%) or, in percent display mode, a percent.</summary>
+	/// <summary>A fraction (1 = 100%) in either display mode, as COM gives it.</summary>
 	public object Units
 	{
-		get => Percent ? D.Units * 100 : D.Units;
-		set => Change(nameof(Units), value, () => D.Units = Convert.ToDouble(value, CultureInfo.InvariantCulture) / (Percent ? 100 : 1));
+		get => D.Units;
+		set => Change(nameof(Units), value, () => D.Units = Convert.ToDouble(value, CultureInfo.InvariantCulture));
 	}
-
-	private bool Percent => Project.Data.ShowAssignmentUnitsAs == (int)M.PjAssignmentUnits.pjPercentageAssignmentUnits;
 
 	public object Work { get => D.Work; set => Change(nameof(Work), value, () => D.Work = Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
 

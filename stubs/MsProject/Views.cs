@@ -1,6 +1,7 @@
 // Stands in for Microsoft Project: views (single and combination), tables and their columns, filters, groups and
 // the name lists (List) of a project, and the window of a project with its top pane, its selection (Selection)
-// and its cursor. Every task row shows in the window: outline collapsing and filters do not hide rows here.
+// and its cursor (on the Timeline view it walks the Timeline's elements). Every task row shows in the window: outline
+// collapsing and filters do not hide rows here.
 namespace Belnotro.Stubs.MsProject;
 
 using System.Collections;
@@ -344,6 +345,7 @@ public sealed class StandInWindow : M.Window
 	internal readonly StandInProject Project;
 	private readonly List<int> _selected = new();
 	internal int CursorRow = 1, CursorColumn;
+	internal int TimelineRow, TimelineColumn;
 	internal int Zoom, MajorUnits = 3, MinorUnits = 4;
 	internal DateTime? TimescaleDate;
 	internal bool FilterHighlight;
@@ -389,11 +391,31 @@ public sealed class StandInWindow : M.Window
 	/// <summary>Moves the cursor cell (rows stop at the last task) and selects its row.</summary>
 	internal void MoveCursor(int rows, int columns, bool absolute)
 	{
+		if (Project.Data.Views.FirstOrDefault(v => v.Name == Project.Data.CurrentView)?.Screen == (int)M.PjViewScreen.pjTimeline)
+		{
+			MoveTimelineCursor(rows, columns, absolute);
+			return;
+		}
 		int count = Project.Data.Tasks.Count;
 		CursorRow = absolute ? rows : Math.Min(Math.Max(1, count), CursorRow + rows);
 		CursorColumn = absolute ? columns : CursorColumn + columns;
 		_selected.Clear();
 		if (CursorRow <= count) _selected.Add(Project.Data.Tasks[CursorRow - 1].Uid);
+		_app.SelectionChanged(this);
+	}
+
+	/// <summary>
+	/// On the Timeline the cursor walks its elements: the beginning is above the first row, down goes to the next
+	/// row's first element (staying on the last row), right to the row's next element (past its end nothing is selected).
+	/// </summary>
+	private void MoveTimelineCursor(int rows, int columns, bool absolute)
+	{
+		var strip = Project.TimelineRows();
+		if (absolute) TimelineRow = TimelineColumn = 0;
+		else if (rows > 0) (TimelineRow, TimelineColumn) = (Math.Min(strip.Count, TimelineRow + rows), 0);
+		else TimelineColumn += columns;
+		_selected.Clear();
+		if (TimelineRow >= 1 && TimelineColumn < strip[TimelineRow - 1].Count) _selected.Add(strip[TimelineRow - 1][TimelineColumn]);
 		_app.SelectionChanged(this);
 	}
 }

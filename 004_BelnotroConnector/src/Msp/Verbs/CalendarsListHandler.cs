@@ -93,7 +93,7 @@ internal sealed class CalendarsListHandler
             {
                 if (res is null) continue;
                 // An unreadable type defaults to Work, so the resource is still included.
-                if (ProjectDataReader.Safe(() => res.Type, ResourceType.Work) != ResourceType.Work) continue;
+                if (ProjectDataReader.Safe(() => (ResourceType)res.Type, ResourceType.Work) != ResourceType.Work) continue;
                 int uid;
                 // A resource without a readable UniqueID is skipped, since every entry carries
                 // one.

@@ -101,7 +101,7 @@ internal static class TimelineWalk
             var tasks = app.ActiveSelection?.Tasks;
             if (tasks == null || tasks.Count < 1) return null;
             // Tasks is 1-based. Only the first selected task's UniqueID is used.
-            return tasks[1]?.UniqueID;
+            return tasks.get_Item(1)?.UniqueID;
         }
         catch (COMException ex) when (ComErrors.IsServerGone(ex)) { throw; }
         catch { return null; }
