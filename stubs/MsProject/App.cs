@@ -445,7 +445,31 @@ public class StandInApp : M.Application
 		Active.Dirty();
 	}
 
-	public void UpdateProject([Optional] object All, [Optional] object UpdateDate, [Optional] object Action) => throw Later(nameof(UpdateProject));
+	/// <summary>
+	/// Update Project as of UpdateDate, for every task (All) or the selected ones; summaries roll up. Action 0 sets
+	/// the % complete of each task that starts before the date to the share of its duration scheduled by then;
+	/// Action 1 moves the uncompleted work of each task not yet started to start on the date (a start-no-earlier-than
+	/// constraint; the stand-in does not split a started task).
+	/// </summary>
+	public void UpdateProject([Optional] object All, [Optional] object UpdateDate, [Optional] object Action)
+	{
+		bool all = !Given(All) || Convert.ToBoolean(All);
+		var date = Given(UpdateDate) ? Convert.ToDateTime(UpdateDate) : Active.Data.StatusDate ?? DateTime.Now;
+		bool reschedule = Given(Action) && Convert.ToInt32(Action) == 1;
+		foreach (var task in TasksFor(all).Where(t => !t.Summary).ToList())
+		{
+			DateTime start = task.StartDate, finish = task.FinishDate;
+			if (start >= date && !(start == date && finish == date)) continue;
+			if (reschedule)
+			{
+				if (task.D.PercentComplete == 0) task.Start = date;
+				continue;
+			}
+			double share = finish <= date ? 100 : WorkTime.Minutes(Active.ProjectCalendar, start, date) / task.DurationMinutes * 100;
+			task.PercentComplete = Math.Round(share);
+		}
+		Active.Dirty();
+	}
 
 	// ---- Outline: which summary tasks are collapsed.
 

@@ -1,12 +1,15 @@
 // Stands in for Microsoft Project: calendars (Calendar, Calendars, WeekDays, WeekDay, Shift, Exceptions and
 // their exception items) over the project's in-memory state, and the working-time arithmetic the task dates
 // use. Week days are numbered 1 (Sunday) to 7 (Saturday); a new base calendar works Monday to Friday,
-// 8:00-12:00 and 13:00-17:00. Only non-recurring (daily, type 1) exceptions change the working time.
+// 8:00-12:00 and 13:00-17:00. A recurring exception covers the days its rule falls on (the protocol's
+// MspRecurrence / CalendarRecurrence read and walk the rule).
 namespace Belnotro.Stubs.MsProject;
 
 using System.Collections;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using Belnotro.Protocol.Dtos;
+using Belnotro.Protocol.Mspdi;
 using M = Microsoft.Office.Interop.MSProject;
 
 /// <summary>A working-time span in minutes from midnight.</summary>
@@ -28,6 +31,17 @@ public sealed class ExceptionData
 	public DateTime Start, Finish;
 	public int Occurrences = 1, Period = 1, DaysOfWeek, MonthPosition, MonthItem, Month, MonthDay;
 	public List<ShiftData> Shifts = new();
+
+	/// <summary>The repeat rule (null: every day from Start to Finish); byOccurrences counts Occurrences.</summary>
+	internal RecurrenceDto? Rule(bool byOccurrences) =>
+		MspRecurrence.Read(new MspRecurrence.Fields(Type, Period, DaysOfWeek, MonthItem, MonthPosition, Month, MonthDay, Occurrences, byOccurrences), false);
+
+	/// <summary>The days the exception falls on from <paramref name="start"/> to <paramref name="finish"/>, in order.</summary>
+	internal IEnumerable<DateTime> Days(RecurrenceDto? rule, DateTime finish) =>
+		CalendarRecurrence.Days(new CalendarExceptionDto { Start = Start, Finish = finish, Recurrence = rule });
+
+	internal bool Covers(DateTime day) =>
+		day >= Start.Date && day <= Finish.Date && (Rule(false) is not { } rule || Days(rule, Finish).TakeWhile(d => d <= day).Contains(day));
 }
 
 /// <summary>A base calendar (BaseName null) or a resource's calendar (ResourceUid set, based on BaseName).</summary>
@@ -63,7 +77,7 @@ public sealed class CalendarData
 	/// <summary>The working spans of one day, sorted.</summary>
 	public IEnumerable<ShiftData> ShiftsOn(DateTime day)
 	{
-		var exception = Exceptions.LastOrDefault(e => e.Type == 1 && day >= e.Start.Date && day <= e.Finish.Date);
+		var exception = Exceptions.LastOrDefault(e => e.Covers(day));
 		if (exception is not null) return exception.Shifts.OrderBy(s => s.Start);
 		var week = Days[(int)day.DayOfWeek];
 		return week.Working ? week.Shifts.OrderBy(s => s.Start) : Enumerable.Empty<ShiftData>();
@@ -212,7 +226,7 @@ public sealed class WeekDayItem : M.WeekDay
 
 /// <summary>
 /// The n-th working span of a day or exception. Start and Finish read as times of day (DateTime) or "" when the
-/// span is unused, and are written as text such as "8:00" or as a DateTime; setting both makes the span.
+/// span is unused, and are written as text such as "8:00" or "8:00 AM" or as a DateTime; setting both makes the span.
 /// </summary>
 public sealed class ShiftItem : M.Shift
 {
@@ -242,19 +256,21 @@ public sealed class ShiftItem : M.Shift
 	{
 		if (value is DateTime d) return (int)d.TimeOfDay.TotalMinutes;
 		var text = Convert.ToString(value, CultureInfo.InvariantCulture)!.Trim();
-		return text == "24:00" ? 1440 : (int)TimeSpan.Parse(text, CultureInfo.InvariantCulture).TotalMinutes;
+		// "8:00", "17:30" or MS Project's "8:00 AM" / "5:30 PM".
+		return text == "24:00" ? 1440 : (int)DateTime.Parse(text, CultureInfo.InvariantCulture).TimeOfDay.TotalMinutes;
 	}
 
 	public object Start
 	{
 		get => Span is { } s ? Time(s.Start) : "";
-		set { Make().Start = Minutes(value); _project.Dirty(); }
+		set { int minutes = Minutes(value); Make().Start = minutes; _project.Dirty(); }
 	}
 
+	/// <summary>A finish at midnight ("12:00 AM", "0:00") is the end of the day.</summary>
 	public object Finish
 	{
 		get => Span is { } s ? (s.Finish == 1440 ? Time(0) : Time(s.Finish)) : "";
-		set { Make().Finish = Minutes(value); _project.Dirty(); }
+		set { int minutes = Minutes(value); Make().Finish = minutes == 0 ? 1440 : minutes; _project.Dirty(); }
 	}
 
 	public void Clear()
@@ -291,7 +307,10 @@ public sealed class ExceptionList : M.Exceptions
 			Month = Int(Month, 0),
 			MonthDay = Int(MonthDay, 0),
 		};
-		data.Finish = Finish is null or System.Reflection.Missing ? Start.Date.AddDays(data.Occurrences).AddMinutes(-1) : Convert.ToDateTime(Finish);
+		// Entered by occurrences: the exception ends with the last day its rule falls on.
+		data.Finish = Finish is not (null or System.Reflection.Missing) ? Convert.ToDateTime(Finish)
+			: data.Rule(true) is { } rule ? data.Days(rule, CalendarRecurrence.Horizon).DefaultIfEmpty(Start.Date).Last().AddDays(1).AddMinutes(-1)
+			: Start.Date.AddDays(data.Occurrences).AddMinutes(-1);
 		_calendar.D.Exceptions.Add(data);
 		_calendar.Project.Dirty();
 		return new ExceptionItem(_calendar.Project, _calendar.D, data);

@@ -125,7 +125,7 @@ internal sealed class ProjectOptionsHandler : VerbHandler<ProjectOptionsPayload,
 		DurationUnits = ProjectDataReader.Safe<string>(() => UnitText(project.DefaultDurationUnits), null),
 		WorkUnits = ProjectDataReader.Safe<string>(() => UnitText(project.DefaultWorkUnits), null),
 		// An unread switch is ABSENT, not a guess of "percent".
-		AssignmentUnits = UnitsScale.DisplayMode(project, app) is { } decimals ? (decimals ? "decimal" : "percent") : null,
+		AssignmentUnits = UnitsScale.DisplayMode(project, app) is { } percent ? (percent ? "percent" : "decimal") : null,
 		DefaultTaskType = ProjectDataReader.Safe<TaskType?>(() => project.DefaultTaskType switch
 		{
 			MSP.PjTaskFixedType.pjFixedDuration => TaskType.FixedDuration,
