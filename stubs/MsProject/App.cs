@@ -577,7 +577,7 @@ public class StandInApp : M.Application
 	}
 
 	public void TableEditEx(string Name, bool TaskTable, [Optional] object Create, [Optional] object OverwriteExisting, [Optional] object NewName, [Optional] object FieldName, [Optional] object NewFieldName, [Optional] object Title, [Optional] object Width, [Optional] object Align, [Optional] object ShowInMenu, [Optional] object LockFirstColumn, [Optional] object Option13, [Optional] object Option14, [Optional] object Option15, [Optional] object Option16, [Optional] object Option17, [Optional] object ColumnPosition, [Optional] object WrapText, [Optional] object Option20) =>
-		throw Later(nameof(TableEditEx));
+		Tables.Edit(Active, Name, TaskTable, Create, OverwriteExisting, NewName, FieldName, NewFieldName, Title, Width, Align, ShowInMenu, LockFirstColumn, ColumnPosition, WrapText);
 
 	public bool FilterApply(string Name, [Optional] object Highlight)
 	{
@@ -590,7 +590,7 @@ public class StandInApp : M.Application
 
 	/// <summary>
 	/// Creates (Create; replacing with OverwriteExisting), renames (NewName) and adds a criterion line
-	/// (FieldName, Test, Value, Operation; NewFieldName replaces the line of FieldName).
+	/// (FieldName, Test, Value, Operation; NewFieldName replaces the line of FieldName, or with a blank FieldName adds one).
 	/// </summary>
 	public void FilterEdit(string Name, bool TaskFilter, [Optional] object Create, [Optional] object OverwriteExisting, [Optional] object Parenthesis, [Optional] object NewName, [Optional] object FieldName, [Optional] object NewFieldName, [Optional] object Test, [Optional] object Value, [Optional] object Operation, [Optional] object ShowInMenu, [Optional] object ShowSummaryTasks)
 	{
@@ -607,7 +607,8 @@ public class StandInApp : M.Application
 		if (Given(NewName)) filter.Name = Convert.ToString(NewName)!;
 		if (Given(ShowInMenu)) filter.ShowInMenu = Convert.ToBoolean(ShowInMenu);
 		if (Given(ShowSummaryTasks)) filter.ShowSummaryTasks = Convert.ToBoolean(ShowSummaryTasks);
-		if (Given(FieldName) && Convert.ToString(FieldName) is { Length: > 0 } field)
+		var field = Given(FieldName) ? Convert.ToString(FieldName)! : "";
+		if (field.Length > 0 || Given(NewFieldName))
 		{
 			var line = new FilterLine
 			{
@@ -617,7 +618,7 @@ public class StandInApp : M.Application
 				Operation = Given(Operation) ? Convert.ToString(Operation) : null,
 				Parenthesis = Given(Parenthesis) && Convert.ToBoolean(Parenthesis),
 			};
-			int at = Given(NewFieldName) ? filter.Lines.FindIndex(l => l.Field == field) : -1;
+			int at = Given(NewFieldName) && field.Length > 0 ? filter.Lines.FindIndex(l => l.Field == field) : -1;
 			if (at >= 0) filter.Lines[at] = line;
 			else filter.Lines.Add(line);
 		}
@@ -679,31 +680,31 @@ public class StandInApp : M.Application
 	}
 
 	public void Font32Ex([Optional] object Name, [Optional] object Size, [Optional] object Bold, [Optional] object Italic, [Optional] object Underline, [Optional] object Color, [Optional] object Reset, [Optional] object BackColor, [Optional] object BackPattern) =>
-		throw Later(nameof(Font32Ex));
+		Bars.Font(Active, WindowOf(Active).SelectedTasks(), Name, Size, Bold, Italic, Underline, Color, Reset, BackColor, BackPattern);
 
-	// ---- Gantt bar styles and formats: their verb work comes later.
+	// ---- Gantt bar styles, the built-in bars and per-task bar formats of the active Gantt chart.
 
-	public bool GanttBarStyleDelete(string Item) => throw Later(nameof(GanttBarStyleDelete));
+	public bool GanttBarStyleDelete(string Item) => Bars.DeleteStyle(Active, Item);
 
 	public void GanttBarStyleEdit(object Item, bool Create, [Optional] object Name, [Optional] object StartShape, [Optional] object Option5, [Optional] object Option6, [Optional] object MiddleShape, [Optional] object MiddleColor, [Optional] object MiddlePattern, [Optional] object EndShape, [Optional] object Option11, [Optional] object Option12, [Optional] object ShowFor, [Optional] object Row, [Optional] object From, [Optional] object To, [Optional] object BottomText, [Optional] object TopText, [Optional] object LeftText, [Optional] object RightText, [Optional] object InsideText) =>
-		throw Later(nameof(GanttBarStyleEdit));
+		Bars.EditStyle(Active, Item, Create, Name, StartShape, MiddleShape, MiddleColor, MiddlePattern, EndShape, ShowFor, Row, From, To, BottomText, TopText, LeftText, RightText, InsideText, rgb: false);
 
 	public void GanttBarEditEx(object Item, bool Create, [Optional] object Name, [Optional] object StartShape, [Optional] object Option5, [Optional] object Option6, [Optional] object MiddleShape, [Optional] object MiddleColor, [Optional] object MiddlePattern, [Optional] object EndShape, [Optional] object Option11, [Optional] object Option12, [Optional] object ShowFor, [Optional] object Row, [Optional] object From, [Optional] object To, [Optional] object BottomText, [Optional] object TopText, [Optional] object LeftText, [Optional] object RightText, [Optional] object InsideText) =>
-		throw Later(nameof(GanttBarEditEx));
+		Bars.EditStyle(Active, Item, Create, Name, StartShape, MiddleShape, MiddleColor, MiddlePattern, EndShape, ShowFor, Row, From, To, BottomText, TopText, LeftText, RightText, InsideText, rgb: true);
 
 	public void GanttBarFormat(int TaskID, [Optional] object Option2, [Optional] object Option3, [Optional] object Option4, [Optional] object Option5, [Optional] object MiddleShape, [Optional] object MiddlePattern, [Optional] object MiddleColor, [Optional] object Option9, [Optional] object Option10, [Optional] object Option11, [Optional] object LeftText, [Optional] object RightText, [Optional] object TopText, [Optional] object BottomText, [Optional] object InsideText, [Optional] object Reset) =>
-		throw Later(nameof(GanttBarFormat));
+		Bars.FormatTask(Active, TaskID, MiddleShape, MiddlePattern, MiddleColor, LeftText, RightText, TopText, BottomText, InsideText, Reset, rgb: false);
 
 	public void GanttBarFormatEx(int TaskID, [Optional] object Option2, [Optional] object Option3, [Optional] object Option4, [Optional] object Option5, [Optional] object MiddleShape, [Optional] object MiddlePattern, [Optional] object MiddleColor, [Optional] object Option9, [Optional] object Option10, [Optional] object Option11, [Optional] object LeftText, [Optional] object RightText, [Optional] object TopText, [Optional] object BottomText, [Optional] object InsideText, [Optional] object Reset) =>
-		throw Later(nameof(GanttBarFormatEx));
+		Bars.FormatTask(Active, TaskID, MiddleShape, MiddlePattern, MiddleColor, LeftText, RightText, TopText, BottomText, InsideText, Reset, rgb: true);
 
-	public object GanttBarStyleBaseline(short Baseline, bool Show) => throw Later(nameof(GanttBarStyleBaseline));
+	public object GanttBarStyleBaseline(short Baseline, bool Show) => Bars.Toggle(Active, $"Baseline{Baseline}", Show);
 
-	public object GanttBarStyleSlippage(short Baseline, bool Show) => throw Later(nameof(GanttBarStyleSlippage));
+	public object GanttBarStyleSlippage(short Baseline, bool Show) => Bars.Toggle(Active, $"Slippage{Baseline}", Show);
 
-	public object GanttBarStyleSlack(bool Show) => throw Later(nameof(GanttBarStyleSlack));
+	public object GanttBarStyleSlack(bool Show) => Bars.Toggle(Active, "Slack", Show);
 
-	public object GanttBarStyleCritical(bool Show) => throw Later(nameof(GanttBarStyleCritical));
+	public object GanttBarStyleCritical(bool Show) => Bars.Toggle(Active, "Critical", Show);
 
-	public object GanttBarStyleLate(bool Show) => throw Later(nameof(GanttBarStyleLate));
+	public object GanttBarStyleLate(bool Show) => Bars.Toggle(Active, "Late", Show);
 }

@@ -33,6 +33,10 @@ public sealed class ProjectData
 	public List<FilterData> Filters = FilterData.Defaults();
 	public List<string> TaskGroups = new() { "No Group", "Critical", "Milestones", "Resource" };
 	public string CurrentView = "Gantt Chart", CurrentTable = "Entry", CurrentFilter = "All Tasks", CurrentGroup = "No Group";
+	public List<BarStyleData> BarStyles = BarStyleData.Defaults();
+	public Dictionary<string, bool> BarToggles = new();
+	public Dictionary<int, BarStyleData> BarFormats = new();
+	public Dictionary<int, TextFormatData> TextFormats = new(), TimelineTextFormats = new();
 	public List<KeyValuePair<string, string>> DocumentProperties = new();
 	public Dictionary<string, CustomFieldData> CustomFields = new();
 	public List<int> TimelineTasks = new();

@@ -1,9 +1,13 @@
 // Stands in for Microsoft Project: views (single and combination), tables and their columns, filters, groups and
-// the name lists (List) of a project, and the window of a project with its top pane, its selection (Selection)
-// and its cursor. Every task row shows in the window: outline collapsing and filters do not hide rows here.
+// the name lists (List) of a project, the window of a project with its top pane, its selection (Selection) and its
+// cursor, and the Gantt chart's bar styles and the bar and text formats of tasks. Every task row shows in the window:
+// outline collapsing and filters do not hide rows here.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Belnotro.Tests")]
+
 namespace Belnotro.Stubs.MsProject;
 
 using System.Collections;
+using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using M = Microsoft.Office.Interop.MSProject;
 
@@ -35,12 +39,13 @@ public sealed class ColumnData
 	public string Field = "";
 	public string? Title;
 	public int Width = 10, Align;
+	public bool Wrap;
 }
 
 public sealed class TableData
 {
 	public string Name = "";
-	public bool TaskTable = true, ShowInMenu = true;
+	public bool TaskTable = true, ShowInMenu = true, LockFirstColumn = true;
 	public List<ColumnData> Columns = new();
 
 	private static TableData Make(string name, bool task, params string[] fields) =>
@@ -106,6 +111,218 @@ internal static class Views
 		}
 		project.Dirty();
 		return view;
+	}
+}
+
+/// <summary>TableEditEx: creating (or replacing) a table, renaming it, and adding, replacing or editing its columns.</summary>
+internal static class Tables
+{
+	private static bool Given(object? value) => value is not null and not System.Reflection.Missing;
+
+	private static bool Same(string a, object b) => string.Equals(a, Convert.ToString(b), StringComparison.OrdinalIgnoreCase);
+
+	/// <summary>
+	/// NewFieldName replaces the column of FieldName, else goes in after column ColumnPosition (counted from 0), else
+	/// at the end; FieldName alone edits that column's title, width, alignment and wrapping.
+	/// </summary>
+	public static void Edit(StandInProject project, string name, bool taskTable, object create, object overwrite, object newName,
+		object fieldName, object newFieldName, object title, object width, object align, object showInMenu, object lockFirstColumn,
+		object position, object wrap)
+	{
+		var tables = project.Data.Tables;
+		int index = tables.FindIndex(t => t.TaskTable == taskTable && Same(t.Name, name));
+		if (Given(create) && Convert.ToBoolean(create))
+		{
+			if (index >= 0 && !(Given(overwrite) && Convert.ToBoolean(overwrite))) throw new InvalidOperationException($"table {name} exists");
+			var fresh = new TableData { Name = name, TaskTable = taskTable };
+			if (index >= 0) tables[index] = fresh;
+			else { tables.Add(fresh); index = tables.Count - 1; }
+		}
+		if (index < 0) throw new ArgumentException($"no table {name}");
+		var table = tables[index];
+		if (Given(newName))
+		{
+			if (project.Data.CurrentTable == table.Name) project.Data.CurrentTable = Convert.ToString(newName)!;
+			table.Name = Convert.ToString(newName)!;
+		}
+		if (Given(showInMenu)) table.ShowInMenu = Convert.ToBoolean(showInMenu);
+		if (Given(lockFirstColumn)) table.LockFirstColumn = Convert.ToBoolean(lockFirstColumn);
+		int at = Given(fieldName) ? table.Columns.FindIndex(c => Same(c.Field, fieldName)) : -1;
+		if (Given(fieldName) && at < 0) throw new ArgumentException($"no column {fieldName} in table {table.Name}");
+		ColumnData? column = at >= 0 ? table.Columns[at] : null;
+		if (Given(newFieldName))
+		{
+			var field = Convert.ToString(newFieldName)!;
+			if (taskTable && TaskFieldTable.IndexOf(field) < 0) throw new ArgumentException($"no field {field}");
+			column = new ColumnData { Field = TaskFieldTable.IndexOf(field) is >= 0 and var f ? TaskFieldTable.Fields[f].Display : field };
+			int insert = Given(position) ? Convert.ToInt32(position) + 1 : table.Columns.Count;
+			if (at >= 0) table.Columns[at] = column;
+			else if (insert < 0 || insert > table.Columns.Count) throw new ArgumentOutOfRangeException(nameof(position), position, "no such column position");
+			else table.Columns.Insert(insert, column);
+		}
+		if (column is not null)
+		{
+			if (Given(title)) column.Title = Convert.ToString(title);
+			if (Given(width)) column.Width = Convert.ToInt32(width);
+			if (Given(align)) column.Align = Convert.ToInt32(align);
+			if (Given(wrap)) column.Wrap = Convert.ToBoolean(wrap);
+		}
+		project.Dirty();
+	}
+}
+
+/// <summary>A named Gantt bar style, or the bar format of one task (GanttBarFormat): shapes, colour, pattern, texts.</summary>
+public sealed class BarStyleData
+{
+	public string Name = "";
+	public string? From, To, ShowFor, Color, LeftText, RightText, TopText, BottomText, InsideText;
+	public int Row = 1;
+	public int? StartShape, MiddleShape, MiddlePattern, EndShape;
+
+	public static List<BarStyleData> Defaults() => new()
+	{
+		new() { Name = "Task", From = "Task Start", To = "Task Finish", ShowFor = "Normal,Active,Not Manually Scheduled", Color = "pjBlue" },
+		new() { Name = "Split", From = "Task Start", To = "Task Finish", ShowFor = "Normal,Split", Color = "pjBlue" },
+		new() { Name = "Milestone", From = "Task Finish", To = "Task Finish", ShowFor = "Milestone", Color = "pjBlack" },
+		new() { Name = "Summary", From = "Task Start", To = "Task Finish", ShowFor = "Summary", Color = "pjBlack" },
+		new() { Name = "Project Summary", From = "Task Start", To = "Task Finish", ShowFor = "Project Summary", Color = "pjGray" },
+		new() { Name = "Progress", From = "Actual Start", To = "Complete Through", ShowFor = "Normal", Color = "pjNavy" },
+	};
+}
+
+/// <summary>Text formatting (Font32Ex) of one task's row or Timeline element.</summary>
+public sealed class TextFormatData
+{
+	public string? Font;
+	public int? Size, Color, BackColor, BackPattern;
+	public bool? Bold, Italic, Underline;
+}
+
+/// <summary>Gantt bars and text formats: they need a Gantt chart (bars) in the active view, as Project's do.</summary>
+internal static class Bars
+{
+	private static bool Given(object? value) => value is not null and not System.Reflection.Missing;
+
+	/// <summary>The active view's screen (the top pane's for a combination view).</summary>
+	internal static M.PjViewScreen Screen(StandInProject project)
+	{
+		var view = project.Data.Views.First(v => v.Name == project.Data.CurrentView);
+		if (view.Combination) view = project.Data.Views.FirstOrDefault(v => v.Name == view.Top) ?? view;
+		return (M.PjViewScreen)view.Screen;
+	}
+
+	internal static void NeedGantt(StandInProject project)
+	{
+		if (Screen(project) != M.PjViewScreen.pjGantt)
+			throw new COMException($"the view \"{project.Data.CurrentView}\" has no Gantt chart", unchecked((int)0x800A03EC));
+	}
+
+	/// <summary>A colour as kept: a PjColor's name, or a BGR long (rgb) as #RRGGBB.</summary>
+	private static string ColorOf(object color, bool rgb)
+	{
+		int c = Convert.ToInt32(color);
+		return rgb ? $"#{c & 0xFF:X2}{(c >> 8) & 0xFF:X2}{(c >> 16) & 0xFF:X2}" : ((M.PjColor)c).ToString();
+	}
+
+	private static BarStyleData Find(StandInProject project, object item) => item is string name
+		? project.Data.BarStyles.FirstOrDefault(b => string.Equals(b.Name, name, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException($"no bar style {name}")
+		: project.Data.BarStyles.ElementAtOrDefault(Convert.ToInt32(item) - 1) ?? throw new ArgumentException($"no bar style {item}");
+
+	/// <summary>Edits the style Item (renamed to Name when given), or with Create adds style Name as a copy of Item.</summary>
+	public static void EditStyle(StandInProject project, object item, bool create, object name, object startShape, object middleShape,
+		object middleColor, object middlePattern, object endShape, object showFor, object row, object from, object to,
+		object bottom, object top, object left, object right, object inside, bool rgb)
+	{
+		NeedGantt(project);
+		var style = Find(project, item);
+		if (create)
+		{
+			var newName = Given(name) ? Convert.ToString(name)! : throw new ArgumentException("a new bar style needs a name");
+			if (project.Data.BarStyles.Any(b => string.Equals(b.Name, newName, StringComparison.OrdinalIgnoreCase)))
+				throw new InvalidOperationException($"bar style {newName} exists");
+			style = ProjectData.FromJson(new ProjectData { BarStyles = { style } }.ToJson()).BarStyles.Last();
+			style.Name = newName;
+			project.Data.BarStyles.Add(style);
+		}
+		else if (Given(name)) style.Name = Convert.ToString(name)!;
+		if (Given(startShape)) style.StartShape = Convert.ToInt32(startShape);
+		if (Given(endShape)) style.EndShape = Convert.ToInt32(endShape);
+		if (Given(showFor)) style.ShowFor = Convert.ToString(showFor);
+		if (Given(row)) style.Row = Convert.ToInt32(row);
+		if (Given(from)) style.From = Convert.ToString(from);
+		if (Given(to)) style.To = Convert.ToString(to);
+		Format(style, middleShape, middlePattern, middleColor, left, right, top, bottom, inside, rgb);
+		project.Dirty();
+	}
+
+	private static void Format(BarStyleData bar, object shape, object pattern, object color, object left, object right, object top,
+		object bottom, object inside, bool rgb)
+	{
+		if (Given(shape)) bar.MiddleShape = Convert.ToInt32(shape);
+		if (Given(pattern)) bar.MiddlePattern = Convert.ToInt32(pattern);
+		if (Given(color)) bar.Color = ColorOf(color, rgb);
+		if (Given(left)) bar.LeftText = Convert.ToString(left);
+		if (Given(right)) bar.RightText = Convert.ToString(right);
+		if (Given(top)) bar.TopText = Convert.ToString(top);
+		if (Given(bottom)) bar.BottomText = Convert.ToString(bottom);
+		if (Given(inside)) bar.InsideText = Convert.ToString(inside);
+	}
+
+	public static bool DeleteStyle(StandInProject project, string item)
+	{
+		NeedGantt(project);
+		project.Data.BarStyles.Remove(Find(project, item));
+		project.Dirty();
+		return true;
+	}
+
+	/// <summary>A built-in bar shown or hidden (Baseline0-10, Slippage0-10, Slack, Critical, Late).</summary>
+	public static object Toggle(StandInProject project, string bar, bool show)
+	{
+		NeedGantt(project);
+		project.Data.BarToggles[bar] = show;
+		project.Dirty();
+		return true;
+	}
+
+	/// <summary>The bar format of the task with ID taskId (Reset drops it).</summary>
+	public static void FormatTask(StandInProject project, int taskId, object shape, object pattern, object color, object left,
+		object right, object top, object bottom, object inside, object reset, bool rgb)
+	{
+		NeedGantt(project);
+		if (taskId < 1 || taskId > project.Data.Tasks.Count) throw new ArgumentException($"no task with ID {taskId}");
+		int uid = project.Data.Tasks[taskId - 1].Uid;
+		if (Given(reset) && Convert.ToBoolean(reset)) project.Data.BarFormats.Remove(uid);
+		else
+		{
+			if (!project.Data.BarFormats.TryGetValue(uid, out var bar)) project.Data.BarFormats[uid] = bar = new BarStyleData();
+			Format(bar, shape, pattern, color, left, right, top, bottom, inside, rgb);
+		}
+		project.Dirty();
+	}
+
+	/// <summary>Formats the text of the selected rows (in the Timeline view: their Timeline elements); Reset drops it.</summary>
+	public static void Font(StandInProject project, List<StandInTask> selected, object font, object size, object bold, object italic,
+		object underline, object color, object reset, object backColor, object backPattern)
+	{
+		bool timeline = Screen(project) == M.PjViewScreen.pjTimeline;
+		var uids = selected.Select(t => t.D.Uid).Where(u => !timeline || project.Data.TimelineTasks.Contains(u)).ToList();
+		if (uids.Count == 0) throw new InvalidOperationException("nothing is selected");
+		var formats = timeline ? project.Data.TimelineTextFormats : project.Data.TextFormats;
+		foreach (var uid in uids)
+		{
+			if (Given(reset) && Convert.ToBoolean(reset)) { formats.Remove(uid); continue; }
+			if (!formats.TryGetValue(uid, out var f)) formats[uid] = f = new TextFormatData();
+			if (Given(font)) f.Font = Convert.ToString(font);
+			if (Given(size)) f.Size = Convert.ToInt32(size);
+			if (Given(bold)) f.Bold = Convert.ToBoolean(bold);
+			if (Given(italic)) f.Italic = Convert.ToBoolean(italic);
+			if (Given(underline)) f.Underline = Convert.ToBoolean(underline);
+			if (Given(color)) f.Color = Convert.ToInt32(color);
+			if (Given(backColor)) f.BackColor = Convert.ToInt32(backColor);
+			if (Given(backPattern)) f.BackPattern = Convert.ToInt32(backPattern);
+		}
+		project.Dirty();
 	}
 }
 

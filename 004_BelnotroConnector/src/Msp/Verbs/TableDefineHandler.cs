@@ -66,9 +66,9 @@ internal sealed class TableDefineHandler : VerbHandler<TableDefinePayload, Table
                     if (string.IsNullOrWhiteSpace(c.Field))
                         throw new VerbException("bad-payload", "every column needs a field");
                     // The new name, show-in-menu and first-column lock ride only the first,
-                    // creating call; later calls leave them missing.
+                    // creating call; later calls leave them missing and address the table by its new name.
                     app.TableEditEx(
-                        p.Name,
+                        first ? p.Name : p.NewName ?? p.Name,
                         taskTable,
                         first,
                         first ? true : Type.Missing,
