@@ -135,11 +135,11 @@ public class WindowVerbTests
         using var msp = Plan();
         var r = Result(msp.Send("filter:define", """
             {"name":"Late work","criteria":[{"field":"% Complete","test":"<","value":"100"},
-             {"field":"Finish","test":"before","value":"2025-01-01","operation":"or"}]}
+             {"field":"Finish","test":"before","value":"2025-01-01","operation":"or"},{"field":"Name","value":"Dig"}]}
             """));
-        Assert.Equal(2, r.GetProperty("lines").GetInt32());
+        Assert.Equal(3, r.GetProperty("lines").GetInt32());
         var lines = Data(msp).Filters.Single(f => f.Name == "Late work").Lines;
-        Assert.Equal(new[] { ("% Complete", "is less than", (string?)null), ("Finish", "is less than", "Or") },
+        Assert.Equal(new[] { ("% Complete", "is less than", (string?)null), ("Finish", "is less than", "Or"), ("Name", "equals", "And") },
             lines.Select(l => (l.Field, l.Test, l.Operation)));
 
         Result(msp.Send("filter:define", """{"name":"Late work","newName":"Behind"}"""));
@@ -152,7 +152,7 @@ public class WindowVerbTests
 
     [Theory]
     [InlineData("""{"name":"F","criteria":[{"field":"Name","test":"resembles","value":"x"}]}""", "bad-payload")]
-    [InlineData("""{"name":"F","criteria":[{"field":"Name","value":"x"},{"field":"Work","value":"1","operation":"xor"}]}""", "bad-payload")]
+    [InlineData("""{"name":"F","criteria":[{"field":"Name","value":"x"},{"field":"Work","test":"=","value":"1","operation":"xor"}]}""", "bad-payload")]
     [InlineData("""{"name":"Critical","criteria":[{"field":"Name","value":"x"}]}""", "refused")]
     [InlineData("""{"name":"F","delete":true}""", "not-found")]
     public void Filter_define_refuses_bad_requests(string payload, string code)

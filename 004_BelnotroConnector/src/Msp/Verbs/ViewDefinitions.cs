@@ -75,12 +75,12 @@ internal static class ViewDefinitions
     {
         // Unlike ScreenOf, hyphens and underscores are not folded here, so only the exact
         // spellings below are accepted.
-        var t = test.Trim().ToLowerInvariant();
+        var t = (test ?? "").Trim().ToLowerInvariant();
         // Every arm returns Project's own phrase. "after" and "before" map to greater and less
         // than, which reads naturally for dates.
         return t switch
         {
-            "==" or "is" or "equals" or "=" => "equals",
+            "==" or "is" or "equals" or "=" or "" => "equals",
             "!=" or "<>" or "does not equal" or "not" => "does not equal",
             "is greater than" or "after" or ">" => "is greater than",
             ">=" or "is greater than or equal to" => "is greater than or equal to",
