@@ -3,6 +3,9 @@ using Belnotro.Stubs.MsProject;
 using Xunit;
 using M = Microsoft.Office.Interop.MSProject;
 
+// The connector's write scope is one per process (one MS Project), so tests that write through it must not overlap.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Belnotro.Tests;
 
 /// <summary>The window verbs: views, tables, filters, outline, go-to, bars, text and selection.</summary>
