@@ -1,7 +1,8 @@
 // Stands in for Microsoft Project: the Application object (_MSProject and its events, _EProjectApp2_Event) over
 // in-memory projects: the open projects and the active one, a window per project with its selection, options,
 // undo transactions (each labelled transaction keeps a snapshot of the project from before it, so Undo really
-// restores it), custom fields, baselines, files (the stand-in's own format: the project state as JSON), and the
+// restores it), custom fields, baselines, cutting and pasting rows, sorting, moving tasks by days, WBS codes,
+// files (the stand-in's own format: the project state as JSON), and the
 // events the add-in subscribes, raised when the state changes. Members whose verb work comes later throw
 // NotSupportedException("stand-in: … not implemented yet").
 namespace Belnotro.Stubs.MsProject;
@@ -371,9 +372,71 @@ public class StandInApp : M.Application
 
 	// ---- Editing and selection (rows are task IDs; every task row shows).
 
-	public void EditCut() => throw Later(nameof(EditCut));
+	/// <summary>The rows last cut (with their links and assignments), as a project state in JSON.</summary>
+	private string? _clipboard;
 
-	public void EditPaste() => throw Later(nameof(EditPaste));
+	/// <summary>Cuts the selected rows with their subtasks, links and assignments to the clipboard.</summary>
+	public void EditCut()
+	{
+		var project = Active;
+		var d = project.Data;
+		var selected = WindowOf(project).SelectedTasks();
+		if (selected.Count == 0) throw new InvalidOperationException("no rows are selected");
+		var gone = selected.SelectMany(t => t.Subtree().Append(t.D)).Select(t => t.Uid).ToHashSet();
+		var rows = d.Tasks.Where(t => gone.Contains(t.Uid)).ToList();
+		if (rows.Any(t => BeforeTaskDelete(project.TaskOf(t)))) return;
+		_clipboard = new ProjectData
+		{
+			Tasks = rows,
+			Links = d.Links.Where(l => gone.Contains(l.PredUid) || gone.Contains(l.SuccUid)).ToList(),
+			Assignments = d.Assignments.Where(a => gone.Contains(a.TaskUid)).ToList(),
+		}.ToJson();
+		d.Tasks.RemoveAll(t => gone.Contains(t.Uid));
+		d.Links.RemoveAll(l => gone.Contains(l.PredUid) || gone.Contains(l.SuccUid));
+		d.Assignments.RemoveAll(a => gone.Contains(a.TaskUid));
+		d.TimelineTasks.RemoveAll(gone.Contains);
+		project.Dirty();
+	}
+
+	/// <summary>
+	/// Pastes the cut rows at the cursor row as new tasks (new unique ids), keeping their outline shape from the
+	/// level of the row they go in at; their links (to tasks still there) and assignments come with them.
+	/// </summary>
+	public void EditPaste()
+	{
+		if (_clipboard is null) throw new InvalidOperationException("the clipboard holds no rows");
+		var project = Active;
+		var d = project.Data;
+		var window = WindowOf(project);
+		var clip = ProjectData.FromJson(_clipboard);
+		int at = Math.Max(0, Math.Min(d.Tasks.Count, window.CursorRow - 1));
+		int level = at < d.Tasks.Count ? d.Tasks[at].OutlineLevel : at > 0 ? d.Tasks[at - 1].OutlineLevel : 1;
+		int delta = level - clip.Tasks[0].OutlineLevel;
+		var uids = new Dictionary<int, int>();
+		foreach (var t in clip.Tasks)
+		{
+			uids[t.Uid] = t.Uid = d.NextTaskUid++;
+			t.Guid = System.Guid.NewGuid().ToString("B").ToUpperInvariant();
+			t.OutlineLevel += delta;
+		}
+		d.Tasks.InsertRange(at, clip.Tasks);
+		int Map(int uid) => uids.TryGetValue(uid, out var n) ? n : uid;
+		foreach (var l in clip.Links)
+		{
+			l.PredUid = Map(l.PredUid);
+			l.SuccUid = Map(l.SuccUid);
+			if (d.Tasks.Any(t => t.Uid == l.PredUid) && d.Tasks.Any(t => t.Uid == l.SuccUid)) d.Links.Add(l);
+		}
+		foreach (var a in clip.Assignments.Where(a => d.Resources.Any(r => r.Uid == a.ResourceUid)))
+		{
+			a.Uid = d.NextAssignmentUid++;
+			a.TaskUid = Map(a.TaskUid);
+			d.Assignments.Add(a);
+		}
+		project.Dirty();
+		for (int i = 0; i < clip.Tasks.Count; i++) TaskNew(project, at + i + 1);
+		window.SelectRows(at + 1, clip.Tasks.Count - 1, add: false);
+	}
 
 	/// <summary>Selects the row of task ID (Date scrolls the timescale, which the stand-in does not show).</summary>
 	public void EditGoTo([Optional] object ID, [Optional] object Date)
@@ -415,10 +478,84 @@ public class StandInApp : M.Application
 		Active.Dirty();
 	}
 
-	public void Sort([Optional] object Key1, [Optional] object Ascending1, [Optional] object Key2, [Optional] object Ascending2, [Optional] object Key3, [Optional] object Ascending3, [Optional] object Renumber, [Optional] object Outline) =>
-		throw Later(nameof(Sort));
+	/// <summary>
+	/// Sorts the rows by up to three task fields. Only a renumbering sort changes the rows' order (the stand-in shows
+	/// the rows by ID, so a view-only sort changes nothing it shows); with Outline each task is sorted among its
+	/// siblings and its subtasks move with it.
+	/// </summary>
+	public void Sort([Optional] object Key1, [Optional] object Ascending1, [Optional] object Key2, [Optional] object Ascending2, [Optional] object Key3, [Optional] object Ascending3, [Optional] object Renumber, [Optional] object Outline)
+	{
+		var keys = new List<(System.Reflection.PropertyInfo Property, bool Ascending)>();
+		foreach (var (key, ascending) in new[] { (Key1, Ascending1), (Key2, Ascending2), (Key3, Ascending3) })
+		{
+			if (!Given(key)) continue;
+			var name = Convert.ToString(key)!;
+			int i = TaskFieldTable.IndexOf(name);
+			var property = typeof(StandInTask).GetProperty(i >= 0 ? TaskFieldTable.Fields[i].Property : name.Replace(" ", ""))
+				?? throw new ArgumentException($"no task field {name}");
+			keys.Add((property, !Given(ascending) || Convert.ToBoolean(ascending)));
+		}
+		if (keys.Count == 0) throw new ArgumentException("Key1 is required");
+		if (!Given(Renumber) || !Convert.ToBoolean(Renumber)) return;
+		if (Given(Outline) && !Convert.ToBoolean(Outline)) throw Later("a renumbering sort without the outline");
+		var project = Active;
+		int Compare(TaskData a, TaskData b)
+		{
+			foreach (var (property, ascending) in keys)
+			{
+				object? x = property.GetValue(project.TaskOf(a)), y = property.GetValue(project.TaskOf(b));
+				if (x is "NA") x = null;
+				if (y is "NA") y = null;
+				int c = x is null || y is null ? (x is null ? 1 : 0) - (y is null ? 1 : 0)
+					: x.GetType() == y.GetType() && x is IComparable cx ? cx.CompareTo(y)
+					: x is IConvertible && y is IConvertible && !(x is string || y is string) ? Convert.ToDouble(x).CompareTo(Convert.ToDouble(y))
+					: string.Compare(Convert.ToString(x), Convert.ToString(y), StringComparison.CurrentCultureIgnoreCase);
+				if (c != 0) return ascending || x is null || y is null ? c : -c;
+			}
+			return 0;
+		}
+		// Each sibling block (a row and its subtasks) is ordered by its first row; OrderBy keeps equal blocks in place.
+		List<TaskData> SortBlocks(List<TaskData> rows)
+		{
+			var blocks = new List<List<TaskData>>();
+			foreach (var row in rows)
+				if (blocks.Count == 0 || row.OutlineLevel <= blocks[^1][0].OutlineLevel) blocks.Add(new() { row });
+				else blocks[^1].Add(row);
+			return blocks.OrderBy(b => b[0], Comparer<TaskData>.Create(Compare))
+				.SelectMany(b => b.Take(1).Concat(SortBlocks(b.Skip(1).ToList()))).ToList();
+		}
+		var sorted = SortBlocks(project.Data.Tasks);
+		if (sorted.SequenceEqual(project.Data.Tasks)) return;
+		project.Data.Tasks = sorted;
+		project.Dirty();
+	}
 
-	public object TaskMove(bool Forward, bool WorkingDays, double Days) => throw Later(nameof(TaskMove));
+	/// <summary>
+	/// Moves the selected tasks (a summary: its subtasks) Days working or calendar days later (Forward) or earlier,
+	/// through their Start: a manual task's start moves, an automatic one gets a start-no-earlier-than constraint.
+	/// A task that has started stays where it is. False when no selected task could move.
+	/// </summary>
+	public object TaskMove(bool Forward, bool WorkingDays, double Days)
+	{
+		var project = Active;
+		var cal = project.ProjectCalendar;
+		var tasks = WindowOf(project).SelectedTasks()
+			.SelectMany(t => t.Summary ? t.Subtree().Select(project.TaskOf).Where(s => !s.Summary) : new[] { t })
+			.Distinct().Where(t => t.D.ActualStart is null && t.D.PercentComplete == 0).ToList();
+		foreach (var task in tasks)
+		{
+			var start = task.StartDate;
+			int sign = Forward ? 1 : -1;
+			if (!WorkingDays) start = start.AddDays(sign * Days);
+			else for (int left = (int)Math.Round(Days); left > 0;)
+				{
+					start = start.AddDays(sign);
+					if (cal.ShiftsOn(start.Date).Any()) left--;
+				}
+			task.Start = start;
+		}
+		return tasks.Count > 0;
+	}
 
 	/// <summary>Moves the project start and every fixed date with it (deadlines only with MoveDeadlines).</summary>
 	public object ProjectMove(DateTime StartDate, bool MoveDeadlines)
@@ -471,10 +608,49 @@ public class StandInApp : M.Application
 		foreach (var task in Active.Data.Tasks) task.Collapsed = level < 9 && task.OutlineLevel >= level;
 	}
 
-	public void WBSCodeMaskEdit([Optional] object CodePrefix, [Optional] object Level, [Optional] object Sequence, [Optional] object Length, [Optional] object Separator) =>
-		throw Later(nameof(WBSCodeMaskEdit));
+	/// <summary>Sets the project's WBS code prefix and the mask of one outline level (Level, from 1; default 1).</summary>
+	public void WBSCodeMaskEdit([Optional] object CodePrefix, [Optional] object Level, [Optional] object Sequence, [Optional] object Length, [Optional] object Separator)
+	{
+		var d = Active.Data;
+		if (Given(CodePrefix)) d.WbsCodePrefix = Convert.ToString(CodePrefix) ?? "";
+		int level = Given(Level) ? Convert.ToInt32(Level) : 1;
+		if (level < 1) throw new ArgumentOutOfRangeException(nameof(Level));
+		while (d.WbsMask.Count < level) d.WbsMask.Add(new WbsMaskLevel());
+		var mask = d.WbsMask[level - 1];
+		if (Given(Sequence)) mask.Sequence = Convert.ToInt32(Sequence);
+		if (Given(Length)) mask.Length = Convert.ToString(Length) ?? "Any";
+		if (Given(Separator)) mask.Separator = Convert.ToString(Separator) ?? ".";
+		Active.Dirty();
+	}
 
-	public object WBSCodeRenumber([Optional] object All) => throw Later(nameof(WBSCodeRenumber));
+	/// <summary>
+	/// Gives the tasks (All, else the selected ones) WBS codes from their outline position and the code mask:
+	/// the prefix, then each level's number (zero-padded to a numeric Length) followed by its separator.
+	/// </summary>
+	public object WBSCodeRenumber([Optional] object All)
+	{
+		var project = Active;
+		var d = project.Data;
+		var only = Given(All) && Convert.ToBoolean(All) ? null : WindowOf(project).SelectedTasks().Select(t => t.D).ToHashSet();
+		var numbers = new List<int>();
+		foreach (var task in d.Tasks)
+		{
+			while (numbers.Count > task.OutlineLevel) numbers.RemoveAt(numbers.Count - 1);
+			while (numbers.Count < task.OutlineLevel) numbers.Add(0);
+			numbers[^1]++;
+			if (only is not null && !only.Contains(task)) continue;
+			var code = new System.Text.StringBuilder(d.WbsCodePrefix);
+			for (int i = 0; i < numbers.Count; i++)
+			{
+				var mask = i < d.WbsMask.Count ? d.WbsMask[i] : new WbsMaskLevel();
+				if (i > 0) code.Append(i - 1 < d.WbsMask.Count ? d.WbsMask[i - 1].Separator : ".");
+				code.Append(int.TryParse(mask.Length, out var width) ? numbers[i].ToString().PadLeft(width, '0') : numbers[i].ToString());
+			}
+			task.Wbs = code.ToString();
+		}
+		project.Dirty();
+		return true;
+	}
 
 	/// <summary>Sets the summary information given by name (Project: a project's name, else the active one).</summary>
 	public object ProjectSummaryInfo([Optional] object Project, [Optional] object Title, [Optional] object Subject, [Optional] object Author, [Optional] object Company, [Optional] object Manager, [Optional] object Keywords, [Optional] object Comments, [Optional] object Calendar)

@@ -36,6 +36,8 @@ public sealed class ProjectData
 	public List<KeyValuePair<string, string>> DocumentProperties = new();
 	public Dictionary<string, CustomFieldData> CustomFields = new();
 	public List<int> TimelineTasks = new();
+	public string WbsCodePrefix = "";
+	public List<WbsMaskLevel> WbsMask = new();
 
 	private static readonly JsonSerializerOptions Json = new() { IncludeFields = true, WriteIndented = true };
 
@@ -44,6 +46,13 @@ public sealed class ProjectData
 	public static ProjectData FromJson(string json) => JsonSerializer.Deserialize<ProjectData>(json, Json)!;
 
 	public ProjectData Copy() => FromJson(ToJson());
+}
+
+/// <summary>One outline level of the WBS code mask (Sequence 0: ordered numbers; Length "Any" or a digit count).</summary>
+public sealed class WbsMaskLevel
+{
+	public int Sequence;
+	public string Length = "Any", Separator = ".";
 }
 
 /// <summary>A custom field's definition: title, value list, formula.</summary>

@@ -190,7 +190,8 @@ public sealed class StandInTask : M.Task
 		set => Change(nameof(Milestone), value, () => D.Milestone = value);
 	}
 
-	public bool Manual { get => D.Manual; set => Change(nameof(Manual), value, () => D.Manual = value); }
+	/// <summary>A task switched to manual keeps the start it had.</summary>
+	public bool Manual { get => D.Manual; set => Change(nameof(Manual), value, () => { if (value && !D.Manual) D.Start = StartDate; D.Manual = value; }); }
 
 	public bool Active { get => D.Active; set => Change(nameof(Active), value, () => D.Active = value); }
 
@@ -479,7 +480,8 @@ public sealed class StandInTask : M.Task
 	private void Field(object? value, [CallerMemberName] string name = "") =>
 		Change(name, value, () => Fields.Set(D, name, value));
 
-	private string T([CallerMemberName] string name = "") => (string)Fields.Get(D, name);
+	// object, not string: T(value) in a setter then binds to the setter below, not to this getter.
+	private string T([CallerMemberName] object? name = null) => (string)Fields.Get(D, (string)name!);
 	private void T(string value, [CallerMemberName] string name = "") => Field(value, name);
 	private bool F([CallerMemberName] string name = "") => (bool)Fields.Get(D, name);
 	private void F(bool value, [CallerMemberName] string name = "") => Field(value, name);

@@ -212,10 +212,10 @@ namespace Belnotro.Connector.Msp.Verbs
                                     nu.ValueKind == JsonValueKind.Number &&
                                     m.TryGetProperty("uid", out var ou))
                                 {
-                                    // Old uids share the dictionary with placeholder numbers. A
-                                    // $ref whose number is a moved row's old uid therefore
-                                    // resolves to its new uid.
-                                    minted[ou.GetInt32()] = nu.GetInt32();
+                                    // Every placeholder minted for the old uid now resolves to
+                                    // the new one.
+                                    foreach (var ph2 in minted.Where(kv => kv.Value == ou.GetInt32()).Select(kv => kv.Key).ToList())
+                                        minted[ph2] = nu.GetInt32();
                                 }
                             }
                         }
@@ -262,7 +262,7 @@ namespace Belnotro.Connector.Msp.Verbs
                     // Calls that change the outline's structure retire the index: the next
                     // read re-walks.
                     if (descriptor.Name is "tasks:delete" or "tasks:move"
-                        or "tasks:indent" or "tasks:outdent")
+                        or "tasks:indent" or "tasks:outdent" or "tasks:sort")
                         index.Invalidate();
                 }
             }

@@ -128,7 +128,7 @@ internal sealed class OutlineIndex
         for (int row = 1; row <= count; row++)                   // safegate-allow: bounded by project.Tasks.Count
         {
             Task? task;
-            try { task = project.Tasks[row]; }
+            try { task = project.Tasks.get_Item(row); }
             catch (System.Runtime.InteropServices.COMException ex) when (ComErrors.IsServerGone(ex)) { throw; }
             catch { task = null; }
             if (task is null)

@@ -89,7 +89,7 @@ internal sealed class TasksIndentHandler(bool outdent) : VerbHandler<TasksIndent
         if (id <= 1) return null;
         try
         {
-            Task? above = project.Tasks[id - 1];
+            Task? above = project.Tasks.get_Item(id - 1);
             // A row that can't be resolved gives null, so no warning is raised for it.
             return Object.ReferenceEquals(above, null) ? null : Convert.ToBoolean(above.Summary);
         }

@@ -204,7 +204,7 @@ internal sealed class TasksMoveHandler : VerbHandler<TasksMovePayload, TasksMove
 
                     // The pasted row is normally at the planned row; otherwise
                     // look for it by name within one subtree length around it.
-                    Task? landed = project.Tasks[destRow];
+                    Task? landed = project.Tasks.get_Item(destRow);
                     // The name is captured before the cut because the pasted row may carry a new
                     // unique id.
                     if (landed is null || landed.Name != capturedName)
@@ -217,7 +217,7 @@ internal sealed class TasksMoveHandler : VerbHandler<TasksMovePayload, TasksMove
                              row <= Math.Min(project.Tasks.Count, destRow + subtreeLen);
                              row++)
                         {
-                            var candidate = project.Tasks[row];
+                            var candidate = project.Tasks.get_Item(row);
                             if (candidate is not null && candidate.Name == capturedName && candidate.UniqueID != item.Uid)
                             {
                                 resolved = candidate;
@@ -329,7 +329,7 @@ internal sealed class TasksMoveHandler : VerbHandler<TasksMovePayload, TasksMove
         var all = new List<Task>(total);
         for (int i = 1; i <= total; i++)
         {
-            var t = project.Tasks[i];
+            var t = project.Tasks.get_Item(i);
             // Blank rows have no task and are neither re-keyed nor restored.
             if (t is null) continue;
             all.Add(t);
