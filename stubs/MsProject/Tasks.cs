@@ -190,7 +190,8 @@ public sealed class StandInTask : M.Task
 		set => Change(nameof(Milestone), value, () => D.Milestone = value);
 	}
 
-	public bool Manual { get => D.Manual; set => Change(nameof(Manual), value, () => D.Manual = value); }
+	/// <summary>A task switched to manual keeps the start it had.</summary>
+	public bool Manual { get => D.Manual; set => Change(nameof(Manual), value, () => { if (value && !D.Manual) D.Start = StartDate; D.Manual = value; }); }
 
 	public bool Active { get => D.Active; set => Change(nameof(Active), value, () => D.Active = value); }
 
