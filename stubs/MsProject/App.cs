@@ -1,7 +1,7 @@
 // Stands in for Microsoft Project: the Application object (_MSProject and its events, _EProjectApp2_Event) over
 // in-memory projects: the open projects and the active one, a window per project with its selection, options,
 // undo transactions (each labelled transaction keeps a snapshot of the project from before it, so Undo really
-// restores it), custom fields, baselines, files (the stand-in's own format: the project state as JSON), and the
+// restores it), custom fields, baselines, files (the stand-in's own format: the project state as JSON; MSPDI for the XML format), and the
 // events the add-in subscribes, raised when the state changes. Members whose verb work comes later throw
 // NotSupportedException("stand-in: … not implemented yet").
 namespace Belnotro.Stubs.MsProject;
@@ -516,11 +516,10 @@ public class StandInApp : M.Application
 
 	public void FileSaveAs(string Name, M.PjFileFormat Format, [Optional] object Option3, [Optional] object Option4, [Optional] object Option5, [Optional] object Option6, [Optional] object Option7, [Optional] object Option8, [Optional] object Option9, [Optional] object FormatID, [Optional] object Option11, [Optional] object Option12, [Optional] object Option13, [Optional] object Option14, [Optional] object Option15, [Optional] object Option16, [Optional] object Option17, [Optional] object Option18, [Optional] object Option19)
 	{
-		if (Given(FormatID) && Convert.ToString(FormatID) == "MSProject.XML" || Name.EndsWith(".xml", StringComparison.OrdinalIgnoreCase))
-			throw Later("FileSaveAs to MSPDI XML");
+		bool xml = Given(FormatID) && Convert.ToString(FormatID) == "MSProject.XML" || Name.EndsWith(".xml", StringComparison.OrdinalIgnoreCase);
 		var full = Path.GetFullPath(Name);
 		if (OpenProjects.Any(p => p != Active && p.Path == full)) throw new IOException($"{full} is open");
-		Active.SaveTo(full);
+		Active.SaveTo(full, xml);
 	}
 
 	/// <summary>Closes the active project (saving it first unless Save is pjDoNotSave).</summary>

@@ -230,10 +230,14 @@ public sealed class StandInProject : M.Project
 
 	public M.Filters ResourceFilters => new FilterCollection(this, taskFilters: false);
 
-	/// <summary>Writes the state to <paramref name="path"/> in the stand-in's own format.</summary>
-	internal void SaveTo(string path)
+	/// <summary>
+	/// Writes the state to <paramref name="path"/> in the stand-in's own format, or as MSPDI (xml, or by default a
+	/// path ending in .xml); the project is then that file's, as after MS Project's Save As.
+	/// </summary>
+	internal void SaveTo(string path, bool? xml = null)
 	{
-		File.WriteAllText(path, Data.ToJson());
+		if (xml ?? path.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)) Mspdi.Write(this, path);
+		else File.WriteAllText(path, Data.ToJson());
 		Path = System.IO.Path.GetFullPath(path);
 		_saved = true;
 		_lastSaveDate = DateTime.Now;
