@@ -246,7 +246,9 @@ public sealed class StandInProject : M.Project
 	internal static StandInProject Open(StandInApp app, string path)
 	{
 		var full = System.IO.Path.GetFullPath(path);
-		return new StandInProject(app, ProjectData.FromJson(File.ReadAllText(full)), System.IO.Path.GetFileName(full), full)
+		var text = File.ReadAllText(full);
+		if (text.TrimStart().StartsWith("<")) throw new NotSupportedException("stand-in: opening an MSPDI XML file not implemented yet");
+		return new StandInProject(app, ProjectData.FromJson(text), System.IO.Path.GetFileName(full), full)
 		{
 			_lastSaveDate = File.GetLastWriteTime(full),
 		};
