@@ -264,10 +264,14 @@ public sealed class StandInProject : M.Project
 
 	public M.Filters ResourceFilters => new FilterCollection(this, taskFilters: false);
 
-	/// <summary>Writes the state to <paramref name="path"/> in the stand-in's own format.</summary>
-	internal void SaveTo(string path)
+	/// <summary>
+	/// Writes the state to <paramref name="path"/> in the stand-in's own format, or as MSPDI (xml, or by default a
+	/// path ending in .xml); the project is then that file's, as after MS Project's Save As.
+	/// </summary>
+	internal void SaveTo(string path, bool? xml = null)
 	{
-		File.WriteAllText(path, Data.ToJson());
+		if (xml ?? path.EndsWith(".xml", StringComparison.OrdinalIgnoreCase)) Mspdi.Write(this, path);
+		else File.WriteAllText(path, Data.ToJson());
 		Path = System.IO.Path.GetFullPath(path);
 		_saved = true;
 		_lastSaveDate = DateTime.Now;
@@ -276,7 +280,9 @@ public sealed class StandInProject : M.Project
 	internal static StandInProject Open(StandInApp app, string path)
 	{
 		var full = System.IO.Path.GetFullPath(path);
-		return new StandInProject(app, ProjectData.FromJson(File.ReadAllText(full)), System.IO.Path.GetFileName(full), full)
+		var text = File.ReadAllText(full);
+		if (text.TrimStart().StartsWith("<")) throw new NotSupportedException("stand-in: opening an MSPDI XML file not implemented yet");
+		return new StandInProject(app, ProjectData.FromJson(text), System.IO.Path.GetFileName(full), full)
 		{
 			_lastSaveDate = File.GetLastWriteTime(full),
 		};
