@@ -163,9 +163,63 @@ public class StandInApp : M.Application
 
 	public bool LevelingCanSplit { get; set; } = true;
 
-	public bool LevelNow(bool All) => throw Later(nameof(LevelNow));
+	/// <summary>
+	/// Levels by delaying whole tasks (their leveling delay, in working minutes). In the leveling order, each
+	/// automatic leaf task with assignments (the selected ones unless All; within the leveling range) waits until
+	/// each work resource's units, with those of the tasks already placed beside it, fit its Max Units. Within
+	/// slack, a task that would need more delay than its total slack is left where it is. Manual tasks stay put.
+	/// </summary>
+	public bool LevelNow(bool All)
+	{
+		var project = Active;
+		var data = project.Data;
+		var chosen = TasksFor(All).Where(t => !t.Summary && !t.D.Manual && data.Assignments.Any(a => a.TaskUid == t.UniqueID)
+			&& (data.LevelEntireProject || t.StartDate >= (data.LevelFromDate ?? DateTime.MinValue) && t.StartDate <= (data.LevelToDate ?? DateTime.MaxValue))).ToList();
+		if (AutoClearLeveling) foreach (var t in chosen) t.D.LevelingDelay = 0;
+		var placed = data.Tasks.Select(project.TaskOf).Where(t => !t.Summary && !chosen.Contains(t)).ToList();
+		var order = LevelOrder switch
+		{
+			M.PjLevelOrder.pjLevelID => chosen.OrderBy(t => t.ID),
+			M.PjLevelOrder.pjLevelPriority => chosen.OrderByDescending(t => t.Priority).ThenBy(t => t.ID),
+			_ => chosen.OrderBy(t => t.StartDate).ThenByDescending(t => t.Priority).ThenBy(t => t.ID),
+		};
+		foreach (var task in order.ToList())
+		{
+			double was = task.D.LevelingDelay, slack = Convert.ToDouble(task.TotalSlack);
+			while (Overload(project, task, placed) is { } until && WorkTime.Minutes(project.ProjectCalendar, task.StartDate, until) is var more && more > 0)
+				task.D.LevelingDelay += more;
+			if (LevelWithinSlack && task.D.LevelingDelay - was > slack) task.D.LevelingDelay = was;
+			placed.Add(task);
+		}
+		project.Dirty();
+		return true;
+	}
 
-	public bool LevelingClear(bool All) => throw Later(nameof(LevelingClear));
+	/// <summary>The earliest finish of a placed task beside <paramref name="task"/> that overloads a work resource they share, or null.</summary>
+	private static DateTime? Overload(StandInProject project, StandInTask task, List<StandInTask> placed)
+	{
+		var data = project.Data;
+		DateTime start = task.StartDate, finish = task.FinishDate, until = DateTime.MaxValue;
+		foreach (var mine in data.Assignments.Where(a => a.TaskUid == task.UniqueID))
+		{
+			var resource = data.Resources.FirstOrDefault(r => r.Uid == mine.ResourceUid);
+			if (resource is null || resource.Type != 0) continue;
+			var beside = placed.Where(o => o.StartDate < finish && o.FinishDate > start)
+				.SelectMany(o => data.Assignments.Where(a => a.TaskUid == o.UniqueID && a.ResourceUid == mine.ResourceUid).Select(a => (Task: o, a.Units))).ToList();
+			if (beside.Count == 0 || mine.Units + beside.Sum(b => b.Units) <= resource.MaxUnits + 1e-9) continue;
+			var end = beside.Min(b => b.Task.FinishDate);
+			if (end < until) until = end;
+		}
+		return until == DateTime.MaxValue ? null : until;
+	}
+
+	/// <summary>Takes the leveling delay off every task (All) or the selected ones.</summary>
+	public bool LevelingClear(bool All)
+	{
+		foreach (var task in TasksFor(All)) task.D.LevelingDelay = 0;
+		Active.Dirty();
+		return true;
+	}
 
 	// ---- Calendars.
 

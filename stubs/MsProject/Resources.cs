@@ -113,7 +113,8 @@ public sealed class StandInResource : M.Resource
 		Project.Dirty();
 	}
 
-	private string T([CallerMemberName] string name = "") => D.Texts.TryGetValue(name, out var s) ? s : "";
+	// The getter's first parameter is no string, so a setter's T(value) binds to the setter below, not to this.
+	private string T(int _ = 0, [CallerMemberName] string name = "") => D.Texts.TryGetValue(name, out var s) ? s : "";
 	private void T(string value, [CallerMemberName] string name = "") => Change(name, value, () => D.Texts[name] = value ?? "");
 
 	public string Text1 { get => T(); set => T(value); }
@@ -226,14 +227,12 @@ public sealed class StandInAssignment : M.Assignment
 
 	public string ResourceName => Res.Name;
 
-	/// <summary>A fraction (1 = 100%) or, in percent display mode, a percent.</summary>
+	/// <summary>A fraction (1 = 100%) whatever the display mode: the display mode only changes how the field shows.</summary>
 	public object Units
 	{
-		get => Percent ? D.Units * 100 : D.Units;
-		set => Change(nameof(Units), value, () => D.Units = Convert.ToDouble(value, CultureInfo.InvariantCulture) / (Percent ? 100 : 1));
+		get => D.Units;
+		set => Change(nameof(Units), value, () => D.Units = Convert.ToDouble(value, CultureInfo.InvariantCulture));
 	}
-
-	private bool Percent => Project.Data.ShowAssignmentUnitsAs == (int)M.PjAssignmentUnits.pjPercentageAssignmentUnits;
 
 	public object Work { get => D.Work; set => Change(nameof(Work), value, () => D.Work = Convert.ToDouble(value, CultureInfo.InvariantCulture)); }
 
@@ -271,19 +270,21 @@ public sealed class AssignmentList : M.Assignments
 
 	public int Count => _rows().Count;
 
-	/// <summary>Assigns resource ResourceID (its unique id) to task TaskID (its unique id) at Units (1 = 100%).</summary>
+	/// <summary>Assigns resource ResourceID (its row ID) to task TaskID (its row ID) at Units (1 = 100%).</summary>
 	public M.Assignment Add(int TaskID, int ResourceID, double Units)
 	{
 		var data = _project.Data;
-		var task = _project.TaskOf(data.Tasks.FirstOrDefault(t => t.Uid == TaskID) ?? throw new ArgumentException($"no task with unique id {TaskID}"));
-		if (data.Resources.All(r => r.Uid != ResourceID)) throw new ArgumentException($"no resource with unique id {ResourceID}");
-		if (data.Assignments.Any(a => a.TaskUid == TaskID && a.ResourceUid == ResourceID))
+		if (TaskID < 1 || TaskID > data.Tasks.Count) throw new ArgumentException($"no task with ID {TaskID}");
+		if (ResourceID < 1 || ResourceID > data.Resources.Count) throw new ArgumentException($"no resource with ID {ResourceID}");
+		var task = _project.TaskOf(data.Tasks[TaskID - 1]);
+		int resourceUid = data.Resources[ResourceID - 1].Uid;
+		if (data.Assignments.Any(a => a.TaskUid == task.UniqueID && a.ResourceUid == resourceUid))
 			throw new InvalidOperationException("the resource is already assigned to the task");
 		var assignment = new AssignmentData
 		{
 			Uid = data.NextAssignmentUid++,
-			TaskUid = TaskID,
-			ResourceUid = ResourceID,
+			TaskUid = task.UniqueID,
+			ResourceUid = resourceUid,
 			Units = Units,
 			Work = task.DurationMinutes * Units,
 		};

@@ -23,6 +23,8 @@ public sealed class TaskData
 	public DateTime? ConstraintDate, Deadline, Start, ActualStart, ActualFinish;
 	/// <summary>Minutes (working minutes, or calendar minutes when Elapsed).</summary>
 	public double Duration = 480;
+	/// <summary>Working minutes leveling put before the task's start.</summary>
+	public double LevelingDelay;
 	public bool Elapsed;
 	public double PercentComplete;
 	public double? Work;
@@ -260,17 +262,21 @@ public sealed class StandInTask : M.Task
 					var p = Project.TaskOf(pred);
 					DateTime? earliest = link.Type switch
 					{
-						(int)M.PjTaskLinkType.pjFinishToStart => WorkTime.Add(cal, p.FinishDate, link.Lag),
-						(int)M.PjTaskLinkType.pjStartToStart => WorkTime.Add(cal, p.StartDate, link.Lag),
+						(int)M.PjTaskLinkType.pjFinishToStart => Lagged(cal, p.FinishDate, link),
+						(int)M.PjTaskLinkType.pjStartToStart => Lagged(cal, p.StartDate, link),
 						_ => null, // finish-to-finish and start-to-finish are not scheduled by the stand-in
 					};
 					if (earliest > start) start = earliest.Value;
 				}
 			}
 			finally { _visiting.Remove(D); }
-			return WorkTime.Add(cal, start, 0);
+			return WorkTime.Add(cal, start, D.LevelingDelay);
 		}
 	}
+
+	/// <summary>A date moved by a link's lag: calendar minutes for an elapsed lag, else working minutes.</summary>
+	private static DateTime Lagged(CalendarData cal, DateTime from, LinkData link) =>
+		link.LagType == (int)M.PjFormatUnit.pjElapsedMinute ? from.AddMinutes(link.Lag) : WorkTime.Add(cal, from, link.Lag);
 
 	internal DateTime FinishDate
 	{
@@ -809,16 +815,19 @@ public class Dependencies : M.TaskDependencies
 		if (From.UniqueID == _task.UniqueID) throw new ArgumentException("a task cannot be linked to itself");
 		if (Reaches(project.Data, _task.UniqueID, From.UniqueID))
 			throw new InvalidOperationException("this link would make a circular relationship");
-		double lag = Lag switch
+		// A lag text may be negative (a lead): "-1d"; an elapsed one ("2ed") keeps an elapsed lag format.
+		var (lag, elapsed) = Lag switch
 		{
-			null or System.Reflection.Missing => 0,
-			string s => StandInTask.ParseDuration(s, project.Data).Minutes,
-			_ => Convert.ToDouble(Lag, CultureInfo.InvariantCulture),
+			null or System.Reflection.Missing => (0, false),
+			string s when s.TrimStart().StartsWith("-") => StandInTask.ParseDuration(s.TrimStart().Substring(1), project.Data) is var (m, e) ? (-m, e) : default,
+			string s => StandInTask.ParseDuration(s, project.Data),
+			_ => (Convert.ToDouble(Lag, CultureInfo.InvariantCulture), false),
 		};
 		var link = project.Data.Links.FirstOrDefault(l => l.PredUid == From.UniqueID && l.SuccUid == _task.UniqueID);
 		if (link is null) project.Data.Links.Add(link = new LinkData { PredUid = From.UniqueID, SuccUid = _task.UniqueID });
 		link.Type = (int)Type;
 		link.Lag = lag;
+		link.LagType = elapsed ? (int)M.PjFormatUnit.pjElapsedMinute : 3;
 		project.Dirty();
 		project.App.BeforeTaskChange(_task, "Predecessors", _task.Predecessors);
 		return new Dependency(project, link);
