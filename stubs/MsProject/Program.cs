@@ -5,6 +5,7 @@
 // the XML, and presses a control by calling its onAction callback by name.
 //   tab                  list the tab's controls
 //   press <controlId>    press a control (a toggle button flips)
+//   rename <id> <name>   rename the task in row <id> of the active project, as a person would in the grid
 //   quit                 shut the add-in down and exit
 namespace Belnotro.Stubs.MsProject;
 
@@ -29,7 +30,7 @@ internal static class Program
 		var ribbon = new RibbonHost(new Belnotro.Connector.AddIn.Connect());
 		ribbon.Load(app);
 		Console.WriteLine($"MS Project stand-in: \"{app.ActiveProject.Name}\" is open; the add-in is loaded.");
-		Console.WriteLine("Commands: tab | press <controlId> | quit");
+		Console.WriteLine("Commands: tab | press <controlId> | rename <id> <name> | quit");
 
 		var reader = new Thread(() =>
 		{
@@ -37,7 +38,7 @@ internal static class Program
 			while ((line = Console.ReadLine()) is not null)
 			{
 				var command = line.Trim();
-				if (command.Length > 0) ui.BeginInvoke(new Action(() => Run(ribbon, command)));
+				if (command.Length > 0) ui.BeginInvoke(new Action(() => Run(app, ribbon, command)));
 			}
 		}) { IsBackground = true };
 		reader.Start();
@@ -48,7 +49,7 @@ internal static class Program
 		return 0;
 	}
 
-	private static void Run(RibbonHost ribbon, string command)
+	private static void Run(StandInApp app, RibbonHost ribbon, string command)
 	{
 		var parts = command.Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
 		try
@@ -62,12 +63,16 @@ internal static class Program
 					ribbon.Press(parts[1].Trim());
 					ribbon.List(Console.Out);
 					break;
+				case "rename" when parts.Length == 2 && parts[1].Split(new[] { ' ' }, 2) is [var id, var name]:
+					app.ActiveProject.Tasks.get_Item(int.Parse(id)).Name = name.Trim();
+					Console.WriteLine($"Task {id} renamed to \"{name.Trim()}\".");
+					break;
 				case "quit":
 					ribbon.Unload();
 					WinForms.Application.ExitThread();
 					break;
 				default:
-					Console.WriteLine("Commands: tab | press <controlId> | quit");
+					Console.WriteLine("Commands: tab | press <controlId> | rename <id> <name> | quit");
 					break;
 			}
 		}
