@@ -1,5 +1,5 @@
-// Stands in for Microsoft Project: the program. It opens a project (a new empty "Project1", or a file of the
-// stand-in's own format named on the command line), loads the add-in as Office does (creates its COM-visible
+// Stands in for Microsoft Project: the program. It opens a project (a new empty "Project1", or the files of the
+// stand-in's own format named on the command line, the last one active), loads the add-in as Office does (creates its COM-visible
 // entry class, asks it for its ribbon XML, calls onLoad and OnConnection with the Application) and runs the
 // WinForms message loop. Its console shows the belnotro tab as the ribbon would, asking the callbacks named in
 // the XML, and presses a control by calling its onAction callback by name.
@@ -21,8 +21,8 @@ internal static class Program
 	private static int Main(string[] args)
 	{
 		var app = new StandInApp();
-		if (args.Length > 0) app.FileOpenEx(args[0]);
-		else app.NewProject();
+		foreach (var file in args) app.FileOpenEx(file);
+		if (args.Length == 0) app.NewProject();
 
 		// Console commands are read on a background thread and run on this (the UI) thread, as ribbon clicks are.
 		var ui = new WinForms.Control();
