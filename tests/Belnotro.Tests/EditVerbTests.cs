@@ -69,7 +69,8 @@ public class EditVerbTests
         Assert.Equal((960.0, 700, "t", true, 4.5, "h", true), (Convert.ToDouble(dig.Duration), dig.Priority, dig.Text3, dig.Flag2, Convert.ToDouble(dig.Number4), (string)((dynamic)dig).Hyperlink, (bool)((dynamic)dig).Marked));
         Assert.Equal("a" + Environment.NewLine + "b", dig.Notes);
         var p2 = Named(msp, "P2");
-        Assert.Equal((true, new DateTime(2030, 3, 4, 8, 0, 0)), (p2.Manual, (DateTime)p2.Start));
+        // Made manual before its start is written, so the start sets no start-no-earlier-than constraint.
+        Assert.Equal((true, new DateTime(2030, 3, 4, 8, 0, 0), 0), (p2.Manual, (DateTime)p2.Start, p2.ConstraintType));
     }
 
     [Fact]

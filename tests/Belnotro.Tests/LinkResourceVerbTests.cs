@@ -226,6 +226,19 @@ public class LinkResourceVerbTests
         Assert.Equal(app.ActiveProject.Tasks[1].Start, app.ActiveProject.Tasks[2].Start);
     }
 
+    [Fact]
+    public void Resources_level_ends_when_a_placed_task_follows_the_one_it_delays()
+    {
+        using var msp = new StandInFixture();
+        Ok(msp.Send("tasks:create", """{"undoLabel":"Add","items":[{"name":"Hoist A","durationMinutes":480},{"name":"Hoist B","durationMinutes":4800}]}"""));
+        Ok(msp.Send("resources:create", """{"undoLabel":"Res","items":[{"name":"Rig"}]}"""));
+        Ok(msp.Send("assignments:add", """{"undoLabel":"As","items":[{"taskUid":1,"resourceUid":1},{"taskUid":2,"resourceUid":1}]}"""));
+        Ok(msp.Send("links:add", """{"undoLabel":"Link","links":[{"predUid":2,"succUid":1,"type":"SS"}]}"""));
+
+        Ok(msp.Send("resources:level", """{"undoLabel":"Level","withinSlack":false}"""));
+        Ok(msp.Send("connector:ping"));
+    }
+
     [Theory]
     [InlineData("""{"undoLabel":"Level","goal":"finish"}""", "refused")]
     [InlineData("""{"undoLabel":"Level","uids":[40]}""", "refused")]

@@ -102,6 +102,16 @@ public class ProjectVerbTests
     }
 
     [Fact]
+    public void A_repeated_query_after_a_move_reads_the_moved_dates()
+    {
+        using var msp = Plan();
+        string Start() => Ok(msp.Send("tasks:query", """{"fields":["start"]}""")).GetProperty("tasks")[0].GetProperty("start").GetString()!;
+        Assert.Equal("2027-01-04T08:00:00", Start());
+        Ok(msp.Send("project:move", """{"undoLabel":"Move","date":"2027-02-01T08:00:00"}"""));
+        Assert.Equal("2027-02-01T08:00:00", Start());
+    }
+
+    [Fact]
     public void Baselines_are_saved_and_cleared_by_number_interim_and_uids()
     {
         using var msp = Plan();

@@ -195,8 +195,8 @@ internal sealed class VerbDispatcher
         session.ScopedFileId = envelope.FileId;
         try
         {
-            // Cached export data is dropped before any data-changing verb runs.
-            if (descriptor.ChangesData) MspdiExport.InvalidateCache();
+            // Cached export data and task rows are dropped before any data-changing verb runs.
+            if (descriptor.ChangesData) { MspdiExport.InvalidateCache(); TasksQueryHandler.InvalidateCache(); }
             if (descriptor.Risk != Risk.Read)
             {
                 // 15.2: writes get a longer COM retry budget while MS Project is busy.

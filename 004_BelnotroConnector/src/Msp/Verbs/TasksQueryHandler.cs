@@ -64,6 +64,9 @@ internal sealed class TasksQueryHandler : Belnotro.Connector.Dispatch.VerbHandle
     private static (string Path, int Count, long? Version, string Fields,
         DateTime At, List<TaskRow> Rows)? _rows;
 
+    /// <summary>The next read then always reads the project again.</summary>
+    public static void InvalidateCache() => _rows = null;
+
     /// <summary>
     /// The tasks, read for the given read set. Where the XML export serves the
     /// project, they come from that export; otherwise, or when the export

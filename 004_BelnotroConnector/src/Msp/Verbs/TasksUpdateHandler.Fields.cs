@@ -10,12 +10,15 @@ internal sealed partial class TasksUpdateHandler
     /// Writes the fields named in <paramref name="set"/> to one task: the core fields through the
     /// task and <see cref="TaskFields"/>, then the wider surface through
     /// <see cref="TaskFieldsExtra.Write"/>. A core write MS Project refuses throws (the item fails);
-    /// a wider field it lacks or refuses is a warning. The type and effort-driven switches go before
-    /// duration and work, which they decide how MS Project recalculates.
+    /// a wider field it lacks or refuses is a warning. The scheduling mode, type and effort-driven
+    /// switches go before duration, work and dates, which they decide how MS Project recalculates.
     /// </summary>
     private static void ApplyFields(MspSession session, Task task, int uid, TaskSetFields set, List<string> warnings)
     {
         if (set.Name is { } name) task.Name = name;
+        // Manual first, as tasks:create does, so the dates below are written under the task's
+        // final scheduling mode (an automatic task takes a start as a constraint).
+        if (set.Manual is { } manual) task.Manual = manual;
         if (set.CalendarName is { } calendar) task.Calendar = calendar;
         if (set.TaskType is { } type) task.Type = (PjTaskFixedType)(int)type;
         if (set.EffortDriven is { } effortDriven) task.EffortDriven = effortDriven;
