@@ -128,6 +128,43 @@ public class P6Tests
             doc.Links.OrderBy(l => l.PredUid).Select(l => (l.PredUid, l.SuccUid, l.Type, l.LagMinutes)));
     }
 
+    /// <summary>Patches the sample, with <paramref name="replace"/> applied to its text, and reads it back.</summary>
+    static Belnotro.Protocol.Mspdi.MspdiDocument PatchedBack(List<TaskDto> tasks, List<LinkDto> links, params (string Old, string New)[] replace)
+    {
+        var text = replace.Aggregate(Text("sample.pmxml.xml"), (t, r) => t.Replace(r.Old, r.New));
+        var (patched, _) = PmxmlPatch.Apply(XDocument.Parse(text), tasks, links);
+        return P6ModelBuilder.Build(PmxmlReader.Read(patched.ToString()).Rows, Today);
+    }
+
+    [Fact]
+    public void Pmxml_patch_drops_the_first_relationship_after_placing_the_new_ones()
+    {
+        var (tasks, links) = Edited(P6ModelBuilder.Build(PmxmlReader.Read(Text("sample.pmxml.xml")).Rows, Today));
+        var doc = PatchedBack([.. tasks.Where(t => t.Uid != 2001)], [.. links.Where(l => l.PredUid != 2001)]);
+        Assert.Equal(new[] { "Deck span", "Snag list" }, doc.Tasks.Where(t => !t.Summary).Select(t => t.Name));
+        Assert.Equal((2002, 2003, LinkType.FS), doc.Links.Select(l => (l.PredUid, l.SuccUid, l.Type)).Single());
+    }
+
+    [Fact]
+    public void Pmxml_patch_gives_a_new_activity_none_of_the_template_progress()
+    {
+        var (tasks, links) = Edited(P6ModelBuilder.Build(PmxmlReader.Read(Text("sample.pmxml.xml")).Rows, Today));
+        var doc = PatchedBack(tasks, links, ("<Name>Foundations</Name>", "<Name>Foundations</Name><PhysicalPercentComplete>0.4</PhysicalPercentComplete><ActualLaborUnits>12</ActualLaborUnits>"));
+        var snag = doc.Tasks.Single(t => t.Uid == 2003);
+        Assert.Equal((null, null), (snag.PhysicalPercentComplete, snag.PercentWorkComplete));
+    }
+
+    [Fact]
+    public void Pmxml_patch_gives_a_new_wbs_none_of_the_template_udf_values()
+    {
+        var (tasks, links) = Edited(P6ModelBuilder.Build(PmxmlReader.Read(Text("sample.pmxml.xml")).Rows, Today));
+        var doc = PatchedBack([.. tasks, new TaskDto { Uid = 2, Id = 10, Name = "Fit-out", Summary = true }], links,
+            ("<UDFType>", "<UDFType><ObjectId>901</ObjectId><SubjectArea>WBS</SubjectArea><DataType>Text</DataType><Title>Zone</Title></UDFType><UDFType>"),
+            ("<Name>Build</Name>", "<Name>Build</Name><UDF><TypeObjectId>901</TypeObjectId><TextValue>North</TextValue></UDF>"));
+        Assert.Contains(doc.Tasks.Single(t => t.Name == "Build").Fields!, v => v.Field == "p6-udf:901" && v.Text == "North");
+        Assert.DoesNotContain(doc.Tasks.Single(t => t.Name == "Fit-out").Fields ?? [], v => v.Field == "p6-udf:901");
+    }
+
     [Theory]
     [InlineData("FT_TEXT", 720, null, null, "udf_text", "1.5d")]
     [InlineData("FT_TEXT", null, true, null, "udf_text", "Yes")]

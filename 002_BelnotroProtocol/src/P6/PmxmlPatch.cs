@@ -67,6 +67,7 @@ public static class PmxmlPatch
                 Set(el, N, "ObjectId", wid);
                 Set(el, N, "GUID", null);                              // P6 assigns one
                 Set(el, N, "Code", Short(s.Name));
+                el.Elements(N("UDF")).Remove();                        // the clone carries no UDF values
                 wbses[0].AddBeforeSelf(el);
                 wbses.Add(el);
                 notes.Add($"new WBS \"{s.Name}\"");
@@ -108,7 +109,7 @@ public static class PmxmlPatch
                 Set(el, N, "Id", "V" + (actIdSeq += 10).ToString(CultureInfo.InvariantCulture)); // V-prefixed Id flags the new ones
                 Set(el, N, "Type", t.Milestone ? (t.StartMilestone == false ? "Finish Milestone" : "Start Milestone") : "Task Dependent");
                 Set(el, N, "Status", "Not Started");
-                foreach (var c in new[] { "ActualStartDate", "ActualFinishDate", "ActualDuration" })
+                foreach (var c in new[] { "ActualStartDate", "ActualFinishDate", "ActualDuration", "ActualLaborUnits", "ActualNonLaborUnits", "PhysicalPercentComplete" })
                     Set(el, N, c, null);                               // the clone carries no actuals
                 // Keeps the clone from inheriting the template activity's code assignments and UDF values.
                 el.Elements(N("Code")).Remove();
@@ -146,6 +147,8 @@ public static class PmxmlPatch
         var relSeq = rels.Select(r => Int(Val(r, N, "ObjectId"))).DefaultIfEmpty().Max();
         var kept = new HashSet<(string, string)>();
         var removedRels = 0;
+        // Deleted links leave the document only after the new ones are placed before rels[0].
+        var dropped = new List<XElement>();
         foreach (var r in rels.ToList())
         {
             var predProject = Val(r, N, "PredecessorProjectObjectId");
@@ -154,7 +157,7 @@ public static class PmxmlPatch
             var ends = (Val(r, N, "PredecessorActivityObjectId") ?? "", Val(r, N, "SuccessorActivityObjectId") ?? "");
             // This also drops links to activities removed above, since their ends are not in the
             // loaded set.
-            if (!loadedLinkKeys.TryGetValue(ends, out var l)) { r.Remove(); removedRels++; continue; } // link deleted
+            if (!loadedLinkKeys.TryGetValue(ends, out var l)) { dropped.Add(r); removedRels++; continue; } // link deleted
             var type = Word(l.Type);
             var lag = l.LagMinutes / 60.0;
             // Lag is stored in hours; matches within one minute count as unchanged. For example,
@@ -181,6 +184,7 @@ public static class PmxmlPatch
             rels[0].AddBeforeSelf(r);
             removedRels++;
         }
+        dropped.ForEach(r => r.Remove());
         if (removedRels > 0) notes.Add($"{removedRels} relationship changes");
 
         // ── 4. Resource assignments of removed activities go with them. Costs, UDFs, calendars: untouched. ──
