@@ -13,15 +13,14 @@ if (args.Length is not (1 or 3) || args.Length == 3 && args[1] != "--limit-tasks
 	return 2;
 }
 var inv = CultureInfo.InvariantCulture;
-// An import ceiling only when asked for: the readers refuse a file over it with ImportLimitException.
-ImportLimits? limits = args.Length == 3
-	? new ImportLimits(int.Parse(args[2], inv), 100_000, 10_000, 100_000, 1_000, 200_000_000)
-	: null;
-
 MspdiDocument doc;
 string format;
 try
 {
+	// An import ceiling only when asked for: the readers refuse a file over it with ImportLimitException.
+	ImportLimits? limits = args.Length == 3
+		? new ImportLimits(int.Parse(args[2], inv), 100_000, 10_000, 100_000, 1_000, 200_000_000)
+		: null;
 	var text = File.ReadAllText(args[0]);
 	if (PmxmlReader.Looks(text))
 	{
@@ -46,9 +45,11 @@ try
 		doc = MspdiReader.Read(stream, limits);
 	}
 }
-catch (Exception ex) when (ex is ImportLimitException or InvalidOperationException or System.Xml.XmlException)
+catch (Exception ex) when (ex is ImportLimitException or InvalidOperationException or System.Xml.XmlException
+	or IOException or UnauthorizedAccessException or FormatException or OverflowException)
 {
-	// A file over a limit, or one that holds no schedule the readers know.
+	// A file over a limit, one missing or unreadable, a limit that is no whole number, or a file
+	// that holds no schedule the readers know.
 	Console.Error.WriteLine((ex is ImportLimitException ? "refused: " : "not read: ") + ex.Message);
 	return 1;
 }
