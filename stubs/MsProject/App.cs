@@ -167,7 +167,7 @@ public class StandInApp : M.Application
 	/// <summary>
 	/// Levels by delaying whole tasks (their leveling delay, in working minutes). In the leveling order, each
 	/// automatic leaf task with assignments (the selected ones unless All; within the leveling range) waits until
-	/// each work resource's units, with those of the tasks already placed beside it, fit its Max Units. Within
+	/// each work resource's units, with those of the tasks already placed beside it (but for those that follow it by links), fit its Max Units. Within
 	/// slack, a task that would need more delay than its total slack is left where it is. Manual tasks stay put.
 	/// </summary>
 	public bool LevelNow(bool All)
