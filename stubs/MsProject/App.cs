@@ -188,7 +188,7 @@ public class StandInApp : M.Application
 		{
 			double was = task.D.LevelingDelay, slack = Convert.ToDouble(task.TotalSlack);
 			// A placed task that follows this one by links moves with it, so no delay can clear it.
-			var following = Following(data, task.UniqueID);
+			var following = Dependencies.Following(data, task.UniqueID);
 			var beside = placed.Where(o => !following.Contains(o.UniqueID)).ToList();
 			while (Overload(project, task, beside) is { } until && WorkTime.Minutes(project.ProjectCalendar, task.StartDate, until) is var more && more > 0)
 				task.D.LevelingDelay += more;
@@ -197,21 +197,6 @@ public class StandInApp : M.Application
 		}
 		project.Dirty();
 		return true;
-	}
-
-	/// <summary>The UniqueIDs of the tasks that follow <paramref name="uid"/> by links, directly or through others.</summary>
-	private static HashSet<int> Following(ProjectData data, int uid)
-	{
-		var seen = new HashSet<int>();
-		var next = new Stack<int>();
-		next.Push(uid);
-		while (next.Count > 0)
-		{
-			var from = next.Pop();
-			foreach (var link in data.Links.Where(l => l.PredUid == from))
-				if (seen.Add(link.SuccUid)) next.Push(link.SuccUid);
-		}
-		return seen;
 	}
 
 	/// <summary>The earliest finish of a placed task beside <paramref name="task"/> that overloads a work resource they share, or null.</summary>

@@ -815,7 +815,7 @@ public class Dependencies : M.TaskDependencies
 	{
 		var project = _task.Project;
 		if (From.UniqueID == _task.UniqueID) throw new ArgumentException("a task cannot be linked to itself");
-		if (Reaches(project.Data, _task.UniqueID, From.UniqueID))
+		if (Following(project.Data, _task.UniqueID).Contains(From.UniqueID))
 			throw new InvalidOperationException("this link would make a circular relationship");
 		// A lag text may be negative (a lead): "-1d"; an elapsed one ("2ed") keeps an elapsed lag format.
 		var (lag, elapsed) = Lag switch
@@ -835,19 +835,19 @@ public class Dependencies : M.TaskDependencies
 		return new Dependency(project, link);
 	}
 
-	/// <summary>Whether a chain of links leads from task <paramref name="from"/> to task <paramref name="to"/>.</summary>
-	private static bool Reaches(ProjectData data, int from, int to)
+	/// <summary>The UniqueIDs of the tasks that follow <paramref name="uid"/> by links, directly or through others.</summary>
+	internal static HashSet<int> Following(ProjectData data, int uid)
 	{
 		var seen = new HashSet<int>();
-		var stack = new Stack<int>(new[] { from });
-		while (stack.Count > 0)
+		var next = new Stack<int>();
+		next.Push(uid);
+		while (next.Count > 0)
 		{
-			int uid = stack.Pop();
-			if (uid == to) return true;
-			if (!seen.Add(uid)) continue;
-			foreach (var l in data.Links.Where(l => l.PredUid == uid)) stack.Push(l.SuccUid);
+			var from = next.Pop();
+			foreach (var link in data.Links.Where(l => l.PredUid == from))
+				if (seen.Add(link.SuccUid)) next.Push(link.SuccUid);
 		}
-		return false;
+		return seen;
 	}
 }
 
