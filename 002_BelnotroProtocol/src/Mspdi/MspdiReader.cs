@@ -51,7 +51,8 @@ public static class MspdiReader
             {
                 // Only the first depth-1 Name is kept, while a later Title replaces an earlier
                 // one. The project name prefers Title over Name.
-                st.Name ??= reader.ReadElementContentAsString();
+                var name = reader.ReadElementContentAsString();
+                st.Name ??= name;
                 continue;
             }
 
