@@ -122,6 +122,13 @@ public static class SourceIds
         // These are the uids of rows that are not being renamed; a stamp equal to one of them
         // would collide. If row 5 carries stamp 7 and row 7 carries none, row 5 stays 5.
         HashSet<int> kept = all.Select(r => r.Uid).Except(own.Select(r => r.Uid)).ToHashSet();
+        // A row whose stamp is refused keeps its uid, so that uid is kept as well and may refuse others.
+        List<(int Uid, int? Mine)> refused;
+        while ((refused = own.Where(r => kept.Contains(r.Mine!.Value)).ToList()).Count > 0)
+        {
+            own.RemoveAll(refused.Contains);
+            kept.UnionWith(refused.Select(r => r.Uid));
+        }
         // Rows that trade uids (3 stamped 4, 4 stamped 3) are both in own and neither is in kept,
         // so the swap goes through.
         foreach ((int uid, int? mine) in own.Where(r => !kept.Contains(r.Mine!.Value)))
