@@ -116,7 +116,7 @@ public static class P6ClndrData
             AppendShifts(sb, shifts);
             sb.Append("))");
         }
-        sb.Append(")))");
+        sb.Append("))))");
         return sb.ToString();
     }
 
