@@ -93,7 +93,7 @@ public static class P6Udfs
                 row2["proj_id"] = target.OnProject ? projId : "";
                 // Rows that Fill rejects are not added, but the old value for that row was still
                 // removed above, so the row is left with no value.
-                if (Fill(row2, logical, v!, minutesPerDay)) values.Add(row2);
+                if (v != null && Fill(row2, logical, v, minutesPerDay)) values.Add(row2);
             }
         }
 
