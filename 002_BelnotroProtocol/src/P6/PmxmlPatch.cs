@@ -88,7 +88,7 @@ public static class PmxmlPatch
         var acts = project.Elements(N("Activity")).ToList();
         // Non-summary task uids equal activity ObjectIds. Duplicate ObjectIds throw here.
         var byUid_ = acts.ToDictionary(a => Val(a, N, "ObjectId") ?? "");  // keyed by ObjectId
-        var actSeq = acts.Select(a => Int(Val(a, N, "ObjectId"))).DefaultIfEmpty().Max();
+        var actSeq = acts.Select(a => Int(Val(a, N, "ObjectId"))).Concat(byUid.Keys).DefaultIfEmpty().Max();
         // Takes everything from the first digit onwards, so "A1020" gives 1020; an Id like "A10-X"
         // fails to parse and counts as 0. New Ids step by 10 from the highest, e.g. V1030.
         var actIdSeq = acts.Select(a => Int(new string((Val(a, N, "Id") ?? "").SkipWhile(c => !char.IsDigit(c)).ToArray()))).DefaultIfEmpty().Max();
@@ -152,8 +152,8 @@ public static class PmxmlPatch
         foreach (var r in rels.ToList())
         {
             var predProject = Val(r, N, "PredecessorProjectObjectId");
-            // A null predecessor project is treated as this project.
-            if (predProject is not null && predProject != projectId) continue; // link from another project, leave untouched
+            // A null project on either end is treated as this project.
+            if ((predProject is not null && predProject != projectId) || (Val(r, N, "SuccessorProjectObjectId") is { } succProject && succProject != projectId)) continue; // link to or from another project, leave untouched
             var ends = (Val(r, N, "PredecessorActivityObjectId") ?? "", Val(r, N, "SuccessorActivityObjectId") ?? "");
             // This also drops links to activities removed above, since their ends are not in the
             // loaded set.
