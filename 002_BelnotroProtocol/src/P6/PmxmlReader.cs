@@ -67,7 +67,7 @@ public static class PmxmlReader
 				"TASKPRED" => ["task_pred_id", "task_id", "pred_task_id", "proj_id", "pred_proj_id", "pred_type", "lag_hr_cnt"],
 				"RSRC" => ["rsrc_id", "rsrc_name", "rsrc_short_name", "rsrc_type", "ot_flag", "ot_factor"],
 				"RSRCRATE" => ["rsrc_rate_id", "rsrc_id", "max_qty_per_hr", "cost_per_qty", "cost_per_qty2", "cost_per_qty3", "cost_per_qty4", "cost_per_qty5", "start_date"],
-				"TASKRSRC" => ["taskrsrc_id", "task_id", "proj_id", "rsrc_id", "target_qty", "target_qty_per_hr", "act_reg_qty", "act_ot_qty", "remain_qty", "cost_per_qty", "cost_qty_link_flag", "target_cost", "act_reg_cost", "act_ot_cost", "remain_cost", "acct_id", "act_start_date", "act_end_date", "restart_date", "reend_date", "target_start_date", "target_end_date"],
+				"TASKRSRC" => ["taskrsrc_id", "task_id", "proj_id", "rsrc_id", "target_qty", "target_qty_per_hr", "act_reg_qty", "act_ot_qty", "remain_qty", "cost_per_qty", "cost_qty_link_flag", "rate_type", "target_cost", "act_reg_cost", "act_ot_cost", "remain_cost", "acct_id", "act_start_date", "act_end_date", "restart_date", "reend_date", "target_start_date", "target_end_date"],
 				"CALENDAR" => ["clndr_id", "clndr_name", "clndr_type", "day_hr_cnt", "week_hr_cnt", "base_clndr_id", "clndr_data"],
 				"ACTVTYPE" => ["actv_code_type_id", "actv_code_type", "seq_num", "actv_code_type_scope", "proj_id"],
 				"ACTVCODE" => ["actv_code_id", "actv_code_type_id", "short_name", "actv_code_name", "parent_actv_code_id", "seq_num"],
