@@ -275,7 +275,7 @@ public sealed class HubClient : IAsyncDisposable
                         Ready?.Invoke();
                         return;
                     }
-                    catch (OperationCanceledException)
+                    catch (OperationCanceledException) when (_cts.IsCancellationRequested)
                     {
                         return;
                     }
@@ -596,7 +596,7 @@ public sealed class HubClient : IAsyncDisposable
                 Log?.Invoke($"Payload sent by reference: {bytes.Length:N0} bytes for '{type}'.");
             }
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (_cts.IsCancellationRequested)
         {
             return;
         }
