@@ -157,6 +157,12 @@ internal static class MspdiExport
                     Type.Missing,
                     Type.Missing,
                     Type.Missing);
+                // Saving back under the captured name ties the project to the user's file again
+                // and lets go of the temp file.
+                if (!string.Equals(project.FullName, fullName, StringComparison.OrdinalIgnoreCase))
+                {
+                    ((_MSProject)application).FileSaveAs(fullName, PjFileFormat.pjMPP);
+                }
             }
             finally
             {
