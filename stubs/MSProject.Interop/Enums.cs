@@ -20,11 +20,11 @@ public enum PjTaskFixedType
 	pjFixedWork = 2,
 }
 
-/// <summary>How assignment units show. ShowAssignmentUnitsAs is read as an int and 1 means percent (UnitsScale).</summary>
+/// <summary>How assignment units show. ShowAssignmentUnitsAs is read as an int and 0 means percent (UnitsScale).</summary>
 public enum PjAssignmentUnits
 {
-	pjDecimalAssignmentUnits = 0,
-	pjPercentageAssignmentUnits = 1,
+	pjPercentageAssignmentUnits = 0,
+	pjDecimalAssignmentUnits = 1,
 }
 
 /// <summary>

@@ -88,7 +88,7 @@ public interface Project
 
 	bool NewTasksCreatedAsManual { get; set; }
 
-	/// <summary>Read as an int: 1 = percent display mode (see PjAssignmentUnits).</summary>
+	/// <summary>Read as an int: 0 = percent display mode (see PjAssignmentUnits).</summary>
 	PjAssignmentUnits ShowAssignmentUnitsAs { get; set; }
 
 	// Leveling options.

@@ -8,7 +8,7 @@ namespace Belnotro.Connector.Msp;
 /// default and edited units are percentages throughout the plugin model, so
 /// MSP's native 0..1 storage unit never leaks past the one COM read that
 /// produces it. The display mode is NEVER assumed to be the storage mode: in a
-/// "%" display mode (1), "Units" reads "50%", not 0.5.
+/// "%" display mode (0), "Units" reads "50%", not 0.5.
 /// </summary>
 internal static class UnitsScale
 {
@@ -36,8 +36,8 @@ internal static class UnitsScale
         // The project's answer wins; the application is asked only when the project is null or
         // unreadable.
         int? mode = TryRead(project) ?? TryRead(app);
-        // Only mode 1 counts as percent; any other readable value means fraction mode.
-        return mode.HasValue ? mode.Value == 1 : null;
+        // Only mode 0 counts as percent; any other readable value means fraction mode.
+        return mode.HasValue ? mode.Value == 0 : null;
     }
 
     private static int? TryRead(object? host)
