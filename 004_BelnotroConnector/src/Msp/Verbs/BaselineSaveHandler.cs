@@ -58,7 +58,11 @@ internal sealed class BaselineSaveHandler : VerbHandler<BaselineSavePayload, Bas
         // A non-whole-project BaselineSave acts on the selected tasks, so the Uids must be
         // selected first.
         if (!wholeProject)
+        {
             RowSelect.Select(app, project, payload.Uids!, errors, "baseline save");
+            if (errors.Count > 0)
+                throw new VerbException("connector-error", "Baseline save could not select every requested task: " + string.Join("; ", errors));
+        }
 
         bool ok = app.BaselineSave(
             wholeProject,                         // whole project, or only the selected tasks
