@@ -127,7 +127,8 @@ internal sealed class FieldsDefineHandler : VerbHandler<FieldsDefinePayload, Fie
         {
             if (payload.Formula.Trim().Length == 0)
             {
-                Guard(() => app.CustomFieldProperties(field, PjCustomFieldAttribute.pjFieldAttributeNone, PjSummaryCalc.pjCalcNone, false, false), warnings, "remove formula");
+                if (payload.Values == null || payload.Values.Count == 0)
+                    Guard(() => app.CustomFieldProperties(field, PjCustomFieldAttribute.pjFieldAttributeNone, PjSummaryCalc.pjCalcNone, false, false), warnings, "remove formula");
                 exported.Add("formula removed");
             }
             else
