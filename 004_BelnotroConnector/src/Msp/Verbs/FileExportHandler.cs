@@ -84,8 +84,9 @@ internal sealed class FileExportHandler : VerbHandler<FileExportPayload, FileExp
             else
             {
                 // Save it back as .mpp under its old name so the original file holds it again.
-                try { app.FileSaveAs(oldFull, PjFileFormat.pjMPP); repointed = false; }
+                try { try { app.DisplayAlerts = false; } catch { } app.FileSaveAs(oldFull, PjFileFormat.pjMPP); repointed = false; }
                 catch (Exception ex) { warnings.Add($"could not re-associate the project with {oldFull}: {ex.Message} — Save As .mpp in MS Project"); }
+                finally { try { app.DisplayAlerts = oldAlerts; } catch { } }
             }
         }
 
