@@ -238,13 +238,15 @@ internal sealed class ResourcesCreateHandler : VerbHandler<ResourcesCreatePayloa
         {
             foreach (ResourceCreateItem item in accepted)
             {
+                dynamic? resource = null;
+                int uid = 0;
                 try
                 {
                     // Type.Missing leaves the optional second argument at its default.
-                    dynamic resource = resources.Add(item.Name, Type.Missing);
+                    resource = resources.Add(item.Name, Type.Missing);
                     // The unique id is read straight after Add so it can tag any rate warnings for
                     // this resource.
-                    int uid = (int)resource.UniqueID;
+                    uid = (int)resource.UniqueID;
                     if (item.Type is { } type)
                     {
                         resource.Type = type;
@@ -285,10 +287,22 @@ internal sealed class ResourcesCreateHandler : VerbHandler<ResourcesCreatePayloa
                 catch (Exception ex)
                 {
                     // Any other failure, including an out-of-range text field index, is recorded,
-                    // and the loop moves on to the next item.
+                    // a half-written resource is removed where possible, and the loop moves on to
+                    // the next item.
+                    if (resource is not null)
+                    {
+                        try
+                        {
+                            resource.Delete();
+                            resource = null;
+                        }
+                        catch (COMException dex) when (!ComErrors.IsServerGone(dex))
+                        {
+                        }
+                    }
                     failed.Add(new ItemError
                     {
-                        Uid = 0,
+                        Uid = resource is null ? 0 : uid,
                         Code = "com-error",
                         Message = $"creating \"{item.Name}\": {ex.Message}",
                     });
