@@ -173,7 +173,7 @@ internal sealed class ResourcesQueryHandler : VerbHandler<ResourcesQueryPayload,
             ["h"] = "h", ["hr"] = "h",
             ["d"] = "d", ["day"] = "d",
             ["w"] = "w", ["wk"] = "w",
-            ["m"] = "mo", ["mo"] = "mo", ["mon"] = "mo",
+            ["mo"] = "mo", ["mon"] = "mo",
             ["y"] = "y", ["yr"] = "y",
         };
 }
