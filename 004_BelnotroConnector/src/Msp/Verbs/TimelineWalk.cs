@@ -59,9 +59,10 @@ internal static class TimelineWalk
                     // Each element is visited before the cursor moves on. Returning false stops
                     // both loops.
                     if (!visit(uid!.Value)) { more = false; break; }
+                    var prevUid = uid;
                     ((_MSProject)app).SelectCellRight();
                     uid = SelectedUid(app);
-                    if (uid == null || uid == rowUid) break; // off the row's right end (and no blind advance when the cursor did not move)
+                    if (uid == null || uid == rowUid || uid == prevUid) break; // off the row's right end (and no blind advance when the cursor did not move)
                 }
             }
         }
