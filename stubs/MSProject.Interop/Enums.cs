@@ -364,6 +364,12 @@ public enum PjBarType
 	pjDashed = 2,
 }
 
+public enum PjFillPattern
+{
+	pjHollowPattern = 0,
+	pjSolidFillPattern = 1,
+}
+
 public enum PjCalculation
 {
 	pjManual = 0,

@@ -350,8 +350,8 @@ internal sealed class ViewBarsHandler : VerbHandler<ViewBarsPayload, ViewBarsRes
     private static object ParsePattern(string? text) => (text ?? "").Trim().ToLowerInvariant() switch
     {
         "" => Type.Missing,
-        "solid" => MSP.PjBarType.pjSolid,
-        "framed" or "hollow" or "outline" => MSP.PjBarType.pjFramed,
+        "solid" => MSP.PjFillPattern.pjSolidFillPattern,
+        "framed" or "hollow" or "outline" => MSP.PjFillPattern.pjHollowPattern,
         "dashed" => MSP.PjBarType.pjDashed,
         var other => throw new VerbException("bad-payload", $"pattern '{other}': solid | framed | dashed"),
     };
