@@ -112,7 +112,7 @@ internal sealed class FilterDefineHandler : VerbHandler<FilterDefinePayload, Fil
                 {
                     if (!exists) throw new VerbException("bad-payload",
                         $"filter \"{p.Name}\": give its criteria to create it");
-                    app.FilterEdit(p.Name, taskFilter, Type.Missing, Type.Missing, Type.Missing,
+                    app.FilterEdit(own, taskFilter, Type.Missing, Type.Missing, Type.Missing,
                         p.NewName ?? Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                         p.ShowInMenu ?? (object)Type.Missing, p.ShowSummaryTasks ?? (object)Type.Missing);
                     what = "changed filter \"" + (p.NewName ?? p.Name) + "\"";

@@ -71,7 +71,7 @@ internal sealed class ViewDefineHandler : VerbHandler<ViewDefinePayload, ViewDef
                         throw new VerbException("bad-payload", "a combination view needs both topView and bottomView");
                     // The Create flag is true only when no view of that name is in the file.
                     // Otherwise the existing view is redefined.
-                    app.ViewEditCombination(p.Name, !existsHere, p.NewName ?? Type.Missing,
+                    app.ViewEditCombination(name, !existsHere, p.NewName ?? Type.Missing,
                         p.TopView, p.BottomView, p.ShowInMenu ?? (object)Type.Missing);
                     applied = $"{(existsHere ? "changed" : "created")} combination view \"{p.NewName ?? p.Name}\": {p.TopView} over {p.BottomView}";
                 }
@@ -82,7 +82,7 @@ internal sealed class ViewDefineHandler : VerbHandler<ViewDefinePayload, ViewDef
                     var screen = p.Screen == null ? (existsHere ? null : (PjViewScreen?)PjViewScreen.pjGantt) : ViewDefinitions.ScreenOf(p.Screen);
                     // Every field not given is passed as Type.Missing, so the call leaves that
                     // setting out.
-                    app.ViewEditSingle(p.Name, !existsHere, p.NewName ?? Type.Missing,
+                    app.ViewEditSingle(name, !existsHere, p.NewName ?? Type.Missing,
                         screen ?? (object)Type.Missing, p.ShowInMenu ?? (object)Type.Missing,
                         p.HighlightFilter ?? (object)Type.Missing,
                         p.Table ?? (object)Type.Missing, p.Filter ?? (object)Type.Missing,
