@@ -110,6 +110,7 @@ public class LinkResourceVerbTests
 
         Assert.Equal(0, result.GetProperty("succeeded").GetInt32());
         Assert.Contains("rate per must be", result.GetProperty("failed")[0].GetProperty("message").GetString());
+        Assert.Equal(0, msp.App.ActiveProject.Resources.Count);
     }
 
     [Fact]

@@ -41,6 +41,10 @@ public class MspdiTests
             cal.Exceptions!.Select(CalendarRecurrence.Text));
     }
 
+    [Fact]
+    public void A_second_project_name_is_read_past_and_the_first_kept() =>
+        Assert.Equal("Bridge", ReadText("<Name>Bridge</Name><Name>Copy</Name>").Project.Name);
+
     [Theory]
     [InlineData("PT8H0M0S", 480)]
     [InlineData("PT30S", 1)]
@@ -107,6 +111,13 @@ public class MspdiTests
         Assert.Equal((12, 12), (doc.Tasks[1].ParentUid!.Value, doc.Links[0].PredUid));
         Assert.Empty(doc.Fields);
         Assert.Contains("2 tasks kept the file's unique ID", doc.Warnings.Single());
+
+        var chain = SourceIds.Restore(new MspdiDocument
+        {
+            Fields = [FieldDefs.FromSlot(FieldEntity.Task, "Text2", SourceIds.FieldName)],
+            Tasks = [new TaskDto { Uid = 1, Fields = [Stamp("2")] }, new TaskDto { Uid = 2, Fields = [Stamp("3")] }, new TaskDto { Uid = 3 }],
+        });
+        Assert.Equal(new[] { 1, 2, 3 }, chain.Tasks.Select(t => t.Uid));
     }
 
     [Fact]

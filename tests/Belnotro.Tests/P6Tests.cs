@@ -165,6 +165,20 @@ public class P6Tests
         Assert.DoesNotContain(doc.Tasks.Single(t => t.Name == "Fit-out").Fields ?? [], v => v.Field == "p6-udf:901");
     }
 
+    [Fact]
+    public void Pmxml_patch_keeps_two_new_activities_apart_and_a_link_into_another_project()
+    {
+        var text = Text("sample.pmxml.xml").Replace("<SuccessorProjectObjectId>100<", "<SuccessorProjectObjectId>200<");
+        var (tasks, links) = Edited(P6ModelBuilder.Build(PmxmlReader.Read(text).Rows, Today));
+        var (patched, _) = PmxmlPatch.Apply(XDocument.Parse(text),
+            [.. tasks, new TaskDto { Uid = 2005, Id = 11, Name = "Paint", ParentUid = 1_000_000_501 }, new TaskDto { Uid = 2004, Id = 10, Name = "Handover", ParentUid = 1_000_000_501 }],
+            [.. links.Where(l => l.PredUid != 2001)]);
+        var ns = patched.Root!.Name.Namespace;
+        Assert.Equal(new[] { "Deck span", "Foundations", "Handover", "Paint", "Snag list" },
+            patched.Descendants(ns + "Activity").Select(a => (string)a.Element(ns + "Name")!).OrderBy(n => n));
+        Assert.Single(patched.Descendants(ns + "Relationship"), r => (string?)r.Element(ns + "SuccessorProjectObjectId") == "200");
+    }
+
     [Theory]
     [InlineData("FT_TEXT", 720, null, null, "udf_text", "1.5d")]
     [InlineData("FT_TEXT", null, true, null, "udf_text", "Yes")]

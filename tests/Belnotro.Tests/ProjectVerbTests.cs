@@ -118,6 +118,7 @@ public class ProjectVerbTests
         Assert.False(Ok(msp.Send("baseline:save", """{"undoLabel":"BL"}""")).GetProperty("overwrote").GetBoolean());
         Assert.True(Ok(msp.Send("baseline:save", """{"undoLabel":"BL"}""")).GetProperty("overwrote").GetBoolean());
         Ok(msp.Send("baseline:save", """{"undoLabel":"BL3","baselineNumber":3,"uids":[1,3]}"""));
+        Assert.Equal("connector-error", Error(msp.Send("baseline:save", """{"undoLabel":"BL3","baselineNumber":3,"uids":[2,42]}""")));
         Assert.Equal(2, Ok(msp.Send("baseline:save", """{"undoLabel":"IP","interim":2,"uids":[2]}""")).GetProperty("interim").GetInt32());
         Assert.Equal(new[] { 0, 3 }, Task(msp, 1).GetProperty("baselines").EnumerateArray().Select(b => b.GetProperty("number").GetInt32()));
         var starts = Ok(msp.Send("tasks:query", """{"fields":["start2"]}""")).GetProperty("tasks");
@@ -176,9 +177,10 @@ public class ProjectVerbTests
         using var msp = new StandInFixture();
         var list = Ok(msp.Send("fields:define", """{"undoLabel":"D","field":"Text5","title":"Phase","values":["Design"," design ","","Build"]}"""));
         Assert.Equal("value list 2 value(s), restricted", list.GetProperty("applied")[1].GetString());
-        var again = Ok(msp.Send("fields:define", """{"undoLabel":"D","field":"Text5","values":["A","B","C"],"allowOtherValues":true}"""));
+        var again = Ok(msp.Send("fields:define", """{"undoLabel":"D","field":"Text5","values":["A","B","C"],"allowOtherValues":true,"formula":""}"""));
         Assert.Equal("Phase", again.GetProperty("previousTitle").GetString());
         Assert.Equal("value list 3 value(s) (replaced 2), other values allowed", again.GetProperty("applied")[0].GetString());
+        Assert.Equal((int)M.PjCustomFieldAttribute.pjFieldAttributeValueList, ((Belnotro.Stubs.MsProject.StandInProject)msp.App.ActiveProject).Data.CustomFields[nameof(M.PjCustomField.pjCustomTaskText5)].Attribute);
 
         var formula = Ok(msp.Send("fields:define", """{"undoLabel":"D","field":"Number2","title":"Double","formula":"[Duration]*2","rollup":"max"}"""));
         Assert.Equal("formula [Duration]*2 (rollup max)", formula.GetProperty("applied")[1].GetString());

@@ -18,6 +18,7 @@ public class ProtocolTests
         var data = P6ClndrData.Write(
             [("Mon", ["08:00-12:00", "13:00-17:00"]), ("Sat", ["00:00-24:00"]), ("Sun", []), ("X", ["08:00-09:00"])],
             [(new DateTime(2024, 3, 29, 10, 0, 0), []), (new DateTime(2024, 3, 30), [" 09:00 - 13:00 "])]);
+        Assert.Equal(data.Count(c => c == '('), data.Count(c => c == ')'));
         var (week, exceptions) = P6ClndrData.Parse(data);
         Assert.Equal(new[] { "Monday 08:00-12:00,13:00-17:00", "Saturday 00:00-24:00", "Sunday " },
             week.Select(d => $"{d.Day} {string.Join(",", d.Shifts)}"));

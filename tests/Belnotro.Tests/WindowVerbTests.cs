@@ -252,9 +252,9 @@ public class WindowVerbTests
         using var msp = Plan();
         Assert.StartsWith("created bar style \"Late\"", Result(msp.Send("view:bars",
             """{"style":{"name":"Late","from":"Start","to":"Finish","showFor":"Critical","row":2,"color":"#FF8000"}}""")).GetProperty("applied").GetString());
-        Assert.StartsWith("updated", Result(msp.Send("view:bars", """{"style":{"name":"Late","color":"red","shape":"thin"}}""")).GetProperty("applied").GetString());
+        Assert.StartsWith("updated", Result(msp.Send("view:bars", """{"style":{"name":"Late","color":"red","shape":"thin","pattern":"solid"}}""")).GetProperty("applied").GetString());
         var late = Data(msp).BarStyles.Single(b => b.Name == "Late");
-        Assert.Equal(("Start", "Finish", 2, "pjRed", (int?)(int)M.PjBarShape.pjRectangleMiddle), (late.From, late.To, late.Row, late.Color, late.MiddleShape));
+        Assert.Equal(("Start", "Finish", 2, "pjRed", (int?)(int)M.PjBarShape.pjRectangleMiddle, (int?)(int)M.PjFillPattern.pjSolidFillPattern), (late.From, late.To, late.Row, late.Color, late.MiddleShape, late.MiddlePattern));
 
         Result(msp.Send("view:bars", """{"toggles":{"critical":true,"baseline":1,"slack":false}}"""));
         Assert.Equal(new[] { "Baseline1", "Slack", "Critical" }, Data(msp).BarToggles.Keys);
