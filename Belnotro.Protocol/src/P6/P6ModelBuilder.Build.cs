@@ -271,19 +271,19 @@ public static partial class P6ModelBuilder
                 {
                     if (!(int.TryParse(S(r, "rsrc_id"), out var uid)))
                         continue;
-                    // labor is true only for RT_Mat rows. Those become Material resources and are
+                    // material is true only for RT_Mat rows. Those become Material resources and are
                     // the only ones given a unit.
-                    var labor = S(r, "rsrc_type") == "RT_Mat";
+                    var material = S(r, "rsrc_type") == "RT_Mat";
                     RateDto std = null, ovt = null;
                     // Overtime applies only when ot_flag is Y and the factor is above zero. The
                     // overtime rate is the standard rate times the factor, rounded to 4 places
                     // away from zero: 40 × 1.5 gives 60.
                     var ot = S(r, "ot_flag") == "Y" && Num(r, "ot_factor") is { } f && f > 0 ? f : (double?)null;
-                    if (cost.TryGetValue(S(r, "rsrc_id") ?? "", out var c0))
+                    if (cost.TryGetValue(S(r, "rsrc_id") ?? "", out var standardPrice))
                     {
-                        std = Rate(c0.C, labor);
+                        std = Rate(standardPrice.C, material);
                         if (ot is { } q)
-                            ovt = Rate(Math.Round(c0.C * q, 4, MidpointRounding.AwayFromZero), labor);
+                            ovt = Rate(Math.Round(standardPrice.C * q, 4, MidpointRounding.AwayFromZero), material);
                     }
                     List<RatePeriodDto> tableSet = null;
                     if (rates.TryGetValue(S(r, "rsrc_id") ?? "", out var sets))
@@ -303,8 +303,8 @@ public static partial class P6ModelBuilder
                                 {
                                     Table = t,
                                     From = D(x, "start_date") is { Year: > 1984 } l ? l : null,
-                                    StandardRate = Rate(v, labor),
-                                    OvertimeRate = ot is { } q ? Rate(Math.Round(v * q, 4, MidpointRounding.AwayFromZero), labor) : null
+                                    StandardRate = Rate(v, material),
+                                    OvertimeRate = ot is { } q ? Rate(Math.Round(v * q, 4, MidpointRounding.AwayFromZero), material) : null
                                 });
                             }
                         // A single period is not attached as a rate table; only the standard and
@@ -317,8 +317,8 @@ public static partial class P6ModelBuilder
                         Uid = uid,
                         Id = nextResource++,
                         Name = S(r, "rsrc_name") ?? S(r, "rsrc_short_name") ?? "Resource",
-                        Type = labor ? ResourceType.Material : ResourceType.Work,
-                        Unit = labor && S(r, "unit_id") is { } u ? byUid.GetValueOrDefault(u) : null,
+                        Type = material ? ResourceType.Material : ResourceType.Work,
+                        Unit = material && S(r, "unit_id") is { } u ? byUid.GetValueOrDefault(u) : null,
                         StandardRate = std,
                         OvertimeRate = ovt,
                         Rates = tableSet,
@@ -364,7 +364,7 @@ public static partial class P6ModelBuilder
                         OvertimeWorkMinutes = Num(r, "act_ot_qty") is { } o && o > 0 ? Minutes(o) : null,
                         RemainingWorkMinutes = Minutes(Num(r, "remain_qty")),
                         CostPerUnit = Num(r, "cost_per_qty"),
-                        RateTable = S(r, "rate_type") is { } rt && rt.Length > 12 && int.TryParse(rt.AsSpan(12), out var q2) && q2 is >= 2 and <= 5 ? q2 - 1 : (int?)null,
+                        RateTable = S(r, "rate_type") is { } rt && rt.Length > 12 && int.TryParse(rt.AsSpan(12), out var priceNumber) && priceNumber is >= 2 and <= 5 ? priceNumber - 1 : (int?)null,
                         CostsFromUnits = S(r, "cost_qty_link_flag") switch { "Y" => true, "N" => false, _ => null },
                         Cost = AtCompletion(Num(r, "act_reg_cost") is { } ac ? ac + (Num(r, "act_ot_cost") ?? 0) : Num(r, "act_ot_cost"), Num(r, "remain_cost"), Num(r, "target_cost")),
                         BudgetCost = Num(r, "target_cost"),

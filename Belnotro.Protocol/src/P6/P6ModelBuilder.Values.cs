@@ -185,8 +185,8 @@ public static partial class P6ModelBuilder
         int remaining = Minutes(Num(a, "remain_qty")) ?? (D(a, "act_start_date") != null ? 0 : Minutes(Num(a, "target_qty")) ?? 0);
         // A charged period needs a finish strictly after its start. Unlike AssignmentDone, a
         // zero-length window yields no period here.
-        if (charged > 0 && D(a, "act_start_date") is { } st && (D(a, "act_end_date") ?? D(a, "restart_date")) is { } fn1 && fn1 > st)
-            yield return new WorkPeriod(st, fn1, charged);
+        if (charged > 0 && D(a, "act_start_date") is { } st && (D(a, "act_end_date") ?? D(a, "restart_date")) is { } end && end > st)
+            yield return new WorkPeriod(st, end, charged);
         // Each end of the remaining window falls back to its target date on its own, so
         // restart_date can pair with target_end_date.
         if (remaining > 0 && (D(a, "restart_date") ?? D(a, "target_start_date")) is { } rstart

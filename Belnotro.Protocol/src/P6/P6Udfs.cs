@@ -84,16 +84,16 @@ public static class P6Udfs
             {
                 int key = entry.Key;
                 FieldValue? v = entry.Value;
-                string? target2 = target.Row(key);
+                string? fkId = target.Row(key);
                 // Keys with no row in the target table are skipped and reported in the notes.
-                if (target2 == null) { unresolved++; continue; }
-                Dictionary<string, string> row2 = Row(rows.Columns("UDFVALUE"));
-                row2["udf_type_id"] = typeId;
-                row2["fk_id"] = target2;
-                row2["proj_id"] = target.OnProject ? projId : "";
+                if (fkId == null) { unresolved++; continue; }
+                Dictionary<string, string> valueRow = Row(rows.Columns("UDFVALUE"));
+                valueRow["udf_type_id"] = typeId;
+                valueRow["fk_id"] = fkId;
+                valueRow["proj_id"] = target.OnProject ? projId : "";
                 // Rows that Fill rejects are not added, but the old value for that row was still
                 // removed above, so the row is left with no value.
-                if (v != null && Fill(row2, logical, v, minutesPerDay)) values.Add(row2);
+                if (v != null && Fill(valueRow, logical, v, minutesPerDay)) values.Add(valueRow);
             }
         }
 
@@ -133,7 +133,7 @@ public static class P6Udfs
             case "FT_FLOAT_2_DECIMALS":
                 // Minutes become days at minutesPerDay, rounded to 2 places. For example, 600
                 // minutes at 480 per day gives 1.25. A flag becomes 1 or 0.
-                double? number = v.Number ?? (v.Minutes is int m2 ? Math.Round(m2 / (double)minutesPerDay, 2, MidpointRounding.AwayFromZero) : v.Flag is bool b ? (b ? 1 : 0) : null);
+                double? number = v.Number ?? (v.Minutes is int wholeMinutes ? Math.Round(wholeMinutes / (double)minutesPerDay, 2, MidpointRounding.AwayFromZero) : v.Flag is bool b ? (b ? 1 : 0) : null);
                 if (number is not double d) return false;
                 row["udf_number"] = d.ToString("0.####", CultureInfo.InvariantCulture);
                 return true;
@@ -145,7 +145,7 @@ public static class P6Udfs
             default:
                 // Falls back in order: text, flag as Yes or No, number, minutes as days with a "d"
                 // suffix (720 at 480 gives "1.5d"), then the date only.
-                string? text = v.Text ?? (v.Flag is bool fl ? (fl ? "Yes" : "No") : v.Number is double num2 ? num2.ToString(CultureInfo.InvariantCulture) : v.Minutes is int mm2 ? (Math.Round(mm2 / (double)minutesPerDay, 2, MidpointRounding.AwayFromZero)).ToString(CultureInfo.InvariantCulture) + "d" : v.Date is DateTime d2 ? d2.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null);
+                string? text = v.Text ?? (v.Flag is bool fl ? (fl ? "Yes" : "No") : v.Number is double plainNumber ? plainNumber.ToString(CultureInfo.InvariantCulture) : v.Minutes is int dayMinutes ? (Math.Round(dayMinutes / (double)minutesPerDay, 2, MidpointRounding.AwayFromZero)).ToString(CultureInfo.InvariantCulture) + "d" : v.Date is DateTime date ? date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : null);
                 if (string.IsNullOrEmpty(text)) return false;
                 row["udf_text"] = text;
                 return true;

@@ -87,7 +87,7 @@ public static class PmxmlPatch
         // ── 2. Activities. New ones are cloned from an existing activity. ──
         var acts = project.Elements(N("Activity")).ToList();
         // Non-summary task uids equal activity ObjectIds. Duplicate ObjectIds throw here.
-        var byUid_ = acts.ToDictionary(a => Val(a, N, "ObjectId") ?? "");  // keyed by ObjectId
+        var actByObjectId = acts.ToDictionary(a => Val(a, N, "ObjectId") ?? "");
         var actSeq = acts.Select(a => Int(Val(a, N, "ObjectId"))).Concat(byUid.Keys).DefaultIfEmpty().Max();
         // Takes everything from the first digit onwards, so "A1020" gives 1020; an Id like "A10-X"
         // fails to parse and counts as 0. New Ids step by 10 from the highest, e.g. V1030.
@@ -98,7 +98,7 @@ public static class PmxmlPatch
         foreach (var t in tasks.Where(t => !t.Summary))
         {
             var key = t.Uid.ToString(CultureInfo.InvariantCulture);
-            if (!byUid_.TryGetValue(key, out var el))
+            if (!actByObjectId.TryGetValue(key, out var el))
             {
                 if (acts.Count == 0) { notes.Add($"new activity \"{t.Name}\" skipped — nothing to clone"); continue; }
                 key = (++actSeq).ToString(CultureInfo.InvariantCulture);
@@ -115,7 +115,7 @@ public static class PmxmlPatch
                 el.Elements(N("Code")).Remove();
                 el.Elements(N("UDF")).Remove();
                 acts[0].AddBeforeSelf(el);
-                byUid_[key] = el;
+                actByObjectId[key] = el;
                 newActs++;
             }
             Fill(el, N, t);

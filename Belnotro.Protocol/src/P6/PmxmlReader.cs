@@ -327,15 +327,15 @@ public static class PmxmlReader
 	static void AddCalendar(P6Rows rows, XElement cal, Func<string, XName> N, Func<XElement?, string, string?> V)
 	{
 		// The standard week's days and the dated exceptions, each with its work periods
-		var defined = (cal.Element(N("StandardWorkWeek"))?.Elements(N("StandardWorkHours")) ?? Array.Empty<XElement>()).Where(d => V(d, "DayOfWeek") is { Length: > 0 })
+		var week = (cal.Element(N("StandardWorkWeek"))?.Elements(N("StandardWorkHours")) ?? Array.Empty<XElement>()).Where(d => V(d, "DayOfWeek") is { Length: > 0 })
 			.Select(d => (D: V(d, "DayOfWeek")!, H: Hours(d))).ToList();
 		// Exceptions whose Date does not parse are dropped. An exception with no WorkTime keeps an
 		// empty period list.
-		var defined2 = (cal.Element(N("HolidayOrExceptions"))?.Elements(N("HolidayOrException")) ?? Array.Empty<XElement>())
+		var exceptions = (cal.Element(N("HolidayOrExceptions"))?.Elements(N("HolidayOrException")) ?? Array.Empty<XElement>())
 							.Select(ex => (IsDay: DateTime.TryParse(V(ex, "Date"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d), D: d, H: Hours(ex)))
 							.Where(x => x.IsDay).Select(x => (D: x.D, H: x.H)).ToList();
 		// Standard week entries without a DayOfWeek were already dropped above.
-		var data = P6ClndrData.Write(defined, defined2);
+		var data = P6ClndrData.Write(week, exceptions);
 		// Only Type "Resource" gives CA_Rsrc. Any other or missing type becomes CA_Base.
 		Add(rows, "CALENDAR", ("clndr_id", V(cal, "ObjectId")), ("clndr_name", V(cal, "Name")), ("clndr_type", V(cal, "Type") == "Resource" ? "CA_Rsrc" : "CA_Base"),
 			("day_hr_cnt", V(cal, "HoursPerDay")), ("week_hr_cnt", V(cal, "HoursPerWeek")), ("base_clndr_id", V(cal, "BaseCalendarObjectId")), ("clndr_data", data));

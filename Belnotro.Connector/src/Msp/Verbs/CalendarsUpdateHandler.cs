@@ -120,10 +120,10 @@ internal sealed class CalendarsUpdateHandler : VerbHandler<CalendarsUpdatePayloa
                     // the first, without skipping items as the indexes shift.
                     for (int n = (int)exceptions.Count; n >= 1; n--)
                     {
-                        dynamic ex1 = exceptions.Item(n);
-                        if (string.Equals((string)ex1.Name, exceptionName, StringComparison.OrdinalIgnoreCase))
+                        dynamic existing = exceptions.Item(n);
+                        if (string.Equals((string)existing.Name, exceptionName, StringComparison.OrdinalIgnoreCase))
                         {
-                            ex1.Delete();
+                            existing.Delete();
                             removed = true;
                         }
                     }
@@ -150,7 +150,7 @@ internal sealed class CalendarsUpdateHandler : VerbHandler<CalendarsUpdatePayloa
                 catch (Exception ex) { warnings.Add($"{day.Day}: " + ex.Message); }
             }
 
-            foreach (CalendarExceptionDto ex1 in payload.Exceptions ?? Array.Empty<CalendarExceptionDto>())
+            foreach (CalendarExceptionDto requested in payload.Exceptions ?? Array.Empty<CalendarExceptionDto>())
             {
                 try
                 {
@@ -160,25 +160,25 @@ internal sealed class CalendarsUpdateHandler : VerbHandler<CalendarsUpdatePayloa
                     for (int n = (int)exceptions.Count; n >= 1; n--)
                     {
                         dynamic existing = exceptions.Item(n);
-                        if (!string.IsNullOrEmpty(ex1.Name) && string.Equals((string)existing.Name, ex1.Name, StringComparison.OrdinalIgnoreCase))
+                        if (!string.IsNullOrEmpty(requested.Name) && string.Equals((string)existing.Name, requested.Name, StringComparison.OrdinalIgnoreCase))
                             existing.Delete();
                     }
                     // A default Finish means a one-day exception that ends on Start.
-                    DateTime end = ex1.Finish == default ? ex1.Start : ex1.Finish;
+                    DateTime end = requested.Finish == default ? requested.Start : requested.Finish;
                     // Type.Missing leaves the Name argument out of the COM call.
-                    object exName = string.IsNullOrEmpty(ex1.Name) ? Type.Missing : ex1.Name;
-                    dynamic created2;
-                    if (ex1.Recurrence == null)
-                        created2 = exceptions.Add(Type: 1, Start: ex1.Start.Date, Finish: end.Date, Name: exName);
+                    object exName = string.IsNullOrEmpty(requested.Name) ? Type.Missing : requested.Name;
+                    dynamic added;
+                    if (requested.Recurrence == null)
+                        added = exceptions.Add(Type: 1, Start: requested.Start.Date, Finish: end.Date, Name: exName);
                     else
                     {
-                        MspRecurrence.Fields fields = MspRecurrence.Write(ex1.Recurrence);
+                        MspRecurrence.Fields fields = MspRecurrence.Write(requested.Recurrence);
                         // An exception entered by occurrences gets no Finish. Each optional
                         // argument is passed only for the recurrence types listed in its Opt
                         // condition, and is omitted for all others.
-                        created2 = exceptions.Add(
+                        added = exceptions.Add(
                             Type: fields.Type,
-                            Start: ex1.Start.Date,
+                            Start: requested.Start.Date,
                             Finish: fields.EnteredByOccurrences ? Type.Missing : end.Date,
                             Occurrences: Opt(fields.EnteredByOccurrences, fields.Occurrences),
                             Name: exName,
@@ -190,14 +190,14 @@ internal sealed class CalendarsUpdateHandler : VerbHandler<CalendarsUpdatePayloa
                             MonthDay: Opt(fields.Type is 2 or 4, fields.MonthDay));
                     }
                     // a working exception's hours go on the exception itself
-                    if (ex1.Working && ex1.Shifts is { Count: > 0 })
-                        ApplyShifts(created2, ex1.Shifts!);
-                    else if (ex1.Working)
-                        warnings.Add($"exception \"{ex1.Name}\": working exception without shifts — treated as non-working (give shifts, e.g. 08:00-16:00)");
+                    if (requested.Working && requested.Shifts is { Count: > 0 })
+                        ApplyShifts(added, requested.Shifts!);
+                    else if (requested.Working)
+                        warnings.Add($"exception \"{requested.Name}\": working exception without shifts — treated as non-working (give shifts, e.g. 08:00-16:00)");
                     // Unnamed exceptions are reported by their start date as yyyy-MM-dd.
-                    changed.Add("exception:" + (string.IsNullOrEmpty(ex1.Name) ? ex1.Start.ToString("yyyy-MM-dd") : ex1.Name));
+                    changed.Add("exception:" + (string.IsNullOrEmpty(requested.Name) ? requested.Start.ToString("yyyy-MM-dd") : requested.Name));
                 }
-                catch (Exception ex) { warnings.Add($"exception \"{ex1.Name}\": " + ex.Message); }
+                catch (Exception ex) { warnings.Add($"exception \"{requested.Name}\": " + ex.Message); }
             }
 
             if (payload.SetAsProjectCalendar == true)
