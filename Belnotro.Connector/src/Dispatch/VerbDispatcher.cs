@@ -69,7 +69,7 @@ internal sealed class VerbDispatcher
             ["project:update"] = new ProjectUpdateHandler(),
             ["file:export"] = new FileExportHandler(),
             ["calendars:update"] = new CalendarsUpdateHandler(),
-            // Wave 3 (§16.6) — universal verbs:
+            // Universal verbs:
             ["resources:level"] = new ResourcesLevelHandler(),
             ["baseline:save"] = new BaselineSaveHandler(),
             ["baseline:clear"] = new BaselineClearHandler(),
@@ -79,7 +79,7 @@ internal sealed class VerbDispatcher
             ["view:text"] = new ViewTextHandler(),
             ["tasks:shift"] = new TasksShiftHandler(),
             ["view:outline"] = new ViewOutlineHandler(),
-            // Wave 5 (§16.14) — second capability tranche:
+            // Further capabilities:
             ["tasks:sort"] = new TasksSortHandler(),
             ["wbs:renumber"] = new WbsRenumberHandler(),
             ["fields:define"] = new FieldsDefineHandler(),

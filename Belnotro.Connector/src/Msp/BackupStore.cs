@@ -8,7 +8,7 @@ using Belnotro.Connector.Dispatch;
 using Belnotro.Protocol.Dtos;
 
 /// <summary>
-/// File backups (edit-protocol plan, Ход B2). Two tiers per file, kept out of the project folder:
+/// File backups. Two tiers per file, kept out of the project folder:
 ///
 ///   • **working (pre-change)**: a copy of the on-disk file taken right before EVERY save, under the
 ///     edit-gesture lock — inside the gesture that copy is the file as of the base revision, so restoring
@@ -221,7 +221,7 @@ internal static class BackupStore
     }
 
     /// <summary>
-    /// Save the OTHER file too: restore's kernel (plan ход B3) REPLACES a file, and a replaced file's
+    /// Save the OTHER file too: restore's kernel REPLACES a file, and a replaced file's
     /// copies are not reachable by name any more — so the file as it stood BEFORE the replacement is
     /// kept explicitly ("replaced" copy). The caller saves the open project first (so no edits get lost)
     /// and takes the working copy under the gesture lock; this is the one more copy.
@@ -298,7 +298,7 @@ internal static class BackupStore
             return null;
         }
     }
-    /// <summary>Does this user have a (current) backup copy of the file — plan ход C2: `belnotro restore`'s "unknown source backup" check (§3.2/§3.5: no foreign file's backups).</summary>
+    /// <summary>Does this user have a (current) backup copy of the file — `belnotro restore`'s "unknown source backup" check (no foreign file's backups).</summary>
     public static bool Knows(string fullName, string backupPath)
         => Load(FolderFor(fullName)).Any(e => string.Equals(e.Path, backupPath, System.StringComparison.OrdinalIgnoreCase) && System.IO.File.Exists(e.Path));
 

@@ -25,7 +25,7 @@ namespace Belnotro.Protocol.Dtos;
 public sealed record FilterDefinePayload
 {
     /// <summary>
-    /// M4 radio undo grouping (P15). Defaults to
+    /// Undo grouping. Defaults to
     /// <see cref="ProtocolCommands.FilterDefine"/> when null.
     /// </summary>
     public string? UndoLabel { get; init; }

@@ -4,8 +4,8 @@ using System.Text.Json.Serialization;
 namespace Belnotro.Protocol.Dtos;
 
 /// <summary>
-/// Machine-readable summary returned by the <c>FilterDefine</c> handler
-/// (P11). On validation failure the handler returns
+/// Machine-readable summary returned by the <c>FilterDefine</c> handler.
+/// On validation failure the handler returns
 /// <see cref="ProtocolResult.Fail(string)"/> with the verdict instead.
 /// </summary>
 public sealed record FilterDefineResult

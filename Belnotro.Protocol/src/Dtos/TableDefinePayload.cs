@@ -27,7 +27,7 @@ namespace Belnotro.Protocol.Dtos;
 public sealed record TableDefinePayload
 {
     /// <summary>
-    /// M4 radio undo grouping (P15). Defaults to
+    /// Undo grouping. Defaults to
     /// <see cref="ProtocolCommands.TableDefine"/> when null. The handler
     /// wraps the operation in <c>CreateUndo[XL](label)</c> /
     /// <c>FinishUndo[XL]</c> for symmetry with M10 SetRename.
@@ -59,7 +59,7 @@ public sealed record TableDefinePayload
     /// <summary>
     /// Columns to apply on a creation (non-null/non-empty). Each item is a
     /// structured <see cref="TableColumnSpec"/>; the handler validates
-    /// formulas before any write (P11).
+    /// formulas before any write.
     /// </summary>
     public IReadOnlyList<TableColumnSpec>? Columns { get; init; }
 

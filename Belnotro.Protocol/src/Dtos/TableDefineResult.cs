@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace Belnotro.Protocol.Dtos;
 
 /// <summary>
-/// Machine-readable summary returned by the <c>TableDefine</c> handler (P11).
+/// Machine-readable summary returned by the <c>TableDefine</c> handler.
 /// On validation failure the handler returns <see cref="ProtocolResult.Fail(string)"/>
 /// with the verdict instead of a result.
 /// </summary>

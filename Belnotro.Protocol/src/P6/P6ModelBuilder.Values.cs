@@ -22,7 +22,7 @@ public static partial class P6ModelBuilder
     /// field.</summary>
     public static string ExpenseFieldId(string column) => "p6-expense:" + column;
 
-    /// <summary>The BELNOTRO entity an <c>xxx_udf</c> table's values live on (§2.2), or none for unknown tables.</summary>
+    /// <summary>The BELNOTRO entity an <c>xxx_udf</c> table's values live on, or none for unknown tables.</summary>
     private static FieldEntity? UdfEntity(string table) => (table ?? "TASK").ToUpperInvariant() switch
     {
         "TASK" or "PROJWBS" => FieldEntity.Task,
@@ -32,7 +32,7 @@ public static partial class P6ModelBuilder
         _ => null,
     };
 
-    /// <summary>UDF display type (CONTRACT §2.2): the P6 logical types collapse onto the model's kinds.</summary>
+    /// <summary>UDF display type: the P6 logical types collapse onto the model's kinds.</summary>
     private static FieldType UdfType(string logical) => (logical ?? "FT_TEXT").ToUpperInvariant() switch
     {
         "FT_INT" or "FT_FLOAT" or "FT_FLOAT_2_DECIMALS" => FieldType.Number,
@@ -42,7 +42,7 @@ public static partial class P6ModelBuilder
         _ => FieldType.Text,
     };
 
-    /// <summary>The one stored value of a UDF row (§2.2): the value column the type names. Empty text falls
+    /// <summary>The one stored value of a UDF row: the value column the type names. Empty text falls
     /// back to the code column.</summary>
     private static FieldValue? UdfValue(FieldDef def, Dictionary<string, string> uv)
     {
@@ -67,7 +67,7 @@ public static partial class P6ModelBuilder
         }
     }
 
-    /// <summary>A row is live data, not a delete_session_id marker (§3.1 conventions).</summary>
+    /// <summary>A row is live data, not a delete_session_id marker.</summary>
     private static bool Live(Dictionary<string, string> r) => !(r.TryGetValue("delete_session_id", out string? d) && !string.IsNullOrEmpty(d));
 
     /// <summary>
@@ -75,7 +75,7 @@ public static partial class P6ModelBuilder
     /// </summary>
     private static string? S(Dictionary<string, string> r, string col) => r.GetValueOrDefault(col);
 
-    /// <summary>The file's schedule knobs, normalized (§5.3); absent or unknown values stay null and let the
+    /// <summary>The file's schedule knobs, normalized; absent or unknown values stay null and let the
     /// engine apply its defaults.</summary>
     private static ProjectOptions ScheduleOptions(P6Rows rows, Dictionary<string, string> proj, string pid)
     {
@@ -134,7 +134,7 @@ public static partial class P6ModelBuilder
     /// </summary>
     private static int? Minutes(double? hours) => hours is { } h ? (int)Math.Round(h * 60, MidpointRounding.AwayFromZero) : null;
 
-    /// <summary>Price per unit (§5.4.2-3); a material (unit) price is already per unit, labor carries /h.</summary>
+    /// <summary>Price per unit; a material (unit) price is already per unit, labor carries /h.</summary>
     private static RateDto Rate(double price, bool material) => new()
     {
         Amount = price,
@@ -142,12 +142,12 @@ public static partial class P6ModelBuilder
         Raw = material ? price.ToString(System.Globalization.CultureInfo.InvariantCulture) : price.ToString(System.Globalization.CultureInfo.InvariantCulture) + "/h",
     };
 
-    /// <summary>Estimate at completion (§5.4.7): actual + remaining; without a remaining figure the target
+    /// <summary>Estimate at completion: actual + remaining; without a remaining figure the target
     /// stands.</summary>
     private static double? AtCompletion(double? actual, double? remaining, double? target)
         => remaining is not { } rem ? target : actual.GetValueOrDefault() + rem;
 
-    /// <summary>The charged part of an assignment (§5.2): its actual window (act_start_date → act_end_date, else
+    /// <summary>The charged part of an assignment: its actual window (act_start_date → act_end_date, else
     /// restart_date) with the hours and cost charged in it, sourced "file". None when nothing is charged, or when
     /// the window only repeats the activity's own actual dates.</summary>
     private static IReadOnlyList<LinePartDto>? AssignmentDone(Dictionary<string, string> a, (DateTime?, DateTime?) activity)
@@ -173,7 +173,7 @@ public static partial class P6ModelBuilder
         return new[] { new LinePartDto { Start = s, Finish = f, WorkMinutes = w > 0 ? w : null, Cost = c > 0 ? c : null, Source = "file" } };
     }
 
-    /// <summary>The work periods of an assignment for the load spread (§5.4.5): the charged hours (act_reg +
+    /// <summary>The work periods of an assignment for the load spread: the charged hours (act_reg +
     /// act_ot) over the actual window, the remaining hours over the remaining window (restart_date → reend_date,
     /// else the target dates).</summary>
     private static IEnumerable<WorkPeriod> AssignmentPeriods(Dictionary<string, string> a)
@@ -210,7 +210,7 @@ public static partial class P6ModelBuilder
     private static int Measured(Dictionary<string, string> t, double? target, double? remain) =>
         target is > 0 && remain is { } rem ? Math.Clamp((int)Math.Round(100 * (target.Value - rem) / target.Value, MidpointRounding.AwayFromZero), 0, 100) : 0;
 
-    /// <summary>The P6 vocabulary of a task's percent complete type (plan 02 §5.4.8); unknown types earn by
+    /// <summary>The P6 vocabulary of a task's percent complete type; unknown types earn by
     /// duration percent.</summary>
     internal static EarningMethod PercentType(string? type) => type switch
     {
@@ -219,7 +219,7 @@ public static partial class P6ModelBuilder
         _ => EarningMethod.Percent,
     };
 
-    /// <summary>The file vocabulary of an earning method (§5.4.8): the inverse of <see cref="PercentType"/>;
+    /// <summary>The file vocabulary of an earning method: the inverse of <see cref="PercentType"/>;
     /// other methods have no file form.</summary>
     internal static string? TypeOf(EarningMethod m) => m switch
     {
@@ -229,7 +229,7 @@ public static partial class P6ModelBuilder
         _ => null,
     };
 
-    /// <summary>Completion percent earned in units: actual over (actual + remaining) work (§5.4.8).</summary>
+    /// <summary>Completion percent earned in units: actual over (actual + remaining) work.</summary>
     private static int? UnitsPercent(Dictionary<string, string> t)
     {
         // Missing quantities count as zero.
@@ -238,7 +238,7 @@ public static partial class P6ModelBuilder
         return a + rem > 0 ? (int)Math.Round(100 * a / (a + rem), MidpointRounding.AwayFromZero) : null;
     }
 
-    /// <summary>Constraints (&#xA7;5.4.12): every CS_ value P6 files; the mandatory pair maps to the must
+    /// <summary>Constraints: every CS_ value P6 files; the mandatory pair maps to the must
     /// constraints. No constraint, or an unknown value, is none.</summary>
     private static ConstraintType? Constraint(string cs) => cs switch
     {
@@ -254,7 +254,7 @@ public static partial class P6ModelBuilder
         _ => null,
     };
 
-    /// <summary>Assignment scope vocabulary (plan 02 &#xA7;3.4-3.5): unknown scope values map to none.</summary>
+    /// <summary>Assignment scope vocabulary: unknown scope values map to none.</summary>
     internal static string? Scope(string scope) => scope switch
     {
         "AS_Global" => "global",

@@ -8,8 +8,8 @@ namespace Belnotro.Connector.Msp.Verbs;
 
 /// <summary>
 /// <c>resources:query</c> — list resources with their raw Rates. Filters: name
-/// (case-insensitive contains), type, group, nameRegex (bounded — sandbox §3
-/// threat #4); paginated (offset/limit, default 200 max 500).
+/// (case-insensitive contains), type, group, nameRegex (bounded);
+/// paginated (offset/limit, default 200 max 500).
 /// </summary>
 internal sealed class ResourcesQueryHandler : VerbHandler<ResourcesQueryPayload, ResourcesQueryResult>
 {
@@ -119,7 +119,7 @@ internal sealed class ResourcesQueryHandler : VerbHandler<ResourcesQueryPayload,
             Group = ProjectDataReader.SafeText(() => resource.Group),
             Type = type,
             MaxUnitsPercent = ProjectDataReader.SafeStruct(() => UnitsScale.ToPercent(Convert.ToDouble(resource.MaxUnits))),
-            // Rates verbatim (creation guidelines §3) — never a bare number.
+            // Rates verbatim — never a bare number.
             StandardRate = ParseRate(ProjectDataReader.SafeText(() => resource.StandardRate)),
             OvertimeRate = ParseRate(ProjectDataReader.SafeText(() => resource.OvertimeRate)),
             CostPerUse = ProjectDataReader.SafeStruct(() => Convert.ToDouble(resource.CostPerUse)),

@@ -8,7 +8,7 @@ namespace Belnotro.Connector.Msp.Verbs;
 
 /// <summary>
 /// <c>tasks:move</c> — reorder / promote / demote / re-nest tasks as one batch
-/// and one undo step (creation guidelines §4.4). A move is exactly one of:
+/// and one undo step. A move is exactly one of:
 /// <c>afterUid</c> (same level as the target, right after it),
 /// <c>childOfUid</c> (last child of that parent), <c>firstChildOfUid</c>
 /// (first child of that parent), or <c>toEnd</c> (top level, at the end).
@@ -40,7 +40,7 @@ internal sealed class TasksMoveHandler : VerbHandler<TasksMovePayload, TasksMove
         int succeeded = 0;
         bool clipboardUsed = false;
 
-        // Own undo scope per batch (creation guidelines §5).
+        // Own undo scope per batch.
         using var scope = WriteSupport.OpenScope(session, payload.UndoLabel);
 
         // Items run in order. Each move sees the rows as the previous moves left them, so rows and
