@@ -124,7 +124,7 @@ internal sealed class VerbDispatcher
         if (descriptor.Risk != Risk.Read && session.IsModalDialogOpen())
             return VerbAck.Fail("busy", "MS Project has a dialog open — close it and ask again.");
 
-        // 15.5: file addressing — resolve the targeted file first (a busy/absent app takes its normal
+        // File addressing — resolve the targeted file first (a busy/absent app takes its normal
         // refusal path). Project-writing verbs and window verbs need it to be the focused file.
         Microsoft.Office.Interop.MSProject.Project? addressed = null;
         if (envelope.FileId is not null)
@@ -180,7 +180,7 @@ internal sealed class VerbDispatcher
         try { if (status is not null) status.StatusBar = descriptor.Risk == Risk.Read ? "belnotro is reading the schedule…" : "belnotro is applying a change…"; }
         catch { status = null; }
 
-        // 16.3: per-operation progress refreshes the status bar and is forwarded to the caller.
+        // Per-operation progress refreshes the status bar and is forwarded to the caller.
         WriteSupport.Progress = p =>
         {
             // Counts appear only when Total > 0, for example "… 3 of 10". Status-bar errors are
@@ -189,7 +189,7 @@ internal sealed class VerbDispatcher
             progress?.Invoke(p);
         };
 
-        // 15.4: the envelope's FileId is pinned on the session for the duration of the verb.
+        // The envelope's FileId is pinned on the session for the duration of the verb.
         var dataVersionBefore = session.DataVersion;
         // Set just before the try so the finally block always clears it, whatever the outcome.
         session.ScopedFileId = envelope.FileId;
@@ -199,7 +199,7 @@ internal sealed class VerbDispatcher
             if (descriptor.ChangesData) { MspdiExport.InvalidateCache(); TasksQueryHandler.InvalidateCache(); }
             if (descriptor.Risk != Risk.Read)
             {
-                // 15.2: writes get a longer COM retry budget while MS Project is busy.
+                // Writes get a longer COM retry budget while MS Project is busy.
                 using var retry = ComMessageFilter.RetryScope(10_000);
                 // The retry scope is disposed when this return leaves the block, so the longer
                 // budget covers only the write.
