@@ -388,14 +388,14 @@ public static partial class P6ModelBuilder
                         {
                             // The cost resource takes its uid from the first expense with that
                             // name, offset by 1000000000 like the assignment uid.
-                            resRef = new() { Uid = 1000000000 + costItem, Id = nextResource++, Name = name, Type = ResourceType.Cost };
+                            resRef = new() { Uid = ExpenseUidBase + costItem, Id = nextResource++, Name = name, Type = ResourceType.Cost };
                             costResourceByName[name] = resRef;
                             resources.Add(resRef);
                             resByUid[resRef.Uid] = resRef.Name;
                         }
                         assignments.Add(new AssignmentDto
                         {
-                            AssignmentUid = 1000000000 + costItem,
+                            AssignmentUid = ExpenseUidBase + costItem,
                             TaskUid = expense.tu,
                             ResourceUid = resRef.Uid,
                             TaskName = taskNames[expense.tu],

@@ -50,7 +50,7 @@ public static class P6XerPatch
             // Uids from 1000000000 up carry an existing wbs_id plus that offset. For example, uid
             // 1000000042 matches wbs_id "42". Lower uids, or offsets with no matching row, create
             // a new band.
-            var wid = band.Uid >= 1000000000 ? (band.Uid - 1000000000).ToString(CultureInfo.InvariantCulture) : null;
+            var wid = band.Uid >= P6ModelBuilder.WbsUidBase ? (band.Uid - P6ModelBuilder.WbsUidBase).ToString(CultureInfo.InvariantCulture) : null;
             var wbsRow = wid == null ? null : wbsRows.FirstOrDefault(r => r.GetValueOrDefault("wbs_id") == wid);
             if (wbsRow == null)
             {
@@ -232,7 +232,7 @@ public static class P6XerPatch
 
         string BrokenParent(int? parentUid)
         {
-            if (parentUid is int p && p >= 1000000000) return (p - 1000000000).ToString(CultureInfo.InvariantCulture);
+            if (parentUid is int p && p >= P6ModelBuilder.WbsUidBase) return (p - P6ModelBuilder.WbsUidBase).ToString(CultureInfo.InvariantCulture);
             return projectNodeId ?? "";
         }
 
@@ -250,7 +250,7 @@ public static class P6XerPatch
 
         string TaskCode(TaskDto t) => UidCode(t.Uid);
 
-        string? UidWbsId(int uid) => newWbsIdByUid.TryGetValue(uid, out var c) ? c : (uid >= 1000000000 ? (uid - 1000000000).ToString(CultureInfo.InvariantCulture) : null);
+        string? UidWbsId(int uid) => newWbsIdByUid.TryGetValue(uid, out var c) ? c : (uid >= P6ModelBuilder.WbsUidBase ? (uid - P6ModelBuilder.WbsUidBase).ToString(CultureInfo.InvariantCulture) : null);
 
         // Appends missing columns (case-insensitive) to the header so the new values are written.
         // Existing columns are never removed.

@@ -48,7 +48,7 @@ public static class PmxmlPatch
         // offset, else to the project node. A new parent listed after its child is not in the map
         // yet, so that child lands under the project node.
         string? NodeOf(int? parentUid) => parentUid is int u
-            ? (newWbsIdByUid.TryGetValue(u, out var fresh) ? fresh : u >= 1_000_000_000 ? (u - 1_000_000_000).ToString(CultureInfo.InvariantCulture) : nodeId)
+            ? (newWbsIdByUid.TryGetValue(u, out var fresh) ? fresh : u >= P6ModelBuilder.WbsUidBase ? (u - P6ModelBuilder.WbsUidBase).ToString(CultureInfo.InvariantCulture) : nodeId)
             : nodeId;
 
         foreach (var s in tasks.Where(t => t.Summary))
@@ -56,7 +56,7 @@ public static class PmxmlPatch
             // Summary uids at or above 1_000_000_000 stand for an original WBS whose ObjectId is
             // the uid minus that offset, so 1_000_000_042 edits WBS "42"; smaller uids are new
             // WBS.
-            var wid = s.Uid < 1_000_000_000 ? null : (s.Uid - 1_000_000_000).ToString(CultureInfo.InvariantCulture);
+            var wid = s.Uid < P6ModelBuilder.WbsUidBase ? null : (s.Uid - P6ModelBuilder.WbsUidBase).ToString(CultureInfo.InvariantCulture);
             var el = wid is null ? null : wbses.FirstOrDefault(w => Val(w, N, "ObjectId") == wid);
             if (el is null)
             {

@@ -64,7 +64,7 @@ internal sealed class CalendarsListHandler
         {
             try
             {
-                using var _ = ComMessageFilter.RetryScope(8000);
+                using var _ = ComMessageFilter.RetryScope(TasksQueryHandler.ExportRetryWindowMs);
                 return MspdiExport.ReadResourceCalendars(session, project,
                     msg => session.LogMessage(msg));
             }
