@@ -131,7 +131,7 @@ public static class SourceIds
         }
         // Rows that trade uids (3 stamped 4, 4 stamped 3) are both in own and neither is in kept,
         // so the swap goes through.
-        foreach ((int uid, int? mine) in own.Where(r => !kept.Contains(r.Mine!.Value)))
+        foreach ((int uid, int? mine) in own)
         {
             renamed[uid] = mine!.Value;
         }
