@@ -211,6 +211,8 @@ public class LinkResourceVerbTests
         Ok(msp.Send("resources:create", """{"undoLabel":"Res","items":[{"name":"Crew"}]}"""));
         Ok(msp.Send("assignments:add", """{"undoLabel":"As","items":[{"taskUid":1,"resourceUid":1},{"taskUid":2,"resourceUid":1}]}"""));
         var app = msp.App;
+        // A Monday start: the delay is the start's move in elapsed minutes, and a Friday's runs over the weekend.
+        app.ActiveProject.ProjectStart = new DateTime(2026, 12, 14, 8, 0, 0);
 
         // Within slack (the default) nothing may move: both tasks end the project.
         Assert.False(Ok(msp.Send("resources:level", """{"undoLabel":"Level"}""")).TryGetProperty("moved", out _));
